@@ -53,6 +53,7 @@ internal static class ArmingReport
 
     internal static void LogTotal()
     {
+        Plugin.Log.LogInfo($"[MovingDay] armed {Armed} of {Attempted} patches.");
     }
 
     /// <summary>

@@ -1,0 +1,78 @@
+// Stand-in for the BepInEx 6 IL2CPP loader surface: BasePlugin (BepInEx.Unity.IL2CPP), the
+// chainloader's table of loaded plug-ins, and the namespace of the interpolated log handlers
+// (BepInEx.Core.Logging.Interpolation). The loader part (creating a plug-in, giving it its log and
+// config, calling Load) is done by the host through IL2CPPChainloader.LoadPlugin.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+
+namespace BepInEx.Unity.IL2CPP
+{
+    /// <summary>The base of a BepInEx 6 IL2CPP plug-in; the loader calls Load once.</summary>
+    public abstract class BasePlugin
+    {
+        protected BasePlugin()
+        {
+            var meta = GetType().GetCustomAttribute<BepInPlugin>();
+            string name = meta?.Name ?? GetType().Name;
+            Log = new ManualLogSource(name);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, (meta?.GUID ?? name) + ".cfg"), false);
+        }
+
+        public ManualLogSource Log { get; }
+        public ConfigFile Config { get; }
+
+        public abstract void Load();
+
+        public virtual bool Unload() => false;
+    }
+
+    /// <summary>A loaded plug-in as the chainloader lists it.</summary>
+    public class Il2CppPluginInfo
+    {
+        public BepInPlugin Metadata { get; internal set; }
+        public object Instance { get; internal set; }
+    }
+
+    /// <summary>Loads IL2CPP plug-ins and keeps them by GUID.</summary>
+    public class IL2CPPChainloader
+    {
+        public static IL2CPPChainloader Instance { get; } = new();
+
+        public Dictionary<string, Il2CppPluginInfo> Plugins { get; } = new();
+
+        /// <summary>Creates the plug-in, lists it under its GUID and calls its Load.</summary>
+        public T LoadPlugin<T>() where T : BasePlugin, new()
+        {
+            var meta = typeof(T).GetCustomAttribute<BepInPlugin>()
+                ?? throw new InvalidOperationException($"{typeof(T).Name} has no BepInPlugin attribute");
+            var plugin = new T();
+            Plugins[meta.GUID] = new Il2CppPluginInfo { Metadata = meta, Instance = plugin };
+            plugin.Load();
+            return plugin;
+        }
+    }
+}
+
+namespace BepInEx.Core.Logging.Interpolation
+{
+    /// <summary>Builds a log line from an interpolated string, as the loader's handlers do.</summary>
+    [System.Runtime.CompilerServices.InterpolatedStringHandler]
+    public ref struct BepInExLogInterpolatedStringHandler
+    {
+        private System.Text.StringBuilder _text;
+
+        public BepInExLogInterpolatedStringHandler(int literalLength, int formattedCount)
+        {
+            _text = new System.Text.StringBuilder(literalLength);
+        }
+
+        public void AppendLiteral(string s) => _text.Append(s);
+        public void AppendFormatted<T>(T value) => _text.Append(value);
+        public void AppendFormatted<T>(T value, string format) => _text.Append(value is IFormattable f ? f.ToString(format, null) : value?.ToString());
+        public override string ToString() => _text.ToString();
+    }
+}

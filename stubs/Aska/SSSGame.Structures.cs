@@ -51,6 +51,7 @@ namespace SSSGame
         public ConfirmActionMenu _confirmDismantleMenu;
         public BuildingModule _module;
         public ModularBuilding _modularBuilding;
+        public WorldDataCell _cell;
 
         public StructureTemplate Template => _template;
         public Structure Parent => _parent;

@@ -58,6 +58,21 @@ namespace SSSGame
         public bool IsWalled;
         public Il2CppCollections.Dictionary<Structure, CustomOperationAttributeModifier> _neighborsIndividualModifiers = new();
         public Il2CppCollections.Dictionary<int, Il2CppCollections.List<Structure>> _neighborsCountTable = new();
+        public float neighbourRadius = 15f;
+
+        /// <summary>Whether a structure stands within this score's neighbour radius.</summary>
+        public bool IsNeighbour(Structure structure) =>
+            structure != null && Vector3.Distance(structure.transform.position, transform.position) <= neighbourRadius;
+
+        /// <summary>Drops every record of the structure, then records it once if it is a neighbour now.</summary>
+        public void RefreshNeighbour(Structure structure)
+        {
+            _neighborsIndividualModifiers.Remove(structure);
+            var tables = _neighborsCountTable.GetEnumerator();
+            while (tables.MoveNext()) while (tables.Current.Value.Remove(structure)) { }
+            if (!IsNeighbour(structure)) return;
+            _neighborsIndividualModifiers[structure] = new CustomOperationAttributeModifier { value = 1f };
+        }
     }
 
     /// <summary>The defence perimeter: its wall graph, and the structures it tests for enclosure.</summary>

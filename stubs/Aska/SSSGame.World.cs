@@ -26,6 +26,7 @@ namespace SSSGame
     {
         public Rect area;
         public readonly Dictionary<int, CellDataContainer> containers = new();
+        public readonly List<Structure> structures = new();
         public CellDataContainer GetDataContainer(int slot) => containers.TryGetValue(slot, out var c) ? c : null;
     }
 
@@ -53,6 +54,14 @@ namespace SSSGame
             cell = new WorldDataCell { area = new Rect(key.Item1 * cellSize, key.Item2 * cellSize, cellSize, cellSize) };
             _cells[key] = cell;
             return cell;
+        }
+
+        /// <summary>Files a structure in a cell, taking it out of the cell it was filed in.</summary>
+        public void FileStructure(Structure structure, WorldDataCell cell)
+        {
+            structure._cell?.structures.Remove(structure);
+            structure._cell = cell;
+            cell?.structures.Add(structure);
         }
 
         public WorldTileData OpenData(float x, float z, DataAccessMode mode) => new() { manager = this };

@@ -1,0 +1,61 @@
+/*
+ * The two refresh steps of PositionRefresh.Run that key on where a structure stands: the world
+ * cell each structure under the moved root is filed in, and the neighbour records that score
+ * listeners keep of the moved structures.
+ */
+using System.Collections.Generic;
+using SandSailorStudio;
+using SSSGame;
+using UnityEngine;
+
+namespace AskaMovingDay
+{
+    internal static partial class PositionRefresh
+    {
+        private static string RefreshWorldCells(MovedRoot moved)
+        {
+            if (!GameManagers.TryGet<WorldDataManager>(out WorldDataManager data) || data == null)
+                return "there is no WorldDataManager.";
+            List<string> changes = new List<string>();
+            foreach (Structure structure in moved.Root.GetComponentsInChildren<Structure>(true))
+            {
+                if (structure == null)
+                    continue;
+                Vector3 at = structure.transform.position;
+                WorldDataCell before = structure._cell;
+                WorldDataCell after = data.OpenCell(at.x, at.z, DataAccessMode.Create);
+                if (after == null || before == after)
+                    continue;
+                data.FileStructure(structure, after);
+                changes.Add($"'{SafeName(structure)}' {FmtCell(before)}->{FmtCell(after)}");
+            }
+            return changes.Count == 0
+                ? "every structure is already filed in its cell."
+                : $"filed {changes.Count} structure(s) in their new cells [{string.Join(" ", changes)}].";
+        }
+
+        private static string RefreshNeighbourScores(MovedRoot moved)
+        {
+            Structure[] own = moved.Root.GetComponentsInChildren<Structure>(true);
+            int listeners = 0;
+            int refreshed = 0;
+            foreach (StructureScoreManager scorer in UnityEngine.Object.FindObjectsOfType<StructureScoreManager>())
+            {
+                if (scorer == null || !Listens(scorer))
+                    continue;
+                listeners++;
+                foreach (Structure structure in own)
+                {
+                    if (structure == null || structure == scorer.OwnerStructure)
+                        continue;
+                    if (Occurrences(scorer, structure) > 0 || scorer.IsNeighbour(structure))
+                    {
+                        scorer.RefreshNeighbour(structure);
+                        refreshed++;
+                    }
+                }
+            }
+            return $"re-checked {refreshed} neighbour record(s) of the moved structure(s) in {listeners} listening score(s).";
+        }
+    }
+}

@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using SSSGame;
+using Types;
 using UnityEngine;
 
 namespace AskaMovingDay

@@ -1,4 +1,4 @@
-// Stand-in for the game's build mode (SSSGame): the player's builder with its states, the
+// Stand-in for the game's build mode (SSSGame, SSSGame.Builds.Placing): the player's builder with its states, the
 // placement tools and the placement they produce, the structure logic with its footprint check,
 // the ghost's preview data and the input contexts. Plain managed versions of the members the
 // plug-in calls; the patched methods are real, non-inlined methods with the game's parameter names.
@@ -300,4 +300,13 @@ namespace SSSGame
     public class PlayerBuilder_Invector : PlayerBuilder { }
 
     public class PlayerBuilder_Naughty : PlayerBuilder { }
+}
+
+namespace SSSGame.Builds.Placing
+{
+    /// <summary>Places on the aimed point and levels the ground under the footprint.</summary>
+    public class TerraformingPointPlacementTool : AnchorPointPlacementTool { }
+
+    /// <summary>Places on an anchor point, turned and tilted with the ground.</summary>
+    public class SkewedAnchorPointPlacementTool : AnchorPointPlacementTool { }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's picking and UI (SSSGame, SSSGame.UI): the picking manager that highlights
+// Stand-in for the game's picking and UI (SSSGame, SSSGame.Render, SSSGame.UI): the picking manager that highlights
 // what the crosshair is on, the structures' interaction handle, the notification menu and the
 // yes/no confirmation menu. Plain managed versions of the members the plug-in calls.
 using System.Collections.Generic;
@@ -6,17 +6,10 @@ using SandSailorStudio.Localization;
 using SandSailorStudio.UI;
 using UnityEngine;
 
-namespace SSSGame
+namespace SSSGame.Render
 {
     /// <summary>Anything the crosshair can highlight.</summary>
     public class Pickable : MonoBehaviour { }
-
-    /// <summary>The handle a structure's pickable parts carry to name their structure.</summary>
-    public class StructureInteraction : MonoBehaviour
-    {
-        public Structure structure;
-        public Structure GetStructure() => structure != null ? structure : GetComponentInParent<Structure>();
-    }
 
     /// <summary>Each frame, casts a ray from the middle of the main camera's view and selects the
     /// pickable whose collider it hits first within reach.</summary>
@@ -33,6 +26,16 @@ namespace SSSGame
             if (Physics.Raycast(camera.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f)), out RaycastHit hit, reach))
                 SelectedPickable = hit.collider.GetComponentInParent<Pickable>();
         }
+    }
+}
+
+namespace SSSGame
+{
+    /// <summary>The handle a structure's pickable parts carry to name their structure.</summary>
+    public class StructureInteraction : MonoBehaviour
+    {
+        public Structure structure;
+        public Structure GetStructure() => structure != null ? structure : GetComponentInParent<Structure>();
     }
 
     public enum NotificationType

@@ -141,10 +141,17 @@ namespace SSSGame
 
 namespace SSSGame.Vegetation
 {
-    /// <summary>The render settings of a vegetation species (its draw batches).</summary>
+    /// <summary>The render settings of a vegetation species: the fallback draw batch and one
+    /// asset per quality level, each with its own batch.</summary>
     public class VFXVegetationConfig : ScriptableObject
     {
-        public List<SSSGame.CRBDrawBatch> batches = new();
+        public SSSGame.CRBDrawBatch fallbackDrawBatch;
+        public Il2CppCollections.List<VFXVegetationAsset> visualEffectAssets = new();
+    }
+
+    public class VFXVegetationAsset : Il2CppSystem.Object
+    {
+        public SSSGame.CRBDrawBatch drawBatch;
     }
 }
 
@@ -155,9 +162,14 @@ namespace SSSGame
     /// <summary>A draw batch: the level-of-detail meshes and the stump mesh of a species.</summary>
     public class CRBDrawBatch : ScriptableObject
     {
-        public Mesh[] lodMesh;
+        public LodMesh[] lodMesh;
         public SubMeshRef stumpMesh;
         public Material material;
+
+        public class LodMesh : Il2CppSystem.Object
+        {
+            public Mesh mesh;
+        }
 
         public class SubMeshRef : Il2CppSystem.Object
         {
@@ -308,6 +320,8 @@ namespace SSSGame
         public bool exhausted;
         public bool highlighted;
         public bool touched;
+        public float health = 100f;
+        public float GetHealth() => health;
         public bool IsExhausted() => exhausted;
         public void SetHighlighted(bool on) => highlighted = on;
         public void SetTouched(bool on) => touched = on;
@@ -339,6 +353,7 @@ namespace SSSGame
         public readonly List<Vector3> scales = new();
         public readonly List<uint> uniqueIds = new();
 
+        public int GetSize() => positions.Count;
         public bool IsValidIndex(ref int index) => index >= 0 && index < positions.Count;
         public Vector3 GetPosAt(ref int index) => positions[index];
         public Quaternion GetRotAt(ref int index) => rotations[index];
@@ -449,6 +464,24 @@ namespace SSSGame
             instance.Destroyed = true;
             if (instance.gameObject != null) UnityEngine.Object.Destroy(instance.gameObject);
             instance.gameObject = null;
+        }
+    }
+
+    /// <summary>Gives colliders to the instances near the player: only cells within range of the
+    /// centre (the player) are of interest.</summary>
+    public class InstanceColliderManager : MonoBehaviour
+    {
+        public Transform centre;
+        public float range = 64f;
+
+        public bool IsOfInterest(WorldDataCell cell)
+        {
+            if (cell == null || centre == null) return false;
+            var p = centre.position;
+            var a = cell.area;
+            float dx = Mathf.Max(a.xMin - p.x, 0f, p.x - a.xMax);
+            float dz = Mathf.Max(a.yMin - p.z, 0f, p.z - a.yMax);
+            return dx * dx + dz * dz <= range * range;
         }
     }
 

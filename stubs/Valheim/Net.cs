@@ -62,14 +62,12 @@ public class ZDO
     public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
     public void Set(int hash, byte[] value) { m_values[hash] = value; DataRevision++; }
-    public void Set(int hash, int value) { m_values[hash] = value; DataRevision++; }
     public void Set(int hash, long value) { m_values[hash] = value; DataRevision++; }
     public void Set(int hash, string value) { m_values[hash] = value; DataRevision++; }
     T Get<T>(int hash, T def) => m_values.TryGetValue(hash, out object v) && v is T t ? t : def;
     public int GetInt(int hash, int def = 0) => Get(hash, def);
     public long GetLong(int hash, long def = 0L) => Get(hash, def);
     public string GetString(int hash, string def = "") => Get(hash, def);
-    public byte[] GetByteArray(int hash) => Get<byte[]>(hash, null);
 }
 
 public class ZDOMan

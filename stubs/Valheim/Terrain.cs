@@ -65,10 +65,10 @@ public class Heightmap : MonoBehaviour
     {
         height = 0f;
         if (!IsPointInside(worldPos)) return false;
-        TerrainComp tc = m_terrainCompiler;
-        height = Sample(worldPos, i => m_heights[i] + (tc != null ? tc.HeightDelta(i) : 0f));
+        height = Sample(worldPos, VertexHeight);
         return true;
     }
+    float VertexHeight(int i) => m_heights[i] + (m_terrainCompiler != null ? m_terrainCompiler.HeightDelta(i) : 0f);
     private TerrainComp GetAndCreateTerrainCompiler()
     {
         if (m_terrainCompiler != null) return m_terrainCompiler;
@@ -86,13 +86,12 @@ public class Heightmap : MonoBehaviour
     {
         int w = m_width + 1;
         var verts = new Vector3[w * w];
-        TerrainComp tc = m_terrainCompiler;
         Vector3 c = Corner - transform.position;
         for (int z = 0; z < w; z++)
             for (int x = 0; x < w; x++)
             {
                 int i = z * w + x;
-                verts[i] = new Vector3(c.x + x * m_scale, m_heights[i] + (tc != null ? tc.HeightDelta(i) : 0f), c.z + z * m_scale);
+                verts[i] = new Vector3(c.x + x * m_scale, VertexHeight(i), c.z + z * m_scale);
             }
         var tris = new List<int>();
         for (int z = 0; z < m_width; z++)
@@ -140,22 +139,6 @@ public class TerrainComp : MonoBehaviour
     {
         Heightmap h = Heightmap.FindHeightmap(pos);
         return h != null ? h.Compiler : null;
-    }
-    /// <summary>Raises or lowers the ground by delta within radius of point, as a hoe or pickaxe does.</summary>
-    public void Level(Vector3 point, float radius, float delta)
-    {
-        int w = m_width + 1;
-        for (int z = 0; z < w; z++)
-            for (int x = 0; x < w; x++)
-            {
-                m_hmap.WorldToVertex(point, out int px, out int pz);
-                if ((x - px) * (x - px) + (z - pz) * (z - pz) > radius * radius / (m_hmap.m_scale * m_hmap.m_scale)) continue;
-                m_levelDelta[z * w + x] += delta;
-                m_modifiedHeight[z * w + x] = true;
-            }
-        m_operations++; m_lastOpPoint = point; m_lastOpRadius = radius;
-        Save();
-        m_hmap.Regenerate();
     }
     /// <summary>Stores the edits in the zone's record: count, last operation, then each vertex's flags and values.</summary>
     private void Save(bool force = false)

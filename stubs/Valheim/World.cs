@@ -166,9 +166,8 @@ public class Player : Character
         bool building = m_rightItem != null && m_rightItem.m_shared.m_buildPieces != null;
         m_hoveringPiece = null;
         if (!building) { if (m_placementGhost != null) m_placementGhost.SetActive(false); return; }
-        Camera cam = Camera.main;
-        if (cam == null) return;
-        if (Physics.Raycast(new Ray(cam.transform.position, cam.transform.forward), out RaycastHit hit, 50f, LayerMask.GetMask("Default", "piece", "terrain")))
+        if (Camera.main == null) return;
+        if (AimHit(out RaycastHit hit))
             m_hoveringPiece = hit.collider.GetComponentInParent<Piece>();
         UpdatePlacementGhost();
     }
@@ -186,13 +185,19 @@ public class Player : Character
             foreach (var c in m_placementGhost.GetComponentsInChildren<Component>(true))
                 if (!(c is Transform)) DestroyImmediate(c);
         }
-        Camera cam = Camera.main;
-        if (Physics.Raycast(new Ray(cam.transform.position, cam.transform.forward), out RaycastHit hit, 50f, LayerMask.GetMask("Default", "piece", "terrain")))
+        if (AimHit(out RaycastHit hit))
         {
             m_placementGhost.SetActive(true);
             m_placementGhost.transform.position = hit.point;
             m_placementGhost.transform.rotation = Quaternion.Euler(0f, Mathf.Round(transform.eulerAngles.y / 22.5f) * 22.5f, 0f);
         }
+    }
+
+    /// <summary>What the crosshair points at, up to 50 m away.</summary>
+    static bool AimHit(out RaycastHit hit)
+    {
+        Transform cam = Camera.main.transform;
+        return Physics.Raycast(new Ray(cam.position, cam.forward), out hit, 50f, LayerMask.GetMask("Default", "piece", "terrain"));
     }
 
     /// <summary>Finds the closest pair of snap points, one on the ghost and one on a nearby piece, within maxSnapDistance.</summary>

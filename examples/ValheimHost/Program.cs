@@ -3,6 +3,7 @@
 // frames driven by typed lines from standard input.
 using System;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using BepInEx;
 using MovingDay;
@@ -145,6 +146,9 @@ namespace ValheimHost
         public static void Main()
         {
             Build();
+            System.Console.WriteLine("Config " + Plugin.Config.ConfigFilePath + ":");
+            foreach (string l in File.ReadAllLines(Plugin.Config.ConfigFilePath).Where(l => l.Contains(" = ")))
+                System.Console.WriteLine("  " + l);
             System.Console.WriteLine("World ready. Type help for commands.");
             string line;
             while ((line = System.Console.ReadLine()) != null && Execute(line)) { }

@@ -1,11 +1,322 @@
-// The host of the IL2CPP plug-in: builds the settlement, loads the plug-in, then reads typed lines.
+// Host example for src/AskaMovingDay: does the loader's and the game's part and no more. It builds a
+// small settlement, loads the real Plugin as the BepInEx 6 chainloader does (Load()), then runs
+// frames driven by typed lines from standard input.
 using System;
-using AskaHost;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using AskaMovingDay;
+using BepInEx;
+using BepInEx.Unity.IL2CPP;
+using HarmonyLib;
+using SandSailorStudio;
+using SandSailorStudio.Inventory;
+using SandSailorStudio.Localization;
+using SandSailorStudio.UI;
+using SSSGame;
+using SSSGame.AI;
+using SSSGame.Network;
+using SSSGame.Pathfinding;
+using SSSGame.Render;
+using SSSGame.UI;
+using Unity.Mathematics;
+using UnityEngine;
+using AwesomeTechnologies.VegetationSystem;
 
-var host = Host.Build(Console.Out);
-Console.WriteLine("Type 'help' for the commands.");
-string line;
-while ((line = Console.ReadLine()) != null)
+namespace AskaHost
 {
-    if (!host.Execute(line)) break;
+    public static class Host
+    {
+        public const int StructureLayer = 8, StructureVolumeLayer = 9;
+        public static Plugin Plugin;
+        public static Character Player;
+        public static Settlement Settlement;
+        static GameObject s_prefabs;
+        static AnchorPointPlacementTool s_tool;
+        static int s_hudShown;
+        static Menu s_dialogShown;
+        static uint s_nextRowId = 1;
+
+        /// <summary>Ground, the game's managers, a settlement (core, a house with villagers, a pen with
+        /// goats, a workshop with two add-ons), wild and planted trees, a stump and a sapling, the
+        /// local player as session master, then the plug-in.</summary>
+        public static void Build(string configDir = null)
+        {
+            SceneObjects.Clear();
+            NotificationMenu.Shown.Clear();
+            s_hudShown = 0; s_dialogShown = null;
+            Paths.ConfigPath = Path.Combine(configDir ?? Environment.CurrentDirectory, "BepInEx", "config");
+            LayerMask.SetLayerName(StructureLayer, "Structure");
+            LayerMask.SetLayerName(StructureVolumeLayer, "StructureVolume");
+
+            var ground = new GameObject("Ground");
+            var gc = ground.AddComponent<BoxCollider>();
+            gc.size = new Vector3(400f, 1f, 400f); gc.center = new Vector3(0f, -0.5f, 0f);
+
+            var game = new GameObject("_GameManagers");
+            var settlements = game.AddComponent<SettlementManager>();
+            var population = game.AddComponent<PopulationManager>();
+            game.AddComponent<PerimeterDefenceManager>();
+            game.AddComponent<PathfindingManager>();
+            var worldData = game.AddComponent<WorldDataManager>();
+            game.AddComponent<ResourceManager>();
+            game.AddComponent<PickingManager>();
+            game.AddComponent<NetworkSession>().isMaster = true;
+            var players = game.AddComponent<PlayerManager>();
+            var colliders = game.AddComponent<InstanceColliderManager>();
+            game.AddComponent<VegetationSystemPro>();
+            var input = game.AddComponent<InputManager>();
+            BiomeItemInstance.Handler = new BiomeProceduralDataHandler { DataManager = worldData };
+            InventoryItemInstance.Handler = new InventoryItemsDataHandler { DataManager = worldData };
+
+            s_prefabs = new GameObject("_Prefabs");
+            s_prefabs.SetActive(false);
+            var ui = new GameObject("UI");
+            var menus = ui.AddComponent<MenuManager>();
+            var loc = ui.AddComponent<LocalizationManager>();
+            loc.texts["common.confirm"] = "Yes";
+            loc.texts["common.cancel"] = "No";
+            menus.prefabs.Add(Prefab("ConfirmActionMenu").AddComponent<ConfirmActionMenu>());
+
+            s_tool = new AnchorPointPlacementTool { name = "AnchorPointPlacementTool", footprintCheckMask = 1 << StructureLayer };
+            var coreT = Template<SettlementTemplate>("Settlement Core", new Vector3(2f, 2f, 2f));
+            var houseT = Template<StructureTemplate>("House", new Vector3(4f, 3f, 4f));
+            var bed = new GameObject("Bed");
+            bed.transform.SetParent(houseT.prefab.transform, false);
+            bed.transform.localPosition = new Vector3(1f, 0.5f, 1f);
+            bed.AddComponent<Interaction>();
+            houseT.prefab.AddComponent<Homestead>();
+            var penT = Template<StructureTemplate>("Animal Pen", new Vector3(4f, 1f, 4f));
+            penT.prefab.AddComponent<Kennel>();
+            var workshopT = Template<StructureTemplate>("Workshop", new Vector3(3f, 3f, 3f));
+            workshopT.prefab.GetComponent<Structure>().childStructureContainer = workshopT.prefab.AddComponent<StructureContainer>();
+            workshopT.prefab.AddComponent<ModularBuilding>();
+            var sawT = Template<StructureTemplate>("Sawhorse", new Vector3(1.5f, 1.5f, 1.5f));
+            var grindT = Template<StructureTemplate>("Grindstone", new Vector3(1.5f, 1.5f, 1.5f));
+            Template<StructureTemplate>("Item_Markers_GenericMarker", new Vector3(1f, 1f, 1f));
+
+            var playerObj = new GameObject("Player");
+            Player = playerObj.AddComponent<Character>();
+            Player.characterName = "Host"; Player.isLocalPlayer = true;
+            players.players.Add(Player);
+            colliders.centre = playerObj.transform;
+            var builder = playerObj.AddComponent<PlayerBuilder_NewController>();
+            builder._inputManager = input;
+            builder.buildingContext = new InputContext.Context { name = "Building" };
+            var cam = new GameObject("Main Camera") { tag = "MainCamera" };
+            cam.AddComponent<Camera>();
+
+            Settlement = new GameObject("Settlement").AddComponent<Settlement>();
+            Settlement._defaultOutpost = Settlement.gameObject.AddComponent<DefaultOutpostComponent>();
+            settlements.worldSettlement = Settlement;
+            builder.settlement = Settlement;
+            Settlement._core = Place(builder, coreT, new Vector3(0f, 0f, -8f), 0f);
+            Settlement._lastCorePosition = Settlement._core.transform.position;
+
+            var house = Place(builder, houseT, new Vector3(6f, 0f, 4f), 30f);
+            var home = house.GetComponent<Homestead>();
+            home._taskAgents = new();
+            foreach (var (name, offset) in new[] { ("Bjorn", new Vector3(0f, 0f, -3f)), ("Astrid", new Vector3(1f, 0f, -3f)) })
+            {
+                var v = new GameObject(name).AddComponent<Villager>();
+                v.transform.position = house.transform.position + offset;
+                home.AddResident(v);
+                population.AddVillager(v);
+            }
+            var bjorn = population.GetAllVillagers()[0];
+            house.GetComponentInChildren<Interaction>()._activeSessions = new();
+            house.GetComponentInChildren<Interaction>().Begin(bjorn);
+            bjorn.GetSurvival().IsSleeping = true;
+
+            var pen = Place(builder, penT, new Vector3(-6f, 0f, 4f), 0f);
+            var kennel = pen.GetComponent<Kennel>();
+            kennel._ownedPets = new(); kennel._hostedPets = new();
+            foreach (var (name, offset) in new[] { ("Goat", new Vector3(-1f, 0f, 0f)), ("Goat (2)", new Vector3(1f, 0f, 0.5f)) })
+            {
+                var pet = new GameObject(name).AddComponent<Pet>();
+                pet._AIController = pet.gameObject.AddComponent<CreatureController>();
+                pet._AIController.Warp(pen.transform.position + offset);
+                kennel.Own(pet);
+                kennel._hostedPets.Add(pet);
+            }
+
+            var workshop = Place(builder, workshopT, new Vector3(0f, 0f, 9f), 0f);
+            workshop.childStructureContainer.allChildren = new();
+            workshop.GetComponent<ModularBuilding>().modules = new();
+            foreach (var (t, x) in new[] { (sawT, -2.5f), (grindT, 2.5f) })
+            {
+                var addon = Place(builder, t, workshop.transform.TransformPoint(new Vector3(x, 0f, 0f)), 0f, workshop);
+                addon._module = new BuildingModule { moduleName = t.structureName };
+                addon.transform.SetParent(workshop.transform, true);
+                workshop.childStructureContainer.allChildren.Add(addon);
+                workshop.GetComponent<ModularBuilding>().AddStructure(addon);
+            }
+
+            // Vegetation: a wild pine and a stump kept as biome rows, a planted pine and a sapling kept
+            // as inventory rows.
+            var pineInfo = new ItemInfo { name = "Pine Tree", displayName = "Pine Tree" };
+            var pine = Descriptor(1, pineInfo, Vegetation("Tree_Pine", new Vector3(0.8f, 6f, 0.8f)));
+            var stump = Descriptor(2, new ItemInfo { name = "Pine Stump", displayName = "Pine Stump" }, Vegetation("Tree_Pine_Stump", new Vector3(0.8f, 0.6f, 0.8f)));
+            AddBiomeRow(worldData, pine, new Vector3(-5f, 0f, -5f), 0f);
+            AddBiomeRow(worldData, stump, new Vector3(-3f, 0f, -7f), 45f);
+            var planted = new VegetationResourceInfo { name = "Planted Pine", displayName = "Planted Pine", prefab = Vegetation("Tree_Pine_Planted", new Vector3(0.8f, 6f, 0.8f)), biomeEquivalentObstacle = pine.biomeInfo };
+            var sapling = new VegetationResourceInfo { name = "Pine Sapling", displayName = "Pine Sapling", prefab = Vegetation("Tree_Pine_Sapling", new Vector3(0.3f, 1f, 0.3f)), biomeEquivalentObstacle = pine.biomeInfo };
+            InventoryItemInstance.Handler.CreateInstance(new VegetationResourceItem { info = planted }, new Vector3(5f, 0f, -5f), Quaternion.identity, 1f, 0u, 0);
+            InventoryItemInstance.Handler.CreateInstance(new VegetationResourceItem { info = sapling }, new Vector3(3f, 0f, -7f), Quaternion.Euler(0f, 90f, 0f), 1f, 0u, 0);
+
+            Aim(house.transform.position + Vector3.up);
+            FrameLoop.RunFrame();
+
+            // The loader's part: a fresh process has no patches and counts from zero.
+            new Harmony(Plugin.PluginGuid).UnpatchAll(Plugin.PluginGuid);
+            ArmingReport.Armed = ArmingReport.Attempted = 0;
+            Plugin = IL2CPPChainloader.Instance.LoadPlugin<Plugin>();
+            FrameLoop.RunFrame();
+            Report();
+        }
+
+        static GameObject Prefab(string name)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(s_prefabs.transform, false);
+            return go;
+        }
+
+        /// <summary>A structure prefab (body collider, footprint under Logic, pickable) and its template.</summary>
+        static T Template<T>(string name, Vector3 size) where T : StructureTemplate, new()
+        {
+            var go = Prefab(name);
+            go.layer = StructureLayer;
+            go.AddComponent<Structure>();
+            go.AddComponent<StructureInteraction>();
+            go.AddComponent<Pickable>();
+            var body = go.AddComponent<BoxCollider>();
+            body.size = size; body.center = new Vector3(0f, size.y / 2f, 0f);
+            var logic = new GameObject("Logic") { layer = StructureVolumeLayer };
+            logic.transform.SetParent(go.transform, false);
+            var footprint = logic.AddComponent<BoxCollider>();
+            footprint.size = size; footprint.center = body.center; footprint.isTrigger = true;
+            logic.AddComponent<StructureLogic>().FootprintCollider = footprint;
+            return new T { name = name, structureName = name, prefab = go, placementTool = s_tool };
+        }
+
+        /// <summary>Builds a finished structure through the player's builder, as the game does.</summary>
+        static Structure Place(PlayerBuilder builder, StructureTemplate t, Vector3 pos, float yaw, Structure parent = null) =>
+            builder.Build(t, new AnchorPointPlacement { position = pos, rotation = Quaternion.Euler(0f, yaw, 0f) }, Settlement, parent, new StructureTemplate.Options());
+
+        static GameObject Vegetation(string name, Vector3 size)
+        {
+            var go = Prefab(name);
+            var c = go.AddComponent<BoxCollider>();
+            c.size = size; c.center = new Vector3(0f, size.y / 2f, 0f);
+            go.AddComponent<Pickable>();
+            var mesh = new Mesh { name = name };
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Bark" };
+            return go;
+        }
+
+        static BiomeItemDescriptor Descriptor(int id, ItemInfo info, GameObject source)
+        {
+            var d = new BiomeItemDescriptor
+            {
+                biomeItemId = id, itemInfo = info, sourceObject = source, vegetationObject = source,
+                biomeInfo = new BiomeInfo { VegetationType = VegetationType.Tree, persistent = true }
+            };
+            BiomeItemInstance.Handler.descriptors.Add(d);
+            return d;
+        }
+
+        /// <summary>Adds a row to the species' buffer in the cell at the point and makes it live.</summary>
+        static void AddBiomeRow(WorldDataManager world, BiomeItemDescriptor d, Vector3 p, float yaw)
+        {
+            var cell = world.OpenCell(p.x, p.z, DataAccessMode.Create);
+            var buffer = BiomeItemInstance.Handler.GetItemDataBuffer(cell, d.biomeItemId, 0, DataAccessMode.Create);
+            var rows = buffer.instances;
+            int row = rows.Length;
+            rows.AllocToSize(row + 1);
+            rows.positions[row] = new float3(p.x, p.y, p.z);
+            rows.rotations[row] = new float3(0f, yaw, 0f);
+            rows.scale[row] = new float3(1f, 1f, 1f);
+            rows.uniqueIds[row] = s_nextRowId++;
+            BiomeItemInstance.Handler.GetInstance(cell, d, buffer, row, true, false);
+        }
+
+        /// <summary>Points the camera from above the player at a world point.</summary>
+        public static void Aim(Vector3 target)
+        {
+            var cam = Camera.main.transform;
+            cam.position = Player.transform.position + Vector3.up * 2f;
+            cam.rotation = Quaternion.LookRotation(target - cam.position);
+        }
+
+        /// <summary>Prints the HUD notifications and the dialog opened since the last report.</summary>
+        static void Report()
+        {
+            var shown = NotificationMenu.Shown;
+            for (; s_hudShown < shown.Count; s_hudShown++)
+                Console.WriteLine("HUD " + shown[s_hudShown].Type + ": " + shown[s_hudShown].Text);
+            var top = MenuManager.Instance == null ? null : MenuManager.Instance.TopMenu;
+            if (top is ConfirmActionMenu d && top != s_dialogShown)
+                Console.WriteLine("Dialog \"" + d.TitleText + "\": " + d.MessageText + " [" + d.ConfirmText + "] [" + d.CancelText + "]  (answer: yes | no)");
+            s_dialogShown = top;
+        }
+
+        static string Pose(Transform t) => " pos=" + t.position + " yaw=" + t.eulerAngles.y.ToString("F1", CultureInfo.InvariantCulture);
+        static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+        static KeyCode K(string s) => (KeyCode)Enum.Parse(typeof(KeyCode), s, true);
+
+        /// <summary>Runs one typed line; returns false on quit.</summary>
+        public static bool Execute(string line)
+        {
+            string[] p = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            if (p.Length == 0) return true;
+            switch (p[0].ToLowerInvariant())
+            {
+                case "key": Input.Press(K(p[1])); FrameLoop.RunFrame(); break;
+                case "click": Input.Press(p.Length > 1 && p[1] == "right" ? KeyCode.Mouse1 : KeyCode.Mouse0); FrameLoop.RunFrame(); break;
+                case "aim": Aim(new Vector3(F(p[1]), F(p[2]), F(p[3]))); break;
+                case "frame": for (int i = 0, n = p.Length > 1 ? int.Parse(p[1]) : 1; i < n; i++) FrameLoop.RunFrame(); break;
+                case "yes":
+                case "no":
+                    // The player clicks a button of the open dialog.
+                    if (MenuManager.Instance?.TopMenu is ConfirmActionMenu dialog)
+                    {
+                        if (p[0] == "yes") dialog.Confirm(); else dialog.Cancel();
+                        FrameLoop.RunFrame();
+                    }
+                    else Console.WriteLine("No dialog is open.");
+                    break;
+                case "list":
+                    foreach (var s in UnityEngine.Object.FindObjectsOfType<Structure>())
+                        Console.WriteLine("  structure " + s.StructureName + Pose(s.transform) + (s.Parent != null ? " on " + s.Parent.StructureName : ""));
+                    foreach (var v in UnityEngine.Object.FindObjectsOfType<Villager>())
+                        Console.WriteLine("  villager " + v.GetName() + Pose(v.transform) + " home=" + (v.GetHomestead() == null ? "none" : v.GetHomestead().name));
+                    foreach (var a in UnityEngine.Object.FindObjectsOfType<Pet>())
+                        Console.WriteLine("  animal " + a.GetName() + Pose(a.transform) + " pen=" + (a._kennel == null ? "none" : a._kennel.name));
+                    foreach (var n in BiomeItemInstance.Handler.instances.Cast<WorldItemInstance>().Concat(InventoryItemInstance.Handler.instances))
+                        if (!n.Destroyed && n.gameObject != null) Console.WriteLine("  tree " + n.Descriptor.itemInfo.Name + Pose(n.gameObject.transform));
+                    break;
+                case "help":
+                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | list | help | quit");
+                    break;
+                case "quit": return false;
+                default: Console.WriteLine("Unknown command; type help."); break;
+            }
+            Report();
+            return true;
+        }
+
+        public static void Main()
+        {
+            Build();
+            Console.WriteLine("Config " + Plugin.Config.ConfigFilePath + ":");
+            foreach (string l in File.ReadAllLines(Plugin.Config.ConfigFilePath).Where(l => l.Contains(" = ")))
+                Console.WriteLine("  " + l);
+            Console.WriteLine("Settlement ready. Type help for commands.");
+            string line;
+            while ((line = Console.ReadLine()) != null && Execute(line)) { }
+        }
+    }
 }

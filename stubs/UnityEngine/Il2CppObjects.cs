@@ -1,12 +1,26 @@
-// Stand-in for the Unity engine's asset object (ScriptableObject) and its integer vector
-// (Vector2Int), used by the IL2CPP game.
+// Stand-in for the Unity engine's asset object (ScriptableObject), the list of loaded assets that
+// Resources.FindObjectsOfTypeAll also searches, and the integer vector (Vector2Int), used by the
+// IL2CPP game.
 namespace UnityEngine
 {
     /// <summary>A data asset: an engine object that lives outside any scene.</summary>
     public partial class ScriptableObject : Object
     {
-        public ScriptableObject() { }
-        public ScriptableObject(System.IntPtr pointer) : base(pointer) { }
+        public ScriptableObject() { SceneObjects.Assets.Add(this); }
+        public ScriptableObject(System.IntPtr pointer) : base(pointer) { SceneObjects.Assets.Add(this); }
+    }
+
+    public static partial class SceneObjects
+    {
+        /// <summary>The loaded assets that live outside the scene (data assets, materials); each adds
+        /// itself when created.</summary>
+        internal static readonly System.Collections.Generic.List<Object> Assets = new();
+
+        internal static void ClearAssets()
+        {
+            foreach (var a in Assets) a.DestroyNow();
+            Assets.Clear();
+        }
     }
 
     public struct Vector2Int

@@ -136,6 +136,7 @@ namespace UnityEngine
         {
             foreach (var go in All.ToArray()) if (Object.IsAlive(go) && go.transform.parent == null) go.DestroyNow();
             All.Clear();
+            ClearAssets();
             FrameLoop.Reset();
         }
     }

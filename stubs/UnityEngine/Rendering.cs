@@ -177,14 +177,15 @@ namespace UnityEngine
         internal bool m_instance;
         readonly Dictionary<string, object> _props = new Dictionary<string, object>();
         readonly HashSet<string> _keywords = new HashSet<string>();
-        public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; }
+        public Material(Shader shader) { this.shader = shader; name = shader?.name ?? ""; SceneObjects.Assets.Add(this); }
         public Material(Material source)
         {
+            SceneObjects.Assets.Add(this);
             shader = source.shader; name = source.name; renderQueue = source.renderQueue;
             foreach (var p in source._props) _props[p.Key] = p.Value;
             _keywords.UnionWith(source._keywords);
         }
-        public Material(IntPtr pointer) : base(pointer) { }
+        public Material(IntPtr pointer) : base(pointer) { SceneObjects.Assets.Add(this); }
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
@@ -218,9 +219,10 @@ namespace UnityEngine
 
     public static partial class Resources
     {
-        /// <summary>Every object of the type, active or not (scene objects only: there are no assets here).</summary>
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => SceneObjects.Find(typeof(T), true).Cast<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => SceneObjects.Find(type, true).ToArray();
+        /// <summary>Every object of the type, active or not: scene objects, then loaded assets.</summary>
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => FindObjectsOfTypeAll(typeof(T)).Cast<T>().ToArray();
+        public static Object[] FindObjectsOfTypeAll(Type type) =>
+            SceneObjects.Find(type, true).Concat(SceneObjects.Assets.Where(a => Object.IsAlive(a) && type.IsInstanceOfType(a))).ToArray();
         public static T Load<T>(string path) where T : Object => null;
     }
 }

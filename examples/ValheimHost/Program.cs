@@ -69,6 +69,7 @@ namespace ValheimHost
             cam.AddComponent<GameCamera>();
             Aim(new Vector3(20f, 12f, 20f));
             game.AddComponent<Game>();
+            SeedOrphans(scene);
 
             Plugin = new GameObject("BepInEx_Manager").AddComponent<MovingDayPlugin>();
             FrameLoop.RunFrame();
@@ -101,6 +102,31 @@ namespace ValheimHost
             var go = UnityEngine.Object.Instantiate(prefab, pos, Quaternion.Euler(0f, yaw, 0f));
             go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 1001L);
             return go;
+        }
+
+        /// <summary>
+        /// Records the plug-in's scan should tag, beside healthy ones: a build ghost's record (12,11,8) and one of an
+        /// uninstalled mod's prefab (6,10,14) near the player, a wall buried 22 m deep (-25,-12,-25) and a chest fallen
+        /// into the void (100,-300,100); healthy: a wall sunk just under 15 m (0,-4,5) and a portal, not a piece,
+        /// buried deeper (3,-20,3).
+        /// </summary>
+        static void SeedOrphans(ZNetScene scene)
+        {
+            scene.AddPrefab(new GameObject("Boar"));
+            Record(scene.AddPrefab(new GameObject("wood_wall_MovingDayGhost")).name, new Vector3(12f, 11f, 8f));
+            Record("OldModBench", new Vector3(6f, 10.2f, 14f)).Set(ZDOVars.s_creatorName, "Aldo");
+            Place(scene.GetPrefab("wood_wall"), new Vector3(-25f, -12f, -25f), 0f);
+            Place(scene.GetPrefab("piece_chest_wood"), new Vector3(100f, -300f, 100f), 0f);
+            Record("wood_wall", new Vector3(0f, -4f, 5f));
+            Record("portal_wood", new Vector3(3f, -20f, 3f)).Set(ZDOVars.s_tag, "Home");
+        }
+
+        /// <summary>A record with no object shown for it, as in a sector no one is near.</summary>
+        static ZDO Record(string prefab, Vector3 pos)
+        {
+            ZDO zdo = ZDOMan.instance.CreateNewZDO(pos, prefab.GetStableHashCode());
+            zdo.Set(ZDOVars.s_creator, 1001L);
+            return zdo;
         }
 
         /// <summary>Points the camera from above the player at a world point.</summary>

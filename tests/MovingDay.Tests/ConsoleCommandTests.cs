@@ -1,0 +1,69 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using ValheimHost;
+using Xunit;
+
+namespace MovingDay.Tests
+{
+    /// <summary>The mdscan / mdclean console commands typed into the host world, which seeds one orphan of each kind beside healthy records.</summary>
+    public class ConsoleCommandTests
+    {
+        static void Build() => Host.Build(Path.Combine(Path.GetTempPath(), "md-console-" + System.Guid.NewGuid()));
+
+        /// <summary>Types the lines and returns what the console printed for them.</summary>
+        static List<string> Type(params string[] lines)
+        {
+            int from = Console.instance.m_chatBuffer.Count;
+            foreach (string l in lines) Host.Execute(l);
+            return Console.instance.m_chatBuffer.Skip(from).ToList();
+        }
+
+        /// <summary>The ids of the records the world still holds.</summary>
+        static List<string> LiveIds() => Enumerable.Range(1, 200).Select(i => ZDOMan.instance.GetZDO(new ZDOID(1001L, (uint)i)))
+            .Where(z => z != null && z.IsValid()).Select(z => z.m_uid.ToString()).ToList();
+
+        static string IdOf(List<string> output, string tag) => Regex.Match(output.Single(l => l.StartsWith("[MD]") && l.Contains("[" + tag + "]")), @"\d+:\d+").Value;
+
+        [Fact]
+        public void MdscanListsTheOrphansOfEachKindWithinTheRangeAsked()
+        {
+            Build();
+            var all = Type("console mdscan");
+            Assert.Contains("[MovingDay] MovingDay Scan: Found 4 orphaned ZDO(s) across loaded sectors.", all);
+            Assert.Contains(all, l => l.Contains("(wood_wall_MovingDayGhost) at (12,11,8) [Ghost Tag]"));
+            Assert.Contains(all, l => l.Contains("at (6,10,14) [Missing Prefab] | Creator: Aldo"));
+            Assert.Contains(all, l => l.Contains("(wood_wall) at (-25,-12,-25) [Deep Underground]") && l.Contains("Buried 22.1m"));
+            Assert.Contains(all, l => l.Contains("(piece_chest_wood) at (100,-300,100) [Void]"));
+
+            // origin: 50 m round (0,0,0); here: 20 m round the player at (10,10); a number: that radius round the player.
+            Assert.Contains("[MovingDay] MovingDay Scan: Found 3 orphaned ZDO(s) within 50m.", Type("console mdscan origin"));
+            Assert.Contains("[MovingDay] MovingDay Scan: Found 2 orphaned ZDO(s) within 20m.", Type("console mdscan here"));
+            var near = Type("console mdscan 5");
+            Assert.Contains("[MovingDay] MovingDay Scan: Found 1 orphaned ZDO(s) within 5m.", near);
+            Assert.Contains(near, l => l.Contains("[Ghost Tag]"));
+        }
+
+        [Fact]
+        public void MdcleanDestroysOnlyTheOrphansMeantAndRefusesBadIds()
+        {
+            Build();
+            var scan = Type("console mdscan");
+            string ghost = IdOf(scan, "Ghost Tag"), missing = IdOf(scan, "Missing Prefab"), deep = IdOf(scan, "Deep Underground"), voidId = IdOf(scan, "Void");
+            var before = LiveIds();
+
+            Assert.Contains("[MovingDay] Invalid ZDOID format. Expected <userID>:<id>", Type("console mdclean 1001:x"));
+            Assert.Contains("[MovingDay] ZDO 5:99 not found in loaded sectors.", Type("console mdclean 5:99"));
+            Assert.Equal(before, LiveIds());
+
+            Assert.Contains(Type("console mdclean " + ghost), l => l.StartsWith("[MovingDay] Cleaned ZDO " + ghost));
+            // A bare number is a radius round the origin: the buried wall 35 m from it goes, though 49 m from the player.
+            Assert.Contains("[MovingDay] Cleaned 2 orphaned ZDO(s).", Type("console mdclean 40"));
+            Assert.Equal(before.Except(new[] { ghost, missing, deep }), LiveIds());
+            Assert.Contains("[MovingDay] No orphaned ZDOs found to clean.", Type("console mdclean here", "console mdclean origin"));
+            Assert.Contains("[MovingDay] Cleaned 1 orphaned ZDO(s).", Type("console mdclean all"));
+            Assert.Equal(before.Except(new[] { ghost, missing, deep, voidId }), LiveIds());
+        }
+    }
+}

@@ -129,6 +129,23 @@ namespace ValheimHost
             return zdo;
         }
 
+        /// <summary>
+        /// Joins the world as a client on the machine hostName, connected to the server this host runs in the same
+        /// process (its admin list names hostName if asked), then starts the client's game; typed lines then run on the client.
+        /// </summary>
+        public static void Connect(string hostName, bool admin)
+        {
+            ZNet server = ZNet.instance;
+            if (!server.IsServer()) { System.Console.WriteLine("Already connected."); return; }
+            if (admin) server.m_adminList.Add(hostName);
+            new ZRoutedRpc(2002L);
+            var client = new GameObject("_ClientMain");
+            client.AddComponent<ZNet>().Connect(server, hostName);
+            client.AddComponent<Game>();
+            FrameLoop.RunFrame();
+            System.Console.WriteLine("Connected as client " + hostName + (admin ? " (admin)" : "") + ".");
+        }
+
         /// <summary>Points the camera from above the player at a world point.</summary>
         public static void Aim(Vector3 target)
         {
@@ -155,13 +172,14 @@ namespace ValheimHost
                 case "click": Input.Press(p.Length > 1 && p[1] == "right" ? KeyCode.Mouse1 : KeyCode.Mouse0); FrameLoop.RunFrame(); break;
                 case "frame": for (int i = 0, n = p.Length > 1 ? int.Parse(p[1]) : 1; i < n; i++) FrameLoop.RunFrame(); break;
                 case "console": Console.instance.TryRunCommand(line.Trim().Substring(7).Trim()); break;
+                case "connect": Connect(p[1], p.Length > 2 && p[2] == "admin"); break;
                 case "list":
                     foreach (var go in SceneObjects.GameObjects.Where(g => g.activeInHierarchy && (g.GetComponent<Piece>() != null || g.GetComponent<Character>() != null)).ToList())
                         System.Console.WriteLine("  " + go.name + " pos=" + go.transform.position + " yaw=" + go.transform.eulerAngles.y.ToString("F1")
                             + (go.GetComponent<Container>() is Container c ? " items=" + string.Join(",", c.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + "x" + i.m_stack)) : ""));
                     break;
                 case "help":
-                    System.Console.WriteLine("key K | hold K | release K | aim x y z | scroll n | click left|right | frame n | console <line> | list | help | quit");
+                    System.Console.WriteLine("key K | hold K | release K | aim x y z | scroll n | click left|right | frame n | console <line> | connect host [admin] | list | help | quit");
                     break;
                 case "quit": return false;
                 default: System.Console.WriteLine("Unknown command; type help."); break;

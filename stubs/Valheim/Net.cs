@@ -1,10 +1,12 @@
 // Stand-in for the game's network and object-data layer that src/MovingDay calls: ZPackage, ZDOID, ZDO,
-// ZDOMan, ZDOVars, ZNet, ZNetPeer, ZRoutedRpc, ZNetView and ZNetScene. One process plays the host; the
-// package really serialises, the routed RPC really delivers to the registered handler, and ZDOMan really
-// holds and destroys the object records. Written from the plug-in's calls only.
+// ZDOMan, ZDOVars, ZNet, ZNetPeer, ZRoutedRpc, ZNetView and ZNetScene. One process plays the host, and
+// may also play a client connected to it; the package really serialises, the routed RPC really delivers to
+// the registered handler of the peer addressed, and ZDOMan really holds and destroys the object records
+// (one table, which the client sees as if synced). Written from the plug-in's calls only.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 
 public class ZPackage
@@ -125,6 +127,14 @@ public class ZNetPeer
 
 public interface ISocket { string GetHostName(); }
 
+/// <summary>The connection to a client in the same process, known by the client's host name.</summary>
+class LocalSocket : ISocket
+{
+    readonly string m_hostName;
+    public LocalSocket(string hostName) { m_hostName = hostName; }
+    public string GetHostName() => m_hostName;
+}
+
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
@@ -133,10 +143,29 @@ public class ZNet : MonoBehaviour
     public readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     readonly World m_world = new World();
     readonly List<PlayerInfo> m_players = new List<PlayerInfo>();
-    void Awake() { instance = this; }
+    ZRoutedRpc m_routedRpc;
+    ZNet m_server;
+    string m_hostName;
+    void Awake()
+    {
+        instance = this;
+        m_routedRpc = ZRoutedRpc.instance;
+        if (m_routedRpc != null) m_routedRpc.m_net = this;
+    }
     public bool IsServer() => m_isServer;
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
-    public bool LocalPlayerIsAdminOrHost() => m_isServer || m_adminList.Contains("local");
+    /// <summary>The server is; a client is when the server's admin list names its host.</summary>
+    public bool LocalPlayerIsAdminOrHost() => m_isServer || (m_server != null && m_server.IsAdmin(m_hostName));
+    /// <summary>Joins this peer, as the machine hostName, to a server in the same process: the server lists it among its peers and routed calls pass between the two.</summary>
+    public void Connect(ZNet server, string hostName)
+    {
+        m_isServer = false;
+        m_server = server;
+        m_hostName = hostName;
+        server.m_peers.Add(new ZNetPeer { m_uid = m_routedRpc.m_id, m_socket = new LocalSocket(hostName) });
+        m_routedRpc.m_server = server.m_routedRpc;
+        server.m_routedRpc.m_clients.Add(m_routedRpc);
+    }
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     public World GetWorld() => m_world;
     public List<PlayerInfo> GetPlayerList() => m_players;
@@ -151,19 +180,34 @@ public class ZRoutedRpc
     public static ZRoutedRpc instance;
     public const long Everybody = 0L;
     readonly Dictionary<string, Action<long, ZPackage>> m_handlers = new Dictionary<string, Action<long, ZPackage>>();
-    readonly long m_id;
+    internal readonly long m_id;
+    internal ZNet m_net;
+    internal ZRoutedRpc m_server;
+    internal readonly List<ZRoutedRpc> m_clients = new List<ZRoutedRpc>();
     public ZRoutedRpc(long id) { m_id = id; instance = this; }
     public void Register(string name, Action<long> f) => m_handlers[name] = (sender, pkg) => f(sender);
     public void Register<T>(string name, Action<long, T> f) where T : ZPackage => m_handlers[name] = (sender, pkg) => f(sender, (T)pkg);
-    /// <summary>With no target the call goes to the server, which in this one-process world is this peer.</summary>
-    public void InvokeRoutedRPC(string name, params object[] args) => InvokeRoutedRPC(m_id, name, args);
+    /// <summary>With no target the call goes to the server: the one this peer is connected to, or this peer itself.</summary>
+    public void InvokeRoutedRPC(string name, params object[] args) => InvokeRoutedRPC((m_server ?? this).m_id, name, args);
+    /// <summary>Delivers to the peer with the target id (or to every peer) among the server and its clients.</summary>
     public void InvokeRoutedRPC(long target, string name, params object[] args)
     {
-        if (target != m_id && target != Everybody) return;
+        ZRoutedRpc server = m_server ?? this;
+        ZPackage sent = args.Length > 0 && args[0] is ZPackage p ? p : null;
+        foreach (ZRoutedRpc peer in new[] { server }.Concat(server.m_clients).ToList())
+            if (target == Everybody || target == peer.m_id) peer.Receive(m_id, name, sent);
+    }
+    /// <summary>While the receiver's handler runs, its network objects are the current ones, as in its own process.</summary>
+    void Receive(long sender, string name, ZPackage sent)
+    {
         if (!m_handlers.TryGetValue(name, out var handler)) return;
+        ZNet net = ZNet.instance;
+        ZRoutedRpc rpc = instance;
+        ZNet.instance = m_net ?? net;
+        instance = this;
         // The package crosses the wire as bytes, so the receiver reads a fresh copy from its start.
-        ZPackage sent = args.Length > 0 && args[0] is ZPackage p ? new ZPackage(p.GetArray()) : null;
-        handler(m_id, sent);
+        try { handler(sender, sent != null ? new ZPackage(sent.GetArray()) : null); }
+        finally { ZNet.instance = net; instance = rpc; }
     }
 }
 

@@ -24,7 +24,7 @@ namespace MovingDay.Tests
         static List<string> LiveIds() => Enumerable.Range(1, 200).Select(i => ZDOMan.instance.GetZDO(new ZDOID(1001L, (uint)i)))
             .Where(z => z != null && z.IsValid()).Select(z => z.m_uid.ToString()).ToList();
 
-        static string IdOf(List<string> output, string tag) => Regex.Match(output.Single(l => l.StartsWith("[MD]") && l.Contains("[" + tag + "]")), @"\d+:\d+").Value;
+        static string IdOf(List<string> output, string tag) => Regex.Match(output.Single(l => l.Contains("MD] ") && l.Contains("[" + tag + "]")), @"\d+:\d+").Value;
 
         [Fact]
         public void MdscanListsTheOrphansOfEachKindWithinTheRangeAsked()
@@ -64,6 +64,41 @@ namespace MovingDay.Tests
             Assert.Contains("[MovingDay] No orphaned ZDOs found to clean.", Type("console mdclean here", "console mdclean origin"));
             Assert.Contains("[MovingDay] Cleaned 1 orphaned ZDO(s).", Type("console mdclean all"));
             Assert.Equal(before.Except(new[] { ghost, missing, deep, voidId }), LiveIds());
+        }
+
+        [Fact]
+        public void ClientRequestsAreCarriedOutByTheServerAndANonAdminClientIsRefused()
+        {
+            Build();
+            var before = LiveIds();
+            Type("connect alice admin");
+            var scan = Type("console mdscan");
+            Assert.Contains("[MovingDay] MovingDay Server Scan: Found 4 orphaned ZDO(s) across world.", scan);
+            Assert.Contains(scan, l => l.StartsWith("[Server MD]") && l.Contains("[Void]"));
+            Assert.Contains("[MovingDay] Server permanently cleaned 2 orphaned ZDO(s) across world.", Type("console mdclean here"));
+            Assert.Contains("[MovingDay] Server permanently cleaned 1 orphaned ZDO(s) across world.", Type("console mdclean " + IdOf(scan, "Void")));
+            Assert.Equal(before.Except(new[] { IdOf(scan, "Ghost Tag"), IdOf(scan, "Missing Prefab"), IdOf(scan, "Void") }), LiveIds());
+
+            // The server refuses bob's scan; bob's own game already refuses his clean.
+            Build();
+            Type("connect bob");
+            Assert.Contains("[MovingDay Server] You are not permitted to use this command without admin status.", Type("console mdscan"));
+            Assert.Contains("[MovingDay] You are not permitted to use this command without admin status.", Type("console mdclean all"));
+            Assert.Equal(before, LiveIds());
+        }
+
+        [Fact]
+        public void GameStartClearsTheServerFlagAndTheClientsPingIsAnsweredThroughRpcsRegisteredAgain()
+        {
+            MovingDayPlugin.s_serverHasMovingDay = true;
+            Build();
+            Assert.False(MovingDayPlugin.s_serverHasMovingDay);
+            Assert.Contains("[MovingDay] MovingDay Scan: Found 4 orphaned ZDO(s) across loaded sectors.", Type("console mdscan"));
+
+            // The client's routed RPC is new, so only the handlers Game.Start registers again can take the server's pong.
+            Type("connect alice admin");
+            Assert.True(MovingDayPlugin.s_serverHasMovingDay);
+            Assert.Contains("[MovingDay] Requesting scan from dedicated server...", Type("console mdscan"));
         }
     }
 }

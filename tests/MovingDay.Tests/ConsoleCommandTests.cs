@@ -1,7 +1,10 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using HarmonyLib;
+using UnityEngine;
 using ValheimHost;
 using Xunit;
 
@@ -99,6 +102,41 @@ namespace MovingDay.Tests
             Type("connect alice admin");
             Assert.True(MovingDayPlugin.s_serverHasMovingDay);
             Assert.Contains("[MovingDay] Requesting scan from dedicated server...", Type("console mdscan"));
+        }
+
+        static Dictionary<ZDO, ZNetView> Instances() => (Dictionary<ZDO, ZNetView>)typeof(ZNetScene)
+            .GetField("m_instances", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ZNetScene.instance);
+        static ZDO Zdo(string id) { MovingDayPlugin.TryParseZDOID(id, out ZDOID zdoid); return ZDOMan.instance.GetZDO(zdoid); }
+        static void FailTeardown() => throw new System.InvalidOperationException("teardown failed");
+
+        [Fact]
+        public void ADestroyedRecordTakesItsObjectAndLeavesTheSceneTableEvenWhenTeardownThrows()
+        {
+            Build();
+            var scan = Type("console mdscan");
+            ZDO deep = Zdo(IdOf(scan, "Deep Underground")), chest = Zdo(IdOf(scan, "Void"));
+            ZNetView wall = Instances()[deep], chestView = Instances()[chest];
+            int shown = Instances().Count;
+
+            Type("console mdclean " + deep.m_uid, "frame");
+            Assert.Null(wall.GetZDO());
+            Assert.True(wall == null);
+            Assert.False(Instances().ContainsKey(deep));
+            // A record with no object shown goes to the scene's own handler, and the table keeps the rest.
+            Type("console mdclean " + IdOf(scan, "Missing Prefab"));
+            Assert.Equal(shown - 1, Instances().Count);
+
+            var warnings = new List<string>();
+            Application.LogCallback log = (text, trace, type) => { if (type == LogType.Warning) warnings.Add(text); };
+            var harmony = new Harmony("test.failing-teardown");
+            harmony.Patch(AccessTools.Method(typeof(ZNetView), "ResetZDO"), prefix: new HarmonyMethod(typeof(ConsoleCommandTests), nameof(FailTeardown)));
+            Application.logMessageReceived += log;
+            try { Type("console mdclean " + chest.m_uid, "frame"); }
+            finally { Application.logMessageReceived -= log; harmony.UnpatchAll("test.failing-teardown"); }
+            Assert.Contains(warnings, w => w.Contains("Handled exception in OnZDODestroyed for ZDO " + chest.m_uid + ": teardown failed"));
+            Assert.False(Instances().ContainsKey(chest));
+            Assert.False(chest.IsValid());
+            Assert.True(chestView != null);
         }
     }
 }

@@ -108,7 +108,7 @@ namespace ValheimHost
         /// Records the plug-in's scan should tag, beside healthy ones: a build ghost's record (12,11,8) and one of an
         /// uninstalled mod's prefab (6,10,14) near the player, a wall buried 22 m deep (-25,-12,-25) and a chest fallen
         /// into the void (100,-300,100); healthy: a wall sunk just under 15 m (0,-4,5) and a portal, not a piece,
-        /// buried deeper (3,-20,3).
+        /// buried deeper (3,-20,3). The tamed boar's prefab is listed too, so its record resolves.
         /// </summary>
         static void SeedOrphans(ZNetScene scene)
         {

@@ -69,6 +69,7 @@ namespace ValheimHost
             cam.AddComponent<GameCamera>();
             Aim(new Vector3(20f, 12f, 20f));
             game.AddComponent<Game>();
+            SeedOrphans(scene);
 
             Plugin = new GameObject("BepInEx_Manager").AddComponent<MovingDayPlugin>();
             FrameLoop.RunFrame();
@@ -103,6 +104,48 @@ namespace ValheimHost
             return go;
         }
 
+        /// <summary>
+        /// Records the plug-in's scan should tag, beside healthy ones: a build ghost's record (12,11,8) and one of an
+        /// uninstalled mod's prefab (6,10,14) near the player, a wall buried 22 m deep (-25,-12,-25) and a chest fallen
+        /// into the void (100,-300,100); healthy: a wall sunk just under 15 m (0,-4,5) and a portal, not a piece,
+        /// buried deeper (3,-20,3). The tamed boar's prefab is listed too, so its record resolves.
+        /// </summary>
+        static void SeedOrphans(ZNetScene scene)
+        {
+            scene.AddPrefab(new GameObject("Boar"));
+            Record(scene.AddPrefab(new GameObject("wood_wall_MovingDayGhost")).name, new Vector3(12f, 11f, 8f));
+            Record("OldModBench", new Vector3(6f, 10.2f, 14f)).Set(ZDOVars.s_creatorName, "Aldo");
+            Place(scene.GetPrefab("wood_wall"), new Vector3(-25f, -12f, -25f), 0f);
+            Place(scene.GetPrefab("piece_chest_wood"), new Vector3(100f, -300f, 100f), 0f);
+            Record("wood_wall", new Vector3(0f, -4f, 5f));
+            Record("portal_wood", new Vector3(3f, -20f, 3f)).Set(ZDOVars.s_tag, "Home");
+        }
+
+        /// <summary>A record with no object shown for it, as in a sector no one is near.</summary>
+        static ZDO Record(string prefab, Vector3 pos)
+        {
+            ZDO zdo = ZDOMan.instance.CreateNewZDO(pos, prefab.GetStableHashCode());
+            zdo.Set(ZDOVars.s_creator, 1001L);
+            return zdo;
+        }
+
+        /// <summary>
+        /// Joins the world as a client on the machine hostName, connected to the server this host runs in the same
+        /// process (its admin list names hostName if asked), then starts the client's game; typed lines then run on the client.
+        /// </summary>
+        public static void Connect(string hostName, bool admin)
+        {
+            ZNet server = ZNet.instance;
+            if (!server.IsServer()) { System.Console.WriteLine("Already connected."); return; }
+            if (admin) server.m_adminList.Add(hostName);
+            new ZRoutedRpc(2002L);
+            var client = new GameObject("_ClientMain");
+            client.AddComponent<ZNet>().Connect(server, hostName);
+            client.AddComponent<Game>();
+            FrameLoop.RunFrame();
+            System.Console.WriteLine("Connected as client " + hostName + (admin ? " (admin)" : "") + ".");
+        }
+
         /// <summary>Points the camera from above the player at a world point.</summary>
         public static void Aim(Vector3 target)
         {
@@ -129,13 +172,14 @@ namespace ValheimHost
                 case "click": Input.Press(p.Length > 1 && p[1] == "right" ? KeyCode.Mouse1 : KeyCode.Mouse0); FrameLoop.RunFrame(); break;
                 case "frame": for (int i = 0, n = p.Length > 1 ? int.Parse(p[1]) : 1; i < n; i++) FrameLoop.RunFrame(); break;
                 case "console": Console.instance.TryRunCommand(line.Trim().Substring(7).Trim()); break;
+                case "connect": Connect(p[1], p.Length > 2 && p[2] == "admin"); break;
                 case "list":
                     foreach (var go in SceneObjects.GameObjects.Where(g => g.activeInHierarchy && (g.GetComponent<Piece>() != null || g.GetComponent<Character>() != null)).ToList())
                         System.Console.WriteLine("  " + go.name + " pos=" + go.transform.position + " yaw=" + go.transform.eulerAngles.y.ToString("F1")
                             + (go.GetComponent<Container>() is Container c ? " items=" + string.Join(",", c.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + "x" + i.m_stack)) : ""));
                     break;
                 case "help":
-                    System.Console.WriteLine("key K | hold K | release K | aim x y z | scroll n | click left|right | frame n | console <line> | list | help | quit");
+                    System.Console.WriteLine("key K | hold K | release K | aim x y z | scroll n | click left|right | frame n | console <line> | connect host [admin] | list | help | quit");
                     break;
                 case "quit": return false;
                 default: System.Console.WriteLine("Unknown command; type help."); break;

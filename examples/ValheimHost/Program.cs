@@ -135,12 +135,50 @@ namespace ValheimHost
                             + (go.GetComponent<Container>() is Container c ? " items=" + string.Join(",", c.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + "x" + i.m_stack)) : ""));
                     break;
                 case "help":
-                    System.Console.WriteLine("key K | hold K | release K | aim x y z | scroll n | click left|right | frame n | console <line> | list | help | quit");
+                    System.Console.WriteLine("key K | hold K | release K | aim x y z | scroll n | click left|right | frame n | console <line> | list | help | quit"
+                        + " | player name x y z | give name item n | equip item | open | raise x z radius metres");
                     break;
+                case "player": case "give": case "equip": case "open": case "raise": World(p); break;
                 case "quit": return false;
                 default: System.Console.WriteLine("Unknown command; type help."); break;
             }
             return true;
+        }
+
+        // --- World set-up typed by the user: other players, their items, a chest in use, dug or raised ground. ---
+
+        /// <summary>Runs "player", "give", "equip", "open" or "raise".</summary>
+        static void World(string[] p)
+        {
+            Player named = p.Length > 1 ? Player.GetAllPlayers().FirstOrDefault(x => x.GetPlayerName() == p[1]) : null;
+            switch (p[0].ToLowerInvariant())
+            {
+                case "player": // moves the named player, or lets a new one join there
+                    if (named == null)
+                    {
+                        named = new GameObject(p[1]).AddComponent<Player>();
+                        named.m_playerName = p[1]; named.m_playerID = 2000L + Player.GetAllPlayers().Count;
+                    }
+                    named.transform.position = new Vector3(F(p[2]), F(p[3]), F(p[4]));
+                    break;
+                case "give": // ores and metals cannot go through a portal
+                    bool metal = new[] { "Copper", "Tin", "Iron", "Bronze", "Silver" }.Contains(p[2]);
+                    named.GetInventory().AddItem(new ItemDrop.ItemData { m_stack = int.Parse(p[3]), m_shared = { m_name = p[2], m_teleportable = !metal } });
+                    break;
+                case "equip": // the local player takes the hammer (the build tool) or another item in hand
+                    var hammer = new ItemDrop.ItemData { m_shared = { m_name = p[1] } };
+                    if (p[1] == "Hammer") hammer.m_shared.m_buildPieces = new PieceTable { m_selected = ZNetScene.instance.GetPrefab("wood_wall") };
+                    Player.m_localPlayer.EquipItem(hammer);
+                    break;
+                case "open": // someone has every chest open
+                    foreach (var c in UnityEngine.Object.FindObjectsOfType<Container>()) c.m_inUse = true;
+                    break;
+                case "raise": // the hoe raises (or digs with a negative value) the ground around x z
+                    var at = new Vector3(F(p[1]), 0f, F(p[2]));
+                    Heightmap.FindHeightmap(at).RaiseGround(at, F(p[3]), F(p[4]));
+                    break;
+            }
+            System.Console.WriteLine("  ok");
         }
 
         public static void Main()

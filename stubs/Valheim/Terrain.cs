@@ -80,6 +80,20 @@ public class Heightmap : MonoBehaviour
         return m_terrainCompiler;
     }
     internal TerrainComp Compiler => m_terrainCompiler;
+    /// <summary>The hoe's raise (or, with a negative height, dig) over a disc of vertices.</summary>
+    public void RaiseGround(Vector3 center, float radius, float height)
+    {
+        TerrainComp comp = GetAndCreateTerrainCompiler();
+        int w = m_width + 1;
+        for (int z = 0; z < w; z++)
+            for (int x = 0; x < w; x++)
+            {
+                Vector3 v = Corner + new Vector3(x * m_scale, 0f, z * m_scale);
+                if ((v.x - center.x) * (v.x - center.x) + (v.z - center.z) * (v.z - center.z) <= radius * radius) comp.AddLevel(z * w + x, height);
+            }
+        comp.EndOperation(center, radius);
+        Regenerate();
+    }
 
     /// <summary>Rebuilds the ground mesh from the base heights and edits, and tells connected pieces to drop cached support.</summary>
     public void Regenerate()
@@ -134,6 +148,8 @@ public class TerrainComp : MonoBehaviour
         m_modifiedHeight = new bool[n]; m_levelDelta = new float[n]; m_smoothDelta = new float[n];
         m_modifiedPaint = new bool[n]; m_paintMask = new Color[n];
     }
+    internal void AddLevel(int i, float height) { m_modifiedHeight[i] = true; m_levelDelta[i] += height; }
+    internal void EndOperation(Vector3 point, float radius) { m_operations++; m_lastOpPoint = point; m_lastOpRadius = radius; Save(); }
     internal float HeightDelta(int i) => m_modifiedHeight[i] ? m_levelDelta[i] + m_smoothDelta[i] : 0f;
     public static TerrainComp FindTerrainCompiler(Vector3 pos)
     {

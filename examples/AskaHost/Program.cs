@@ -288,6 +288,11 @@ namespace AskaHost
                     }
                     else Console.WriteLine("No dialog is open.");
                     break;
+                case "destroy":
+                    // The structure goes as a fire or a dismantle would take it.
+                    foreach (var s in UnityEngine.Object.FindObjectsOfType<Structure>().Where(s => s.StructureName == string.Join(" ", p.Skip(1))))
+                        UnityEngine.Object.Destroy(s.gameObject);
+                    break;
                 case "list":
                     foreach (var s in UnityEngine.Object.FindObjectsOfType<Structure>())
                         Console.WriteLine("  structure " + s.StructureName + Pose(s.transform) + (s.Parent != null ? " on " + s.Parent.StructureName : ""));
@@ -299,7 +304,7 @@ namespace AskaHost
                         if (!n.Destroyed && n.gameObject != null) Console.WriteLine("  tree " + n.Descriptor.itemInfo.Name + Pose(n.gameObject.transform));
                     break;
                 case "help":
-                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | list | help | quit");
+                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | list | help | quit");
                     break;
                 case "quit": return false;
                 default: Console.WriteLine("Unknown command; type help."); break;

@@ -268,11 +268,11 @@ namespace SSSGame
             => Build(_template, _buildPlacement, settlement, parent, options);
 
         /// <summary>One frame of build mode: the placement follows the aimed ground point and is
-        /// checked; a left click on a valid placement builds and ends build mode, Esc ends it.</summary>
+        /// checked; a left click on a valid placement builds and ends build mode, Esc or a right click ends it.</summary>
         private void Update()
         {
             if (CurrentState != State.Building) return;
-            if (Input.GetKeyDown(KeyCode.Escape)) { _EndBuilding(); return; }
+            if (Input.GetKeyDown(KeyCode.Escape) || Input.GetMouseButtonDown(1)) { _EndBuilding(); return; }
             var camera = Camera.main;
             var placement = _buildPlacement;
             if (camera == null || placement == null) return;

@@ -78,9 +78,14 @@ namespace AskaHost
             loc.texts["common.confirm"] = "Yes";
             loc.texts["common.cancel"] = "No";
             menus.prefabs.Add(Prefab("ConfirmActionMenu").AddComponent<ConfirmActionMenu>());
+            menus.prefabs.Add(Prefab("InventoryMenu").AddComponent<Menu>());
 
             s_tool = new AnchorPointPlacementTool { name = "AnchorPointPlacementTool", footprintCheckMask = 1 << StructureLayer };
             var coreT = Template<SettlementTemplate>("Settlement Core", new Vector3(2f, 2f, 2f));
+            coreT.prefab.GetComponent<Structure>().nonDismantlable = true;
+            var hutT = Template<StructureTemplate>("Storage Hut", new Vector3(3f, 2f, 3f));
+            var wallT = Template<StructureTemplate>("Palisade Wall", new Vector3(4f, 2f, 0.5f));
+            wallT.placementTool = new PlacementTool { name = "PlacementTool" };
             var houseT = Template<StructureTemplate>("House", new Vector3(4f, 3f, 4f));
             var bed = new GameObject("Bed");
             bed.transform.SetParent(houseT.prefab.transform, false);
@@ -128,6 +133,11 @@ namespace AskaHost
             house.GetComponentInChildren<Interaction>()._activeSessions = new();
             house.GetComponentInChildren<Interaction>().Begin(bjorn);
             bjorn.GetSurvival().IsSleeping = true;
+
+            // A build site the villagers have not finished yet.
+            Place(builder, hutT, new Vector3(12f, 0f, -4f), 0f, null, false);
+            // A wall placed by the plain tool, a build style the plug-in refuses.
+            Place(builder, wallT, new Vector3(-12f, 0f, -4f), 0f);
 
             var pen = Place(builder, penT, new Vector3(-6f, 0f, 4f), 0f);
             var kennel = pen.GetComponent<Kennel>();
@@ -202,8 +212,8 @@ namespace AskaHost
         }
 
         /// <summary>Builds a finished structure through the player's builder, as the game does.</summary>
-        static Structure Place(PlayerBuilder builder, StructureTemplate t, Vector3 pos, float yaw, Structure parent = null) =>
-            builder.Build(t, new AnchorPointPlacement { position = pos, rotation = Quaternion.Euler(0f, yaw, 0f) }, Settlement, parent, new StructureTemplate.Options());
+        static Structure Place(PlayerBuilder builder, StructureTemplate t, Vector3 pos, float yaw, Structure parent = null, bool finished = true) =>
+            builder.Build(t, new AnchorPointPlacement { position = pos, rotation = Quaternion.Euler(0f, yaw, 0f) }, Settlement, parent, new StructureTemplate.Options { finished = finished });
 
         static GameObject Vegetation(string name, Vector3 size)
         {
@@ -293,6 +303,16 @@ namespace AskaHost
                     foreach (var s in UnityEngine.Object.FindObjectsOfType<Structure>().Where(s => s.StructureName == string.Join(" ", p.Skip(1))))
                         UnityEngine.Object.Destroy(s.gameObject);
                     break;
+                case "master":
+                    // Another player hosts the session when off.
+                    UnityEngine.Object.FindObjectOfType<SSSGame.Network.NetworkSession>().isMaster = p.Length < 2 || p[1] != "off";
+                    break;
+                case "menu":
+                    // Opens the inventory, or closes the menu on top.
+                    var mm = MenuManager.Instance;
+                    if (mm.TopMenu != null) mm.CloseMenu(mm.TopMenu);
+                    else mm.OpenMenuPrefab(mm.prefabs.First(m => m.name == "InventoryMenu"), null);
+                    break;
                 case "list":
                     foreach (var s in UnityEngine.Object.FindObjectsOfType<Structure>())
                         Console.WriteLine("  structure " + s.StructureName + Pose(s.transform) + (s.Parent != null ? " on " + s.Parent.StructureName : ""));
@@ -304,7 +324,7 @@ namespace AskaHost
                         if (!n.Destroyed && n.gameObject != null) Console.WriteLine("  tree " + n.Descriptor.itemInfo.Name + Pose(n.gameObject.transform));
                     break;
                 case "help":
-                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | list | help | quit");
+                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | master on|off | menu | list | help | quit");
                     break;
                 case "quit": return false;
                 default: Console.WriteLine("Unknown command; type help."); break;

@@ -78,5 +78,22 @@ namespace MovingDay.Tests
             Assert.DoesNotContain(Object.FindObjectsOfType<Structure>(), s => s.transform.position == new Vector3(-12f, 0f, 10f));
             Assert.All(Object.FindObjectsOfType<Pet>(), p => Assert.InRange(p.transform.position.z, 3.9f, 4.6f));
         }
+
+        [Theory]
+        [InlineData("aim 0 1 -8", "Can't move this: it cannot be dismantled.")]
+        [InlineData("aim 12 1 -4", "Can't move this: it is not finished being built.")]
+        [InlineData("aim -12 1 -4", "Can't move this: it uses a build style Moving Day can't move safely yet.")]
+        [InlineData("master off|aim 6 1 4", "Can't move this: only the host can move structures.")]
+        [InlineData("menu|aim 6 1 4", null)]
+        public void EachRefusalWarnsAndOpensNoDialog(string steps, string warning)
+        {
+            Host.Build(NewDir());
+            Run(steps.Split('|'));
+            Run("key Mouse2");
+
+            Assert.Equal(MoveState.IDLE, MovingDayTool.CurrentState);
+            Assert.False(MenuManager.Instance.TopMenu is ConfirmActionMenu);
+            Assert.Equal(warning == null ? new string[0] : new[] { warning }, Hud());
+        }
     }
 }

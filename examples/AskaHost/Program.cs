@@ -94,7 +94,8 @@ namespace AskaHost
             houseT.prefab.AddComponent<Homestead>();
             var penT = Template<StructureTemplate>("Animal Pen", new Vector3(4f, 1f, 4f));
             penT.prefab.AddComponent<Kennel>();
-            var workshopT = Template<StructureTemplate>("Workshop", new Vector3(3f, 3f, 3f));
+            var workshopT = Template<StructureTemplate>("Workshop_Small", new Vector3(3f, 3f, 3f));
+            workshopT.structureName = "Workshop";
             workshopT.prefab.GetComponent<Structure>().childStructureContainer = workshopT.prefab.AddComponent<StructureContainer>();
             workshopT.prefab.AddComponent<ModularBuilding>();
             var sawT = Template<StructureTemplate>("Sawhorse", new Vector3(1.5f, 1.5f, 1.5f));
@@ -154,6 +155,7 @@ namespace AskaHost
             var workshop = Place(builder, workshopT, new Vector3(0f, 0f, 9f), 0f);
             workshop.childStructureContainer.allChildren = new();
             workshop.GetComponent<ModularBuilding>().modules = new();
+            workshop._modularBuilding = workshop.GetComponent<ModularBuilding>();
             foreach (var (t, x) in new[] { (sawT, -2.5f), (grindT, 2.5f) })
             {
                 var addon = Place(builder, t, workshop.transform.TransformPoint(new Vector3(x, 0f, 0f)), 0f, workshop);
@@ -313,9 +315,14 @@ namespace AskaHost
                     if (mm.TopMenu != null) mm.CloseMenu(mm.TopMenu);
                     else mm.OpenMenuPrefab(mm.prefabs.First(m => m.name == "InventoryMenu"), null);
                     break;
+                case "load":
+                    // The save's population loads; a named villager no longer in the world is lost.
+                    UnityEngine.Object.FindObjectOfType<PopulationManager>().DeserializeAsync(p.Skip(1).ToArray());
+                    FrameLoop.RunFrame();
+                    break;
                 case "list":
                     foreach (var s in UnityEngine.Object.FindObjectsOfType<Structure>())
-                        Console.WriteLine("  structure " + s.StructureName + Pose(s.transform) + (s.Parent != null ? " on " + s.Parent.StructureName : ""));
+                        Console.WriteLine("  structure " + s.StructureName + Pose(s.transform) + (s.Parent != null ? " on " + s.Parent.StructureName : "") + (StructureMirror.IsMirrored(s) ? " mirrored" : ""));
                     foreach (var v in UnityEngine.Object.FindObjectsOfType<Villager>())
                         Console.WriteLine("  villager " + v.GetName() + Pose(v.transform) + " home=" + (v.GetHomestead() == null ? "none" : v.GetHomestead().name));
                     foreach (var a in UnityEngine.Object.FindObjectsOfType<Pet>())
@@ -324,7 +331,7 @@ namespace AskaHost
                         if (!n.Destroyed && n.gameObject != null) Console.WriteLine("  tree " + n.Descriptor.itemInfo.Name + Pose(n.gameObject.transform));
                     break;
                 case "help":
-                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | master on|off | menu | list | help | quit");
+                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | master on|off | menu | load villager... | list | help | quit");
                     break;
                 case "quit": return false;
                 default: Console.WriteLine("Unknown command; type help."); break;

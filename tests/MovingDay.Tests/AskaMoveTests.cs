@@ -95,5 +95,20 @@ namespace MovingDay.Tests
             Assert.False(MenuManager.Instance.TopMenu is ConfirmActionMenu);
             Assert.Equal(warning == null ? new string[0] : new[] { warning }, Hud());
         }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void LoadingASaveMirrorsTheAddOnOnTheNegativeSideOnlyWhenMirrorAddonsIsOn(bool mirrorAddons)
+        {
+            string dir = NewDir();
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "ixretro.movingday.cfg"), "[MovingDay]\nMirrorAddons = " + mirrorAddons.ToString().ToLowerInvariant() + "\n");
+            Host.Build(dir);
+            Run("load Bjorn Astrid Sigrid");
+
+            Assert.Equal(mirrorAddons, StructureMirror.IsMirrored(Find("Sawhorse")));
+            Assert.False(StructureMirror.IsMirrored(Find("Grindstone")));
+        }
     }
 }

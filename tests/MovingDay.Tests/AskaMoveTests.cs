@@ -110,5 +110,18 @@ namespace MovingDay.Tests
             Assert.Equal(mirrorAddons, StructureMirror.IsMirrored(Find("Sawhorse")));
             Assert.False(StructureMirror.IsMirrored(Find("Grindstone")));
         }
+
+        [Fact]
+        public void AnAddOnOverlappingAnotherStructureBlocksTheClickWhileTheTargetsOwnSpotDoesNot()
+        {
+            Host.Build(NewDir());
+            Run("aim 0 1 9", "key Mouse2", "yes", "aim -2 0 4", "frame 1", "click left", "frame 2");
+            Assert.Contains("Blocked by Animal Pen", Hud());
+            Assert.Equal(MoveState.GHOST, MovingDayTool.CurrentState);
+            Near(new Vector3(0f, 0f, 9f), Find("Workshop").transform.position);
+
+            Run("key Escape", "aim 6 1 4", "key Mouse2", "yes", "aim 7 0 5", "frame 1", "click left", "frame 2");
+            Near(new Vector3(7f, 0f, 5f), Find("House").transform.position);
+        }
     }
 }

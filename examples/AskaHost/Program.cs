@@ -51,6 +51,7 @@ namespace AskaHost
             LayerMask.SetLayerName(StructureVolumeLayer, "StructureVolume");
 
             var ground = new GameObject("Ground");
+            ground.AddComponent<Terrain>();
             var gc = ground.AddComponent<BoxCollider>();
             gc.size = new Vector3(400f, 1f, 400f); gc.center = new Vector3(0f, -0.5f, 0f);
 
@@ -309,6 +310,12 @@ namespace AskaHost
                     // Another player hosts the session when off.
                     UnityEngine.Object.FindObjectOfType<SSSGame.Network.NetworkSession>().isMaster = p.Length < 2 || p[1] != "off";
                     break;
+                case "join":
+                    // Another player joins the session.
+                    var guest = new GameObject("Guest").AddComponent<Character>();
+                    guest.characterName = p.Length > 1 ? p[1] : "Guest";
+                    UnityEngine.Object.FindObjectOfType<PlayerManager>().players.Add(guest);
+                    break;
                 case "menu":
                     // Opens the inventory, or closes the menu on top.
                     var mm = MenuManager.Instance;
@@ -331,7 +338,7 @@ namespace AskaHost
                         if (!n.Destroyed && n.gameObject != null) Console.WriteLine("  tree " + n.Descriptor.itemInfo.Name + Pose(n.gameObject.transform));
                     break;
                 case "help":
-                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | master on|off | menu | load villager... | list | help | quit");
+                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | master on|off | join name | menu | load villager... | list | help | quit");
                     break;
                 case "quit": return false;
                 default: Console.WriteLine("Unknown command; type help."); break;

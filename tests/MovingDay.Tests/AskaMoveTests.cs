@@ -123,5 +123,21 @@ namespace MovingDay.Tests
             Run("key Escape", "aim 6 1 4", "key Mouse2", "yes", "aim 7 0 5", "frame 1", "click left", "frame 2");
             Near(new Vector3(7f, 0f, 5f), Find("House").transform.position);
         }
+
+        [Fact]
+        public void ATreeMoveIsRefusedWithAnotherPlayerJoinedAndEscapeLeavesTheTreeWhereItStood()
+        {
+            Host.Build(NewDir());
+            Run("join Sigrid", "aim -5 1 -5", "key Mouse2");
+            Assert.Equal(new[] { "Can't move this: natural object moves are not available with other players connected." }, Hud());
+
+            Host.Build(NewDir());
+            Run("aim -5 1 -5", "key Mouse2", "yes", "aim -8 0 -2", "frame 2");
+            Assert.Equal(MoveState.GHOST, MovingDayTool.CurrentState);
+            Run("key Escape");
+            Assert.Equal(MoveState.IDLE, MovingDayTool.CurrentState);
+            var pine = SSSGame.BiomeItemInstance.Handler.instances.Single(n => n.Descriptor.itemInfo.Name == "Pine Tree");
+            Near(new Vector3(-5f, 0f, -5f), pine.gameObject.transform.position);
+        }
     }
 }

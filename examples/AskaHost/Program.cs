@@ -101,7 +101,9 @@ namespace AskaHost
             workshopT.prefab.AddComponent<ModularBuilding>();
             var sawT = Template<StructureTemplate>("Sawhorse", new Vector3(1.5f, 1.5f, 1.5f));
             var grindT = Template<StructureTemplate>("Grindstone", new Vector3(1.5f, 1.5f, 1.5f));
-            Template<StructureTemplate>("Item_Markers_GenericMarker", new Vector3(1f, 1f, 1f));
+            // A marker has neither a solid body nor a footprint.
+            foreach (var c in Template<StructureTemplate>("Item_Markers_GenericMarker", new Vector3(1f, 1f, 1f)).prefab.GetComponentsInChildren<BoxCollider>(true))
+                UnityEngine.Object.DestroyImmediate(c);
 
             var playerObj = new GameObject("Player");
             Player = playerObj.AddComponent<Character>();

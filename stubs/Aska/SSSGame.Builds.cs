@@ -268,7 +268,7 @@ namespace SSSGame
             => Build(_template, _buildPlacement, settlement, parent, options);
 
         /// <summary>One frame of build mode: the placement follows the aimed ground point and is
-        /// checked; a left click on a valid placement builds and ends build mode, Esc or a right click ends it.</summary>
+        /// checked; a left click on a placement that is not refused (Unchecked or Valid) builds and ends build mode, Esc or a right click ends it.</summary>
         private void Update()
         {
             if (CurrentState != State.Building) return;
@@ -284,7 +284,7 @@ namespace SSSGame
             var logic = data?.structureLogic;
             placement.Validity = logic == null || logic.ValidateFootprint(_placementTool == null ? default : _placementTool.footprintCheckMask, new Il2CppCollections.List<Collider>())
                 ? PlacementValidity.Valid : PlacementValidity.PlacementBlocked;
-            if (Input.GetMouseButtonDown(0) && BuildPlacement != null && BuildPlacement.Validity == PlacementValidity.Valid)
+            if (Input.GetMouseButtonDown(0) && BuildPlacement != null && BuildPlacement.Validity <= PlacementValidity.Valid)
             {
                 Build(_template, BuildPlacement, settlement, null, new StructureTemplate.Options());
                 _EndBuilding();

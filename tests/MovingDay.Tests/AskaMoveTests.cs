@@ -138,6 +138,11 @@ namespace MovingDay.Tests
             Assert.Equal(MoveState.IDLE, MovingDayTool.CurrentState);
             var pine = SSSGame.BiomeItemInstance.Handler.instances.Single(n => n.Descriptor.itemInfo.Name == "Pine Tree");
             Near(new Vector3(-5f, 0f, -5f), pine.gameObject.transform.position);
+
+            Run("aim -5 1 -5", "key Mouse2", "yes", "aim -8 0 -2", "frame 1", "click left", "frame 2");
+            Assert.Contains("Moved Pine Tree.", Hud());
+            pine = SSSGame.BiomeItemInstance.Handler.instances.Single(n => !n.Destroyed && n.Descriptor.itemInfo.Name == "Pine Tree");
+            Near(new Vector3(-8f, 0f, -2f), pine.gameObject.transform.position);
         }
     }
 }

@@ -20,6 +20,7 @@ using SSSGame.Network;
 using SSSGame.Pathfinding;
 using SSSGame.Render;
 using SSSGame.UI;
+using SSSGame.Vegetation;
 using Unity.Mathematics;
 using UnityEngine;
 using AwesomeTechnologies.VegetationSystem;
@@ -66,7 +67,11 @@ namespace AskaHost
             game.AddComponent<NetworkSession>().isMaster = true;
             var players = game.AddComponent<PlayerManager>();
             var colliders = game.AddComponent<InstanceColliderManager>();
-            game.AddComponent<VegetationSystemPro>();
+            // The vegetation renderer's cells, 32 m squares with their draw lists cached.
+            var vegetation = game.AddComponent<VegetationSystemPro>();
+            for (int x = -2; x < 2; x++)
+                for (int z = -2; z < 2; z++)
+                    vegetation.VegetationCellList.Add(new VegetationCell { VegetationCellBounds = new Bounds(new Vector3(x * 32f + 16f, 0f, z * 32f + 16f), new Vector3(32f, 64f, 32f)), cached = true });
             var input = game.AddComponent<InputManager>();
             BiomeItemInstance.Handler = new BiomeProceduralDataHandler { DataManager = worldData };
             InventoryItemInstance.Handler = new InventoryItemsDataHandler { DataManager = worldData };
@@ -168,17 +173,31 @@ namespace AskaHost
                 workshop.GetComponent<ModularBuilding>().AddStructure(addon);
             }
 
-            // Vegetation: a wild pine and a stump kept as biome rows, a planted pine and a sapling kept
-            // as inventory rows.
+            // Vegetation: a wild pine and a stump (a pine row whose health is spent) kept as biome
+            // rows, a juniper the crosshair does not highlight, and a planted pine and a growing
+            // sapling kept as inventory rows. The pine's render config holds its batch meshes.
+            var pineConfig = new VFXVegetationConfig
+            {
+                name = "VFXVegetation_Pine",
+                fallbackDrawBatch = new CRBDrawBatch
+                {
+                    name = "Pine",
+                    lodMesh = new[] { new CRBDrawBatch.LodMesh { mesh = new Mesh { name = "pine_lod0" } } },
+                    stumpMesh = new CRBDrawBatch.SubMeshRef { mesh = new Mesh { name = "pine_stump" } }
+                }
+            };
             var pineInfo = new ItemInfo { name = "Pine Tree", displayName = "Pine Tree" };
-            var pine = Descriptor(1, pineInfo, Vegetation("Tree_Pine", new Vector3(0.8f, 6f, 0.8f)));
-            var stump = Descriptor(2, new ItemInfo { name = "Pine Stump", displayName = "Pine Stump" }, Vegetation("Tree_Pine_Stump", new Vector3(0.8f, 0.6f, 0.8f)));
-            AddBiomeRow(worldData, pine, new Vector3(-5f, 0f, -5f), 0f);
-            AddBiomeRow(worldData, stump, new Vector3(-3f, 0f, -7f), 45f);
-            var planted = new VegetationResourceInfo { name = "Planted Pine", displayName = "Planted Pine", prefab = Vegetation("Tree_Pine_Planted", new Vector3(0.8f, 6f, 0.8f)), biomeEquivalentObstacle = pine.biomeInfo };
-            var sapling = new VegetationResourceInfo { name = "Pine Sapling", displayName = "Pine Sapling", prefab = Vegetation("Tree_Pine_Sapling", new Vector3(0.3f, 1f, 0.3f)), biomeEquivalentObstacle = pine.biomeInfo };
+            var pine = Descriptor(1, pineInfo, Vegetation("Tree_Pine", new Vector3(0.8f, 6f, 0.8f)), pineConfig);
+            var stump = Descriptor(2, new ItemInfo { name = "Pine Stump", displayName = "Pine Stump" }, Vegetation("Tree_Pine_Stump", new Vector3(0.8f, 0.6f, 0.8f)), pineConfig);
+            var juniper = Descriptor(3, new ItemInfo { name = "Juniper", displayName = "Juniper" }, Vegetation("Bush_Juniper", new Vector3(1.2f, 1f, 1.2f), pickable: false), null);
+            juniper.biomeInfo.VegetationType = VegetationType.Bush;
+            AddBiomeRow(worldData, pine, new Vector3(-5f, 0f, -5f), 0f, 100f);
+            AddBiomeRow(worldData, stump, new Vector3(-3f, 0f, -7f), 45f, 0f);
+            AddBiomeRow(worldData, juniper, new Vector3(-8f, 0f, -10f), 0f, 100f);
+            var planted = new VegetationResourceInfo { name = "Planted Pine", displayName = "Planted Pine", prefab = Vegetation("Tree_Pine_Planted", new Vector3(0.8f, 6f, 0.8f)), biomeEquivalentObstacle = pine.biomeInfo, vfxProfile = pineConfig };
+            var sapling = new VegetationResourceInfo { name = "Pine Sapling", displayName = "Pine Sapling", prefab = Vegetation("pine_sapling", new Vector3(0.3f, 1f, 0.3f)), biomeEquivalentObstacle = pine.biomeInfo, vfxProfile = new VFXVegetationConfig { name = "VFXVegetation_PineSapling" } };
             InventoryItemInstance.Handler.CreateInstance(new VegetationResourceItem { info = planted }, new Vector3(5f, 0f, -5f), Quaternion.identity, 1f, 0u, 0);
-            InventoryItemInstance.Handler.CreateInstance(new VegetationResourceItem { info = sapling }, new Vector3(3f, 0f, -7f), Quaternion.Euler(0f, 90f, 0f), 1f, 0u, 0);
+            InventoryItemInstance.Handler.CreateInstance(new VegetationResourceItem { info = sapling, exhausted = true }, new Vector3(3f, 0f, -7f), Quaternion.Euler(0f, 90f, 0f), 1f, 0u, 0);
 
             Aim(house.transform.position + Vector3.up);
             FrameLoop.RunFrame();
@@ -220,40 +239,46 @@ namespace AskaHost
         static Structure Place(PlayerBuilder builder, StructureTemplate t, Vector3 pos, float yaw, Structure parent = null, bool finished = true) =>
             builder.Build(t, new AnchorPointPlacement { position = pos, rotation = Quaternion.Euler(0f, yaw, 0f) }, Settlement, parent, new StructureTemplate.Options { finished = finished });
 
-        static GameObject Vegetation(string name, Vector3 size)
+        /// <summary>A vegetation prefab: its collider, a mesh of its name, and a chopping spot.</summary>
+        static GameObject Vegetation(string name, Vector3 size, bool pickable = true)
         {
             var go = Prefab(name);
             var c = go.AddComponent<BoxCollider>();
             c.size = size; c.center = new Vector3(0f, size.y / 2f, 0f);
-            go.AddComponent<Pickable>();
+            if (pickable) go.AddComponent<Pickable>();
+            var chop = new GameObject("Chop");
+            chop.transform.SetParent(go.transform, false);
+            chop.AddComponent<Interaction>();
             var mesh = new Mesh { name = name };
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Bark" };
             return go;
         }
 
-        static BiomeItemDescriptor Descriptor(int id, ItemInfo info, GameObject source)
+        static BiomeItemDescriptor Descriptor(int id, ItemInfo info, GameObject source, VFXVegetationConfig config)
         {
             var d = new BiomeItemDescriptor
             {
                 biomeItemId = id, itemInfo = info, sourceObject = source, vegetationObject = source,
-                biomeInfo = new BiomeInfo { VegetationType = VegetationType.Tree, persistent = true }
+                biomeInfo = new BiomeInfo { VegetationType = VegetationType.Tree, persistent = true, RenderConfig = config }
             };
             BiomeItemInstance.Handler.descriptors.Add(d);
             return d;
         }
 
         /// <summary>Adds a row to the species' buffer in the cell at the point and makes it live.</summary>
-        static void AddBiomeRow(WorldDataManager world, BiomeItemDescriptor d, Vector3 p, float yaw)
+        static void AddBiomeRow(WorldDataManager world, BiomeItemDescriptor d, Vector3 p, float yaw, float health)
         {
             var cell = world.OpenCell(p.x, p.z, DataAccessMode.Create);
             var buffer = BiomeItemInstance.Handler.GetItemDataBuffer(cell, d.biomeItemId, 0, DataAccessMode.Create);
             var rows = buffer.instances;
             int row = rows.Length;
+            rows.healthBars ??= new half[row];
             rows.AllocToSize(row + 1);
             rows.positions[row] = new float3(p.x, p.y, p.z);
             rows.rotations[row] = new float3(0f, yaw, 0f);
             rows.scale[row] = new float3(1f, 1f, 1f);
+            rows.healthBars[row] = new half(health);
             rows.uniqueIds[row] = s_nextRowId++;
             BiomeItemInstance.Handler.GetInstance(cell, d, buffer, row, true, false);
         }
@@ -277,6 +302,9 @@ namespace AskaHost
                 Console.WriteLine("Dialog \"" + d.TitleText + "\": " + d.MessageText + " [" + d.ConfirmText + "] [" + d.CancelText + "]  (answer: yes | no)");
             s_dialogShown = top;
         }
+
+        static IEnumerable<WorldItemInstance> LiveNaturals() =>
+            BiomeItemInstance.Handler.instances.Cast<WorldItemInstance>().Concat(InventoryItemInstance.Handler.instances).Where(n => !n.Destroyed && n.gameObject != null);
 
         static string Pose(Transform t) => " pos=" + t.position + " yaw=" + t.eulerAngles.y.ToString("F1", CultureInfo.InvariantCulture);
         static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
@@ -324,6 +352,12 @@ namespace AskaHost
                     if (mm.TopMenu != null) mm.CloseMenu(mm.TopMenu);
                     else mm.OpenMenuPrefab(mm.prefabs.First(m => m.name == "InventoryMenu"), null);
                     break;
+                case "work":
+                    // A villager starts chopping the named tree, stump or bush.
+                    var worker = UnityEngine.Object.FindObjectsOfType<Villager>().First(v => v.GetName() == p[1]);
+                    LiveNaturals().First(n => n.Descriptor.itemInfo.Name == string.Join(" ", p.Skip(2)))
+                        .gameObject.GetComponentInChildren<Interaction>().Begin(worker);
+                    break;
                 case "load":
                     // The save's population loads; a named villager no longer in the world is lost.
                     UnityEngine.Object.FindObjectOfType<PopulationManager>().DeserializeAsync(p.Skip(1).ToArray());
@@ -336,11 +370,11 @@ namespace AskaHost
                         Console.WriteLine("  villager " + v.GetName() + Pose(v.transform) + " home=" + (v.GetHomestead() == null ? "none" : v.GetHomestead().name));
                     foreach (var a in UnityEngine.Object.FindObjectsOfType<Pet>())
                         Console.WriteLine("  animal " + a.GetName() + Pose(a.transform) + " pen=" + (a._kennel == null ? "none" : a._kennel.name));
-                    foreach (var n in BiomeItemInstance.Handler.instances.Cast<WorldItemInstance>().Concat(InventoryItemInstance.Handler.instances))
-                        if (!n.Destroyed && n.gameObject != null) Console.WriteLine("  tree " + n.Descriptor.itemInfo.Name + Pose(n.gameObject.transform));
+                    foreach (var n in LiveNaturals())
+                        Console.WriteLine("  tree " + n.Descriptor.itemInfo.Name + Pose(n.gameObject.transform));
                     break;
                 case "help":
-                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | master on|off | join name | menu | load villager... | list | help | quit");
+                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | master on|off | join name | menu | work villager tree | load villager... | list | help | quit");
                     break;
                 case "quit": return false;
                 default: Console.WriteLine("Unknown command; type help."); break;

@@ -214,11 +214,11 @@ namespace SSSGame
     {
         public static BiomeProceduralDataHandler Handler;
         public BiomeItemInstancesBuffer _buffer;
-        public bool exhausted;
 
         public new BiomeItemDescriptor Descriptor => _descriptor as BiomeItemDescriptor;
         public BiomeItemInstancesBuffer GetBuffer() => _buffer;
-        public bool IsExhausted() => exhausted;
+        /// <summary>Spent (a stump) when its row's health has run out.</summary>
+        public bool IsExhausted() => _buffer?.instances.healthBars is { } h && Index >= 0 && Index < h.Length && h[Index] <= 0f;
     }
 
     /// <summary>Keeps the biome rows: descriptors, per-cell buffers and the live instances.</summary>

@@ -3,6 +3,8 @@ using System.Linq;
 using AskaHost;
 using AskaMovingDay;
 using SSSGame;
+using SSSGame.Pathfinding;
+using AwesomeTechnologies.VegetationSystem;
 using SSSGame.UI;
 using Types;
 using SandSailorStudio.UI;
@@ -23,6 +25,11 @@ namespace MovingDay.Tests
         static void Near(Vector3 expected, Vector3 actual) => Assert.True(Vector3.Distance(expected, actual) < 0.01f, expected + " != " + actual);
 
         static string[] Hud() => NotificationMenu.Shown.Select(n => n.Text).ToArray();
+
+        static WorldItemInstance Natural(string name) => BiomeItemInstance.Handler.instances.Cast<WorldItemInstance>()
+            .Concat(InventoryItemInstance.Handler.instances).Single(n => !n.Destroyed && n.Descriptor.itemInfo.Name == name);
+
+        static string PreviewModel() => GameObject.Find("MovingDay natural preview").transform.GetChild(0).name;
 
         [Fact]
         public void MovingAHouseAPenAndAWorkshopBringsSleepersAnimalsAndAddOns()
@@ -143,6 +150,59 @@ namespace MovingDay.Tests
             Assert.Contains("Moved Pine Tree.", Hud());
             pine = SSSGame.BiomeItemInstance.Handler.instances.Single(n => !n.Destroyed && n.Descriptor.itemInfo.Name == "Pine Tree");
             Near(new Vector3(-8f, 0f, -2f), pine.gameObject.transform.position);
+        }
+   
+        [Fact]
+        public void AStumpASaplingAPlantedPineAndAnUnhighlightedJuniperEachMoveKeepingTheirGrowth()
+        {
+            Host.Build(NewDir());
+            Run("aim -3 0.3 -7", "key Mouse2", "yes", "frame 1");
+            Assert.Equal("pine_stump", PreviewModel());
+            Run("aim -6 0 -9", "frame 1", "click left", "frame 2", "aim 3 0.5 -7", "key Mouse2", "yes", "frame 1");
+            Assert.Equal("pine_sapling", PreviewModel());
+            Run("aim 3 0 -10", "frame 1", "click left", "frame 2",
+                "aim 5 1 -5", "key Mouse2", "yes", "aim 8 0 -3", "frame 1", "click left", "frame 2",
+                "aim -8 0.5 -10", "key Mouse2", "yes", "aim -12 0 -8", "frame 1", "click left", "frame 2");
+
+            Assert.Equal(new[] { "Moved Pine Stump.", "Moved Pine Sapling.", "Moved Planted Pine.", "Moved Juniper." }, Hud().Where(t => t.StartsWith("Moved")));
+            Near(new Vector3(-6f, 0f, -9f), Natural("Pine Stump").gameObject.transform.position);
+            Assert.True(((BiomeItemInstance)Natural("Pine Stump")).IsExhausted());
+            Near(new Vector3(3f, 0f, -10f), Natural("Pine Sapling").gameObject.transform.position);
+            Assert.True(((ResourceItem)((InventoryItemInstance)Natural("Pine Sapling")).GetItem()).IsExhausted());
+            Near(new Vector3(8f, 0f, -3f), Natural("Planted Pine").gameObject.transform.position);
+            Near(new Vector3(-12f, 0f, -8f), Natural("Juniper").gameObject.transform.position);
+            var dirty = Object.FindObjectOfType<PathfindingManager>().TerrainBuilder.dirtyRegions;
+            Assert.Contains(dirty, r => r.Contains(new Vector2(-3f, -7f)));
+            Assert.Contains(dirty, r => r.Contains(new Vector2(-6f, -9f)));
+        }
+
+        [Fact]
+        public void TreesLeavingTheirCellAreRefiledAndOnlyAWrittenMoveRedrawsAndMarksTheNavmesh()
+        {
+            Host.Build(NewDir());
+            var cells = Object.FindObjectOfType<VegetationSystemPro>().VegetationCellList;
+            Run("aim -5 1 -5", "key Mouse2", "yes", "aim 2 0 -8", "frame 1", "work Astrid Pine Tree", "click left", "frame 2");
+            Assert.Contains("Couldn't move Pine Tree: a villager is working on it.", Hud());
+            Assert.Empty(Object.FindObjectOfType<PathfindingManager>().TerrainBuilder.dirtyRegions);
+            Assert.All(cells, c => Assert.True(c.cached));
+
+            Host.Build(NewDir());
+            cells = Object.FindObjectOfType<VegetationSystemPro>().VegetationCellList;
+            var world = Object.FindObjectOfType<WorldDataManager>();
+            var oldPineRows = ((BiomeItemInstance)Natural("Pine Tree")).GetBuffer().instances;
+            var plantedItem = ((InventoryItemInstance)Natural("Planted Pine")).GetItem();
+            Run("aim -5 1 -5", "key Mouse2", "yes", "aim 2 0 -8", "frame 1", "click left", "frame 2",
+                "aim 5 1 -5", "key Mouse2", "yes", "aim -3 0 -3", "frame 1", "click left", "frame 2");
+
+            var pine = (BiomeItemInstance)Natural("Pine Tree");
+            Assert.Equal(0, oldPineRows.Length);
+            Assert.Same(world.OpenCell(2f, -8f, DataAccessMode.Read), pine.Cell);
+            Assert.Equal(2f, pine.GetBuffer().instances.positions[pine.Index].x, 3);
+            var planted = (InventoryItemInstance)Natural("Planted Pine");
+            Assert.Same(world.OpenCell(-3f, -3f, DataAccessMode.Read), planted.Cell);
+            Assert.Same(plantedItem, planted.GetItem());
+            Near(new Vector3(-3f, 0f, -3f), planted.GetBuffer().positions[planted.Index]);
+            Assert.Equal(new[] { new Vector3(-16f, 0f, -16f), new Vector3(16f, 0f, -16f) }, cells.Where(c => !c.cached).Select(c => c.VegetationCellBounds.center));
         }
     }
 }

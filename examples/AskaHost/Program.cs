@@ -37,6 +37,7 @@ namespace AskaHost
         static AnchorPointPlacementTool s_tool;
         static int s_hudShown;
         static Menu s_dialogShown;
+        static readonly List<StructureTemplate> s_templates = new();
         static uint s_nextRowId = 1;
 
         /// <summary>Ground, the game's managers, a settlement (core, a house with villagers, a pen with
@@ -47,6 +48,7 @@ namespace AskaHost
             SceneObjects.Clear();
             NotificationMenu.Shown.Clear();
             s_hudShown = 0; s_dialogShown = null;
+            s_templates.Clear();
             Paths.ConfigPath = Path.Combine(configDir ?? Environment.CurrentDirectory, "BepInEx", "config");
             LayerMask.SetLayerName(StructureLayer, "Structure");
             LayerMask.SetLayerName(StructureVolumeLayer, "StructureVolume");
@@ -104,6 +106,9 @@ namespace AskaHost
             workshopT.structureName = "Workshop";
             workshopT.prefab.GetComponent<Structure>().childStructureContainer = workshopT.prefab.AddComponent<StructureContainer>();
             workshopT.prefab.AddComponent<ModularBuilding>();
+            var towerT = Template<StructureTemplate>("Watchtower", new Vector3(2f, 6f, 2f));
+            towerT.unique = true;
+            towerT.prefab.AddComponent<OutpostStructure>().radius = 10f;
             var sawT = Template<StructureTemplate>("Sawhorse", new Vector3(1.5f, 1.5f, 1.5f));
             var grindT = Template<StructureTemplate>("Grindstone", new Vector3(1.5f, 1.5f, 1.5f));
             // A marker has neither a solid body nor a footprint.
@@ -147,6 +152,9 @@ namespace AskaHost
             Place(builder, hutT, new Vector3(12f, 0f, -4f), 0f, null, false);
             // A wall placed by the plain tool, a build style the plug-in refuses.
             Place(builder, wallT, new Vector3(-12f, 0f, -4f), 0f);
+
+            // An outpost, of which a settlement may have one.
+            Place(builder, towerT, new Vector3(-9f, 0f, 0f), 0f);
 
             var pen = Place(builder, penT, new Vector3(-6f, 0f, 4f), 0f);
             var kennel = pen.GetComponent<Kennel>();
@@ -232,7 +240,9 @@ namespace AskaHost
             var footprint = logic.AddComponent<BoxCollider>();
             footprint.size = size; footprint.center = body.center; footprint.isTrigger = true;
             logic.AddComponent<StructureLogic>().FootprintCollider = footprint;
-            return new T { name = name, structureName = name, prefab = go, placementTool = s_tool };
+            var t = new T { name = name, structureName = name, prefab = go, placementTool = s_tool };
+            s_templates.Add(t);
+            return t;
         }
 
         /// <summary>Builds a finished structure through the player's builder, as the game does.</summary>
@@ -345,6 +355,18 @@ namespace AskaHost
                     var guest = new GameObject("Guest").AddComponent<Character>();
                     guest.characterName = p.Length > 1 ? p[1] : "Guest";
                     UnityEngine.Object.FindObjectOfType<PlayerManager>().players.Add(guest);
+                    guest.gameObject.AddComponent<PlayerBuilder_NewController>().settlement = Settlement;
+                    break;
+                case "build":
+                    // The local player picks a template and enters build mode (the aim places it, a left
+                    // click builds); a joined player's confirmed build of it at the aimed point arrives.
+                    var who = UnityEngine.Object.FindObjectOfType<PlayerManager>().players.First(c => c.characterName == p[1]);
+                    var pb = who.GetComponent<PlayerBuilder>();
+                    pb.StructureTemplate = s_templates.First(t => t.structureName == string.Join(" ", p.Skip(2)));
+                    if (who.isLocalPlayer) { pb._StartBuilding(); break; }
+                    Physics.Raycast(Camera.main.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f)), out RaycastHit at, 30f, 1);
+                    pb._buildPlacement = new Placement { position = at.point };
+                    pb.Build(Settlement, null, new StructureTemplate.Options());
                     break;
                 case "menu":
                     // Opens the inventory, or closes the menu on top.
@@ -374,7 +396,7 @@ namespace AskaHost
                         Console.WriteLine("  tree " + n.Descriptor.itemInfo.Name + Pose(n.gameObject.transform));
                     break;
                 case "help":
-                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | master on|off | join name | menu | work villager tree | load villager... | list | help | quit");
+                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | master on|off | join name | build player template | menu | work villager tree | load villager... | list | help | quit");
                     break;
                 case "quit": return false;
                 default: Console.WriteLine("Unknown command; type help."); break;

@@ -258,6 +258,13 @@ namespace SSSGame
             structure._settlement = settlement;
             structure._active = options == null || options.finished;
             if (settlement != null) settlement._structures.Add(structure);
+            // A finished outpost extends the settlement from where it stands.
+            var outpost = go.GetComponentInChildren<OutpostStructure>(true);
+            if (outpost != null && settlement != null && structure._active)
+            {
+                outpost._outpostOrigin = go.transform.position;
+                settlement._outposts.Add(outpost);
+            }
             LastStructureTemplate = template;
             return structure;
         }
@@ -268,7 +275,8 @@ namespace SSSGame
             => Build(_template, _buildPlacement, settlement, parent, options);
 
         /// <summary>One frame of build mode: the placement follows the aimed ground point and is
-        /// checked; a left click on a placement that is not refused (Unchecked or Valid) builds and ends build mode, Esc or a right click ends it.</summary>
+        /// checked (footprint, a unique template standing once in the settlement, an outpost's
+        /// area clear of the other outposts); a left click on a placement that is not refused (Unchecked or Valid) builds and ends build mode, Esc or a right click ends it.</summary>
         private void Update()
         {
             if (CurrentState != State.Building) return;
@@ -282,8 +290,20 @@ namespace SSSGame
             if (data?.previewInstance != null)
                 data.previewInstance.transform.SetPositionAndRotation(placement.GetPivotPosition(), placement.GetPivotRotation());
             var logic = data?.structureLogic;
-            placement.Validity = logic == null || logic.ValidateFootprint(_placementTool == null ? default : _placementTool.footprintCheckMask, new Il2CppCollections.List<Collider>())
-                ? PlacementValidity.Valid : PlacementValidity.PlacementBlocked;
+            bool valid = logic == null || logic.ValidateFootprint(_placementTool == null ? default : _placementTool.footprintCheckMask, new Il2CppCollections.List<Collider>());
+            if (valid && settlement != null)
+            {
+                valid = settlement.CheckUniqueness(_template, true);
+                var outpost = data?.previewInstance == null ? null : data.previewInstance.GetComponentInChildren<OutpostStructure>(true);
+                if (valid && outpost != null)
+                {
+                    var at = placement.GetPivotPosition();
+                    float radius = outpost.radius;
+                    bool includeDefault = false;
+                    valid = settlement.FindOverlappingOutpost(ref at, ref radius, ref includeDefault) == null;
+                }
+            }
+            placement.Validity = valid ? PlacementValidity.Valid : PlacementValidity.PlacementBlocked;
             if (Input.GetMouseButtonDown(0) && BuildPlacement != null && BuildPlacement.Validity <= PlacementValidity.Valid)
             {
                 Build(_template, BuildPlacement, settlement, null, new StructureTemplate.Options());

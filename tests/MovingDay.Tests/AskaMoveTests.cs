@@ -72,6 +72,7 @@ namespace MovingDay.Tests
         [InlineData("yes|key Mouse2", "Move cancelled.")]
         [InlineData("yes|destroy Animal Pen|frame 2", "What you were moving is gone.")]
         [InlineData("yes|click right|frame 2", "Move cancelled.")]
+        [InlineData("yes|join Sigrid|build Sigrid Palisade Wall|frame 2", "The move was cancelled - the placement could not be read.")]
         public void EachCancelLeavesThePenWhereItWasAndTheToolIdle(string steps, string hud)
         {
             Host.Build(NewDir());
@@ -132,11 +133,28 @@ namespace MovingDay.Tests
         }
 
         [Fact]
-        public void ATreeMoveIsRefusedWithAnotherPlayerJoinedAndEscapeLeavesTheTreeWhereItStood()
+        public void TheWatchtowerMovesWithinItsOwnOutpostWhileTheGamesOwnChecksStillRefuseOtherBuilds()
         {
             Host.Build(NewDir());
-            Run("join Sigrid", "aim -5 1 -5", "key Mouse2");
-            Assert.Equal(new[] { "Can't move this: natural object moves are not available with other players connected." }, Hud());
+            Run("aim -9 1 0", "key Mouse2", "yes", "aim -7 0 -1", "frame 1", "click left", "frame 2");
+            Near(new Vector3(-7f, 0f, -1f), Find("Watchtower").transform.position);
+
+            Run("build Host Watchtower", "aim 8 0 12", "frame 1", "click left", "click right", "build Host Storage Hut",
+                "aim 6 0 4", "frame 1", "click left", "aim 10 0 8", "frame 1", "click left", "frame 1");
+            Assert.Single(Object.FindObjectsOfType<Structure>(), s => s.StructureName == "Watchtower");
+            Assert.Equal(new[] { new Vector3(12f, 0f, -4f), new Vector3(10f, 0f, 8f) },
+                Object.FindObjectsOfType<Structure>().Where(s => s.StructureName == "Storage Hut").Select(s => s.transform.position));
+        }
+
+        [Fact]
+        public void ATreeMoveIsRefusedWithAnotherPlayerJoinedOrAVillagerChoppingAndEscapeLeavesTheTreeWhereItStood()
+        {
+            foreach (var (step, warning) in new[] { ("join Sigrid", "natural object moves are not available with other players connected"), ("work Astrid Pine Tree", "a villager is working on it") })
+            {
+                Host.Build(NewDir());
+                Run(step, "aim -5 1 -5", "key Mouse2");
+                Assert.Equal(new[] { "Can't move this: " + warning + "." }, Hud());
+            }
 
             Host.Build(NewDir());
             Run("aim -5 1 -5", "key Mouse2", "yes", "aim -8 0 -2", "frame 2");

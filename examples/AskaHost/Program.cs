@@ -45,6 +45,9 @@ namespace AskaHost
         /// local player as session master, then the plug-in.</summary>
         public static void Build(string configDir = null)
         {
+            // A fresh process: no patches, counts from zero.
+            new Harmony(Plugin.PluginGuid).UnpatchAll(Plugin.PluginGuid);
+            ArmingReport.Armed = ArmingReport.Attempted = 0;
             SceneObjects.Clear();
             NotificationMenu.Shown.Clear();
             s_hudShown = 0; s_dialogShown = null;
@@ -173,13 +176,7 @@ namespace AskaHost
             workshop.GetComponent<ModularBuilding>().modules = new();
             workshop._modularBuilding = workshop.GetComponent<ModularBuilding>();
             foreach (var (t, x) in new[] { (sawT, -2.5f), (grindT, 2.5f) })
-            {
-                var addon = Place(builder, t, workshop.transform.TransformPoint(new Vector3(x, 0f, 0f)), 0f, workshop);
-                addon._module = new BuildingModule { moduleName = t.structureName };
-                addon.transform.SetParent(workshop.transform, true);
-                workshop.childStructureContainer.allChildren.Add(addon);
-                workshop.GetComponent<ModularBuilding>().AddStructure(addon);
-            }
+                AddOn(builder, workshop, t, workshop.transform.TransformPoint(new Vector3(x, 0f, 0f)));
 
             // Vegetation: a wild pine and a stump (a pine row whose health is spent) kept as biome
             // rows, a juniper the crosshair does not highlight, and a planted pine and a growing
@@ -210,9 +207,7 @@ namespace AskaHost
             Aim(house.transform.position + Vector3.up);
             FrameLoop.RunFrame();
 
-            // The loader's part: a fresh process has no patches and counts from zero.
-            new Harmony(Plugin.PluginGuid).UnpatchAll(Plugin.PluginGuid);
-            ArmingReport.Armed = ArmingReport.Attempted = 0;
+            // The loader's part.
             Plugin = IL2CPPChainloader.Instance.LoadPlugin<Plugin>();
             FrameLoop.RunFrame();
             Report();
@@ -250,6 +245,16 @@ namespace AskaHost
             builder.Build(t, new AnchorPointPlacement { position = pos, rotation = Quaternion.Euler(0f, yaw, 0f) }, Settlement, parent, new StructureTemplate.Options { finished = finished });
 
         /// <summary>A vegetation prefab: its collider, a mesh of its name, and a chopping spot.</summary>
+        /// <summary>Builds an add-on into a modular building's container, as attaching one in the game does.</summary>
+        static void AddOn(PlayerBuilder builder, Structure building, StructureTemplate t, Vector3 pos)
+        {
+            var addon = Place(builder, t, pos, 0f, building);
+            addon._module = new BuildingModule { moduleName = t.structureName };
+            addon.transform.SetParent(building.transform, true);
+            building.childStructureContainer.allChildren.Add(addon);
+            building.GetComponent<ModularBuilding>().AddStructure(addon);
+        }
+
         static GameObject Vegetation(string name, Vector3 size, bool pickable = true)
         {
             var go = Prefab(name);
@@ -374,6 +379,11 @@ namespace AskaHost
                     if (mm.TopMenu != null) mm.CloseMenu(mm.TopMenu);
                     else mm.OpenMenuPrefab(mm.prefabs.First(m => m.name == "InventoryMenu"), null);
                     break;
+                case "addon":
+                    // An add-on is attached to the workshop at the point.
+                    AddOn(Player.GetComponent<PlayerBuilder>(), UnityEngine.Object.FindObjectOfType<ModularBuilding>().GetComponent<Structure>(),
+                        s_templates.First(t => t.structureName == string.Join(" ", p.Skip(3))), new Vector3(F(p[1]), 0f, F(p[2])));
+                    break;
                 case "work":
                     // A villager starts chopping the named tree, stump or bush.
                     var worker = UnityEngine.Object.FindObjectsOfType<Villager>().First(v => v.GetName() == p[1]);
@@ -396,7 +406,7 @@ namespace AskaHost
                         Console.WriteLine("  tree " + n.Descriptor.itemInfo.Name + Pose(n.gameObject.transform));
                     break;
                 case "help":
-                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | master on|off | join name | build player template | menu | work villager tree | load villager... | list | help | quit");
+                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | master on|off | join name | build player template | menu | addon x z template | work villager tree | load villager... | list | help | quit");
                     break;
                 case "quit": return false;
                 default: Console.WriteLine("Unknown command; type help."); break;

@@ -107,16 +107,17 @@ namespace MovingDay.Tests
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void LoadingASaveMirrorsTheAddOnOnTheNegativeSideOnlyWhenMirrorAddonsIsOn(bool mirrorAddons)
+        public void LoadingASaveOrAttachingAnAddOnMirrorsTheNegativeSideOnlyWhenMirrorAddonsIsOn(bool mirrorAddons)
         {
             string dir = NewDir();
             Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "ixretro.movingday.cfg"), "[MovingDay]\nMirrorAddons = " + mirrorAddons.ToString().ToLowerInvariant() + "\n");
             Host.Build(dir);
-            Run("load Bjorn Astrid Sigrid");
+            Run("load Bjorn Astrid Sigrid", "addon -2.5 7 Grindstone", "addon 2.5 7 Sawhorse");
 
-            Assert.Equal(mirrorAddons, StructureMirror.IsMirrored(Find("Sawhorse")));
-            Assert.False(StructureMirror.IsMirrored(Find("Grindstone")));
+            var addons = Object.FindObjectsOfType<Structure>().Where(s => s.Parent != null).ToArray();
+            Assert.Equal(new[] { mirrorAddons, false, mirrorAddons, false }, addons.Select(StructureMirror.IsMirrored));
+            Assert.Equal(new[] { -2.5f, 2.5f, -2.5f, 2.5f }, addons.Select(s => s.transform.position.x));
         }
 
         [Fact]

@@ -59,7 +59,10 @@ namespace AskaHost
             var ground = new GameObject("Ground");
             ground.AddComponent<Terrain>();
             var gc = ground.AddComponent<BoxCollider>();
-            gc.size = new Vector3(400f, 1f, 400f); gc.center = new Vector3(0f, -0.5f, 0f);
+            gc.size = new Vector3(50f, 1f, 50f); gc.center = new Vector3(0f, -0.5f, 0f);
+            // The island lies in the sea, a water volume whose surface is just below the shore.
+            var sea = new GameObject("Sea").AddComponent<BoxCollider>();
+            sea.size = new Vector3(400f, 1f, 400f); sea.center = new Vector3(0f, -0.7f, 0f); sea.isTrigger = true;
 
             var game = new GameObject("_GameManagers");
             var settlements = game.AddComponent<SettlementManager>();

@@ -148,7 +148,7 @@ namespace MovingDay.Tests
         }
 
         [Fact]
-        public void ATreeMoveIsRefusedWithAnotherPlayerJoinedOrAVillagerChoppingAndEscapeLeavesTheTreeWhereItStood()
+        public void ATreeMoveIsRefusedWithAnotherPlayerJoinedOrAVillagerChoppingAndEscapeOrAClickOnTheSeaLeavesTheTreeWhereItStood()
         {
             foreach (var (step, warning) in new[] { ("join Sigrid", "natural object moves are not available with other players connected"), ("work Astrid Pine Tree", "a villager is working on it") })
             {
@@ -163,6 +163,11 @@ namespace MovingDay.Tests
             Run("key Escape");
             Assert.Equal(MoveState.IDLE, MovingDayTool.CurrentState);
             var pine = SSSGame.BiomeItemInstance.Handler.instances.Single(n => n.Descriptor.itemInfo.Name == "Pine Tree");
+            Near(new Vector3(-5f, 0f, -5f), pine.gameObject.transform.position);
+
+            // A click out on the sea, where no ground lies under the tree's new spot.
+            Run("aim -5 1 -5", "key Mouse2", "yes", "aim 0 -0.2 -29", "frame 1", "click left", "frame 2");
+            Assert.Contains("The move was cancelled - the placement could not be read.", Hud());
             Near(new Vector3(-5f, 0f, -5f), pine.gameObject.transform.position);
 
             Run("aim -5 1 -5", "key Mouse2", "yes", "aim -8 0 -2", "frame 1", "click left", "frame 2");

@@ -112,6 +112,8 @@ namespace AskaHost
             workshopT.structureName = "Workshop";
             workshopT.prefab.GetComponent<Structure>().childStructureContainer = workshopT.prefab.AddComponent<StructureContainer>();
             workshopT.prefab.AddComponent<ModularBuilding>();
+            var smokeT = Template<StructureTemplate>("Smokehouse", new Vector3(2f, 2f, 2f));
+            var rackT = Template<StructureTemplate>("Drying Rack", new Vector3(1f, 1f, 1f));
             var towerT = Template<StructureTemplate>("Watchtower", new Vector3(2f, 6f, 2f));
             towerT.unique = true;
             towerT.prefab.AddComponent<OutpostStructure>().radius = 10f;
@@ -159,6 +161,10 @@ namespace AskaHost
             // A wall placed by the plain tool, a build style the plug-in refuses.
             Place(builder, wallT, new Vector3(-12f, 0f, -4f), 0f);
 
+            // A smokehouse whose drying rack is attached to it but stands as an object of its own.
+            var smokehouse = Place(builder, smokeT, new Vector3(9f, 0f, -1f), 0f);
+            smokehouse.childStructureContainer = smokehouse.gameObject.AddComponent<StructureContainer>();
+            smokehouse.childStructureContainer.allChildren = new() { Place(builder, rackT, new Vector3(11f, 0f, -1f), 0f, smokehouse) };
             // An outpost, of which a settlement may have one.
             Place(builder, towerT, new Vector3(-9f, 0f, 0f), 0f);
 

@@ -91,6 +91,7 @@ namespace MovingDay.Tests
         [InlineData("aim 0 1 -8", "Can't move this: it cannot be dismantled.")]
         [InlineData("aim 12 1 -4", "Can't move this: it is not finished being built.")]
         [InlineData("aim -12 1 -4", "Can't move this: it uses a build style Moving Day can't move safely yet.")]
+        [InlineData("aim 9 1 -1", "Can't move this: its attached structures aren't all connected to it.")]
         [InlineData("master off|aim 6 1 4", "Can't move this: only the host can move structures.")]
         [InlineData("menu|aim 6 1 4", null)]
         public void EachRefusalWarnsAndOpensNoDialog(string steps, string warning)
@@ -115,7 +116,7 @@ namespace MovingDay.Tests
             Host.Build(dir);
             Run("load Bjorn Astrid Sigrid", "addon -2.5 7 Grindstone", "addon 2.5 7 Sawhorse");
 
-            var addons = Object.FindObjectsOfType<Structure>().Where(s => s.Parent != null).ToArray();
+            var addons = Object.FindObjectsOfType<Structure>().Where(s => s.Parent != null && s.Parent.StructureName == "Workshop").ToArray();
             Assert.Equal(new[] { mirrorAddons, false, mirrorAddons, false }, addons.Select(StructureMirror.IsMirrored));
             Assert.Equal(new[] { -2.5f, 2.5f, -2.5f, 2.5f }, addons.Select(s => s.transform.position.x));
         }

@@ -401,14 +401,25 @@ namespace AskaHost
                     break;
                 case "load":
                     // The save's population loads; a named villager no longer in the world is lost.
-                    UnityEngine.Object.FindObjectOfType<PopulationManager>().DeserializeAsync(p.Skip(1).ToArray());
+                    // name@x,z is a home point the save holds for the villager, core@x,z the core's spot.
+                    var saved = new List<string>();
+                    foreach (var entry in p.Skip(1).Select(e => e.Split('@')))
+                    {
+                        var xz = entry.Length < 2 ? null : entry[1].Split(',');
+                        if (entry[0] == "core") Settlement._lastCorePosition = new Vector3(F(xz[0]), 0f, F(xz[1]));
+                        else saved.Add(entry[0]);
+                        if (xz != null && entry[0] != "core")
+                            UnityEngine.Object.FindObjectsOfType<Villager>().First(v => v.GetName() == entry[0]).HomeOrigin = new Vector3(F(xz[0]), 0f, F(xz[1]));
+                    }
+                    UnityEngine.Object.FindObjectOfType<PopulationManager>().DeserializeAsync(saved.ToArray());
                     FrameLoop.RunFrame();
                     break;
                 case "list":
                     foreach (var s in UnityEngine.Object.FindObjectsOfType<Structure>())
                         Console.WriteLine("  structure " + s.StructureName + Pose(s.transform) + (s.Parent != null ? " on " + s.Parent.StructureName : "") + (StructureMirror.IsMirrored(s) ? " mirrored" : ""));
                     foreach (var v in UnityEngine.Object.FindObjectsOfType<Villager>())
-                        Console.WriteLine("  villager " + v.GetName() + Pose(v.transform) + " home=" + (v.GetHomestead() == null ? "none" : v.GetHomestead().name));
+                        Console.WriteLine("  villager " + v.GetName() + Pose(v.transform) + " home=" + (v.GetHomestead() == null ? "none" : v.GetHomestead().name) + " homePoint=" + v.HomeOrigin);
+                    Console.WriteLine("  settlement corePoint=" + Settlement._lastCorePosition);
                     foreach (var a in UnityEngine.Object.FindObjectsOfType<Pet>())
                         Console.WriteLine("  animal " + a.GetName() + Pose(a.transform) + " pen=" + (a._kennel == null ? "none" : a._kennel.name));
                     foreach (var n in LiveNaturals())

@@ -114,11 +114,26 @@ namespace MovingDay.Tests
             Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "ixretro.movingday.cfg"), "[MovingDay]\nMirrorAddons = " + mirrorAddons.ToString().ToLowerInvariant() + "\n");
             Host.Build(dir);
-            Run("load Bjorn Astrid Sigrid", "addon -2.5 7 Grindstone", "addon 2.5 7 Sawhorse");
+            Run("load Bjorn Astrid Sigrid", "addon -2.5 7 Grindstone", "addon 2.5 7 Sawhorse",
+                "aim 0 1 9", "key Mouse2", "yes", "aim 0 0 20", "click left", "frame 2");
 
             var addons = Object.FindObjectsOfType<Structure>().Where(s => s.Parent != null && s.Parent.StructureName == "Workshop").ToArray();
             Assert.Equal(new[] { mirrorAddons, false, mirrorAddons, false }, addons.Select(StructureMirror.IsMirrored));
             Assert.Equal(new[] { -2.5f, 2.5f, -2.5f, 2.5f }, addons.Select(s => s.transform.position.x));
+            Assert.Equal(new[] { 20f, 20f, 18f, 18f }, addons.Select(s => s.transform.position.z));
+        }
+
+        [Theory]
+        [InlineData("master on", true)]
+        [InlineData("master off", false)]
+        public void ALoadWithALostVillagerSetsStaleHomePointsAndTheCoreSpotAgainOnlyOnTheMaster(string master, bool repaired)
+        {
+            Host.Build(NewDir());
+            Run(master, "load Bjorn@1,1 Astrid core@5,5 Sigrid");
+
+            var bjorn = Object.FindObjectsOfType<Villager>().Single(v => v.GetName() == "Bjorn");
+            Assert.Equal(repaired ? new Vector3(6f, 0f, 4f) : new Vector3(1f, 0f, 1f), bjorn.HomeOrigin);
+            Assert.Equal(repaired ? new Vector3(0f, 0f, -8f) : new Vector3(5f, 0f, 5f), Host.Settlement._lastCorePosition);
         }
 
         [Fact]

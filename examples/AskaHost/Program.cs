@@ -112,6 +112,8 @@ namespace AskaHost
             workshopT.structureName = "Workshop";
             workshopT.prefab.GetComponent<Structure>().childStructureContainer = workshopT.prefab.AddComponent<StructureContainer>();
             workshopT.prefab.AddComponent<ModularBuilding>();
+            var fenceT = Template<SkewedNodeTemplate>("Fence", new Vector3(3f, 1f, 0.3f));
+            fenceT.placementTool = new SSSGame.Builds.Placing.SkewedAnchorPointPlacementTool { name = "SkewedAnchorPointPlacementTool", footprintCheckMask = 1 << StructureLayer };
             var smokeT = Template<StructureTemplate>("Smokehouse", new Vector3(2f, 2f, 2f));
             var rackT = Template<StructureTemplate>("Drying Rack", new Vector3(1f, 1f, 1f));
             var towerT = Template<StructureTemplate>("Watchtower", new Vector3(2f, 6f, 2f));
@@ -161,6 +163,8 @@ namespace AskaHost
             // A wall placed by the plain tool, a build style the plug-in refuses.
             Place(builder, wallT, new Vector3(-12f, 0f, -4f), 0f);
 
+            // A fence, built in the variant that stands on level ground.
+            Place(builder, fenceT, new Vector3(-2f, 0f, 6f), 0f);
             // A smokehouse whose drying rack is attached to it but stands as an object of its own.
             var smokehouse = Place(builder, smokeT, new Vector3(9f, 0f, -1f), 0f);
             smokehouse.childStructureContainer = smokehouse.gameObject.AddComponent<StructureContainer>();

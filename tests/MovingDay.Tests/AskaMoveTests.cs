@@ -32,7 +32,7 @@ namespace MovingDay.Tests
         static string PreviewModel() => GameObject.Find("MovingDay natural preview").transform.GetChild(0).name;
 
         [Fact]
-        public void MovingAHouseAPenAndAWorkshopBringsSleepersAnimalsAndAddOns()
+        public void MovingAHouseAPenAWorkshopAndAFenceBringsSleepersAnimalsAndAddOnsAndKeepsTheVariant()
         {
             Host.Build(NewDir());
             Run("aim 6 1 4", "key Mouse2");
@@ -40,7 +40,11 @@ namespace MovingDay.Tests
             Run("yes", "aim 12 0 8", "click left", "frame 2",
                 "aim -6 0.5 4", "key Mouse2", "yes", "aim -12 0 10", "click left", "frame 2",
                 "aim 0 1 9", "key Mouse2", "yes", "aim 0 0 20", "click left", "frame 2");
+            var fence = Find("Fence");
+            Run("aim -2 0.5 6", "key Mouse2", "yes", "aim -2 0 14", "click left", "frame 2");
 
+            Near(new Vector3(-2f, 0f, 14f), Find("Fence").transform.position);
+            Assert.Same(fence, Find("Fence"));
             Near(new Vector3(12f, 0f, 8f), Find("House").transform.position);
             var sleeper = Object.FindObjectsOfType<Villager>().Single(v => v.GetName() == "Bjorn");
             Near(new Vector3(13f, 0.5f, 9f), sleeper.transform.position);
@@ -48,7 +52,7 @@ namespace MovingDay.Tests
             Assert.All(Object.FindObjectsOfType<Pet>(), p => Assert.InRange(p.transform.position.z, 9.9f, 10.6f));
             Near(new Vector3(-2.5f, 0f, 20f), Find("Sawhorse").transform.position);
             Near(new Vector3(2.5f, 0f, 20f), Find("Grindstone").transform.position);
-            Assert.Equal(new[] { "Moved House.", "Moved Animal Pen.", "Moved Workshop." }, Hud().Where(t => t.StartsWith("Moved")));
+            Assert.Equal(new[] { "Moved House.", "Moved Animal Pen.", "Moved Workshop.", "Moved Fence." }, Hud().Where(t => t.StartsWith("Moved")));
             Assert.Equal(MoveState.IDLE, MovingDayTool.CurrentState);
         }
 

@@ -447,7 +447,13 @@ namespace AskaHost
                 Console.WriteLine("  " + l);
             Console.WriteLine("Settlement ready. Type help for commands.");
             string line;
-            while ((line = Console.ReadLine()) != null && Execute(line)) { }
+            while ((line = Console.ReadLine()) != null)
+            {
+                // A name that matches nothing, or a missing number, is reported and the line skipped.
+                try { if (!Execute(line)) break; }
+                catch (Exception e) when (e is InvalidOperationException || e is FormatException || e is IndexOutOfRangeException || e is NullReferenceException)
+                { Console.WriteLine("Can't do that: " + e.Message); }
+            }
         }
     }
 }

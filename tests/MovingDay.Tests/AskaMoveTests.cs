@@ -37,17 +37,18 @@ namespace MovingDay.Tests
             Host.Build(NewDir());
             Run("aim 6 1 4", "key Mouse2");
             Assert.Contains("Are you sure you want to move this? (House)", ((ConfirmActionMenu)MenuManager.Instance.TopMenu).MessageText);
-            Run("yes", "aim 12 0 8", "click left", "frame 2",
-                "aim -6 0.5 4", "key Mouse2", "yes", "aim -12 0 10", "click left", "frame 2",
-                "aim 0 1 9", "key Mouse2", "yes", "aim 0 0 20", "click left", "frame 2");
+            Run("yes", "aim 12 0 8", "frame 1", "click left", "frame 2",
+                "aim -6 0.5 4", "key Mouse2", "yes", "aim -12 0 10", "frame 1", "click left", "frame 2",
+                "aim 0 1 9", "key Mouse2", "yes", "aim 0 0 20", "frame 1", "click left", "frame 2");
             var fence = Find("Fence");
             Run("aim -2 0.5 6", "key Mouse2", "yes", "aim -2 0 14", "click left", "frame 2");
 
             Near(new Vector3(-2f, 0f, 14f), Find("Fence").transform.position);
             Assert.Same(fence, Find("Fence"));
             Near(new Vector3(12f, 0f, 8f), Find("House").transform.position);
+            Assert.Equal(30f, Find("House").transform.eulerAngles.y, 2);
             var sleeper = Object.FindObjectsOfType<Villager>().Single(v => v.GetName() == "Bjorn");
-            Near(new Vector3(13f, 0.5f, 9f), sleeper.transform.position);
+            Near(new Vector3(13.366f, 0.5f, 8.366f), sleeper.transform.position);
             Near(new Vector3(-12f, 0f, 10f), Find("Animal Pen").transform.position);
             Assert.All(Object.FindObjectsOfType<Pet>(), p => Assert.InRange(p.transform.position.z, 9.9f, 10.6f));
             Near(new Vector3(-2.5f, 0f, 20f), Find("Sawhorse").transform.position);

@@ -257,7 +257,6 @@ namespace AskaHost
         static Structure Place(PlayerBuilder builder, StructureTemplate t, Vector3 pos, float yaw, Structure parent = null, bool finished = true) =>
             builder.Build(t, new AnchorPointPlacement { position = pos, rotation = Quaternion.Euler(0f, yaw, 0f) }, Settlement, parent, new StructureTemplate.Options { finished = finished });
 
-        /// <summary>A vegetation prefab: its collider, a mesh of its name, and a chopping spot.</summary>
         /// <summary>Builds an add-on into a modular building's container, as attaching one in the game does.</summary>
         static void AddOn(PlayerBuilder builder, Structure building, StructureTemplate t, Vector3 pos)
         {
@@ -268,6 +267,7 @@ namespace AskaHost
             building.GetComponent<ModularBuilding>().AddStructure(addon);
         }
 
+        /// <summary>A vegetation prefab: its collider, a mesh of its name, and a chopping spot.</summary>
         static GameObject Vegetation(string name, Vector3 size, bool pickable = true)
         {
             var go = Prefab(name);
@@ -331,6 +331,8 @@ namespace AskaHost
             s_dialogShown = top;
         }
 
+        static StructureTemplate TemplateNamed(string name) => s_templates.First(t => t.structureName == name);
+
         static IEnumerable<WorldItemInstance> LiveNaturals() =>
             BiomeItemInstance.Handler.instances.Cast<WorldItemInstance>().Concat(InventoryItemInstance.Handler.instances).Where(n => !n.Destroyed && n.gameObject != null);
 
@@ -380,7 +382,7 @@ namespace AskaHost
                     // click builds); a joined player's confirmed build of it at the aimed point arrives.
                     var who = UnityEngine.Object.FindObjectOfType<PlayerManager>().players.First(c => c.characterName == p[1]);
                     var pb = who.GetComponent<PlayerBuilder>();
-                    pb.StructureTemplate = s_templates.First(t => t.structureName == string.Join(" ", p.Skip(2)));
+                    pb.StructureTemplate = TemplateNamed(string.Join(" ", p.Skip(2)));
                     if (who.isLocalPlayer) { pb._StartBuilding(); break; }
                     Physics.Raycast(Camera.main.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f)), out RaycastHit at, 30f, 1);
                     pb._buildPlacement = new Placement { position = at.point };
@@ -395,7 +397,7 @@ namespace AskaHost
                 case "addon":
                     // An add-on is attached to the workshop at the point.
                     AddOn(Player.GetComponent<PlayerBuilder>(), UnityEngine.Object.FindObjectOfType<ModularBuilding>().GetComponent<Structure>(),
-                        s_templates.First(t => t.structureName == string.Join(" ", p.Skip(3))), new Vector3(F(p[1]), 0f, F(p[2])));
+                        TemplateNamed(string.Join(" ", p.Skip(3))), new Vector3(F(p[1]), 0f, F(p[2])));
                     break;
                 case "work":
                     // A villager starts chopping the named tree, stump or bush.
@@ -410,10 +412,13 @@ namespace AskaHost
                     foreach (var entry in p.Skip(1).Select(e => e.Split('@')))
                     {
                         var xz = entry.Length < 2 ? null : entry[1].Split(',');
-                        if (entry[0] == "core") Settlement._lastCorePosition = new Vector3(F(xz[0]), 0f, F(xz[1]));
-                        else saved.Add(entry[0]);
-                        if (xz != null && entry[0] != "core")
-                            UnityEngine.Object.FindObjectsOfType<Villager>().First(v => v.GetName() == entry[0]).HomeOrigin = new Vector3(F(xz[0]), 0f, F(xz[1]));
+                        Vector3? point = xz == null ? null : new Vector3(F(xz[0]), 0f, F(xz[1]));
+                        if (entry[0] == "core") Settlement._lastCorePosition = point.Value;
+                        else
+                        {
+                            saved.Add(entry[0]);
+                            if (point != null) UnityEngine.Object.FindObjectsOfType<Villager>().First(v => v.GetName() == entry[0]).HomeOrigin = point.Value;
+                        }
                     }
                     UnityEngine.Object.FindObjectOfType<PopulationManager>().DeserializeAsync(saved.ToArray());
                     FrameLoop.RunFrame();

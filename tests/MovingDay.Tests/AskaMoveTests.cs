@@ -16,7 +16,15 @@ namespace MovingDay.Tests
     /// <summary>Structure moves driven through AskaHost's typed commands, as a player does them.</summary>
     public class AskaMoveTests
     {
-        static string NewDir() => Path.Combine(Path.GetTempPath(), "aska-move-" + System.Guid.NewGuid());
+        /// <summary>A fresh start directory, with the plug-in's .cfg holding the given lines when there are any.</summary>
+        static string NewDir(string config = null)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "aska-move-" + System.Guid.NewGuid());
+            if (config == null) return dir;
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "ixretro.movingday.cfg"), "[MovingDay]\n" + config + "\n");
+            return dir;
+        }
 
         static void Run(params string[] lines) { foreach (var l in lines) Host.Execute(l); }
 
@@ -60,10 +68,7 @@ namespace MovingDay.Tests
         [Fact]
         public void WithoutConfirmationTheMoveKeyGoesStraightToTheGhost()
         {
-            string dir = NewDir();
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "ixretro.movingday.cfg"), "[MovingDay]\nRequireConfirmation = false\n");
-            Host.Build(dir);
+            Host.Build(NewDir("RequireConfirmation = false"));
             Run("aim 6 1 4", "key Mouse2");
             Assert.Equal(MoveState.GHOST, MovingDayTool.CurrentState);
             Assert.False(MenuManager.Instance.TopMenu is ConfirmActionMenu);
@@ -115,10 +120,7 @@ namespace MovingDay.Tests
         [InlineData(false)]
         public void LoadingASaveOrAttachingAnAddOnMirrorsTheNegativeSideOnlyWhenMirrorAddonsIsOn(bool mirrorAddons)
         {
-            string dir = NewDir();
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "ixretro.movingday.cfg"), "[MovingDay]\nMirrorAddons = " + mirrorAddons.ToString().ToLowerInvariant() + "\n");
-            Host.Build(dir);
+            Host.Build(NewDir("MirrorAddons = " + mirrorAddons.ToString().ToLowerInvariant()));
             Run("load Bjorn Astrid Sigrid", "addon -2.5 7 Grindstone", "addon 2.5 7 Sawhorse",
                 "aim 0 1 9", "key Mouse2", "yes", "aim 0 0 20", "click left", "frame 2");
 
@@ -183,7 +185,7 @@ namespace MovingDay.Tests
             Assert.Equal(MoveState.GHOST, MovingDayTool.CurrentState);
             Run("key Escape");
             Assert.Equal(MoveState.IDLE, MovingDayTool.CurrentState);
-            var pine = SSSGame.BiomeItemInstance.Handler.instances.Single(n => n.Descriptor.itemInfo.Name == "Pine Tree");
+            var pine = Natural("Pine Tree");
             Near(new Vector3(-5f, 0f, -5f), pine.gameObject.transform.position);
 
             // A click out on the sea, where no ground lies under the tree's new spot.
@@ -193,10 +195,10 @@ namespace MovingDay.Tests
 
             Run("aim -5 1 -5", "key Mouse2", "yes", "aim -8 0 -2", "frame 1", "click left", "frame 2");
             Assert.Contains("Moved Pine Tree.", Hud());
-            pine = SSSGame.BiomeItemInstance.Handler.instances.Single(n => !n.Destroyed && n.Descriptor.itemInfo.Name == "Pine Tree");
+            pine = Natural("Pine Tree");
             Near(new Vector3(-8f, 0f, -2f), pine.gameObject.transform.position);
         }
-   
+
         [Fact]
         public void AStumpASaplingAPlantedPineAndAnUnhighlightedJuniperEachMoveKeepingTheirGrowth()
         {

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using BepInEx;
+using HarmonyLib;
 using MovingDay;
 using UnityEngine;
 
@@ -41,13 +42,13 @@ namespace ValheimHost
             for (int z = 0; z <= 64; z++) for (int x = 0; x <= 64; x++) hm.m_heights[z * 65 + x] = 10f + x * 0.01f;
             hm.Regenerate();
 
-            var wall = scene.AddPrefab(PiecePrefab("wood_wall", new Vector3(2f, 2f, 0.2f), false));
-            var chest = scene.AddPrefab(PiecePrefab("piece_chest_wood", new Vector3(1f, 1f, 1f), true));
-            scene.AddPrefab(PiecePrefab("CargoCrate", new Vector3(0.5f, 0.5f, 0.5f), true));
+            var wall = PiecePrefab("wood_wall", new Vector3(2f, 2f, 0.2f), false);
+            var chest = PiecePrefab("piece_chest_wood", new Vector3(1f, 1f, 1f), true);
+            PiecePrefab("CargoCrate", new Vector3(0.5f, 0.5f, 0.5f), true);
             scene.AddPrefab(new GameObject("portal_wood")).AddComponent<TeleportWorld>();
             Place(wall, new Vector3(20f, 12f, 20f), 0f);
             Place(wall, new Vector3(22f, 12.1f, 20f), 0f);
-            Place(wall, new Vector3(20f, 14f, 20f), 0f);
+            Place(wall, new Vector3(20f, 14f, 20f), 5f);   // off the 22.5-degree grid, as a hand-turned piece stands
             var c = Place(chest, new Vector3(21f, 11.5f, 21f), 0f).GetComponent<Container>();
             c.GetInventory().AddItem(new ItemDrop.ItemData { m_stack = 20, m_shared = { m_name = "Wood" } });
             c.GetInventory().AddItem(new ItemDrop.ItemData { m_stack = 5, m_shared = { m_name = "Copper", m_teleportable = false } });
@@ -75,9 +76,10 @@ namespace ValheimHost
             FrameLoop.RunFrame();
         }
 
+        /// <summary>A piece's prefab, kept by the scene before its parts are added, so it never wakes and holds no record.</summary>
         static GameObject PiecePrefab(string name, Vector3 size, bool container)
         {
-            var go = new GameObject(name) { layer = 10 };
+            var go = ZNetScene.instance.AddPrefab(new GameObject(name) { layer = 10 });
             go.AddComponent<BoxCollider>().size = size;
             var shape = GameObject.CreatePrimitive(PrimitiveType.Cube);
             go.AddComponent<MeshFilter>().sharedMesh = shape.GetComponent<MeshFilter>().sharedMesh;
@@ -174,6 +176,9 @@ namespace ValheimHost
                 case "console": Console.instance.TryRunCommand(line.Trim().Substring(7).Trim()); break;
                 case "connect": Connect(p[1], p.Length > 2 && p[2] == "admin"); break;
                 case "list":
+                    var ghost = Traverse.Create(Player.m_localPlayer).Field<GameObject>("m_placementGhost").Value;
+                    System.Console.WriteLine("  camera distance=" + UnityEngine.Object.FindObjectOfType<GameCamera>().m_distance.ToString("F1") + " build ghost="
+                        + (ghost != null && ghost.activeSelf ? "shown pos=" + ghost.transform.position + " yaw=" + ghost.transform.eulerAngles.y.ToString("F1") : "hidden"));
                     foreach (var go in SceneObjects.GameObjects.Where(g => g.activeInHierarchy && (g.GetComponent<Piece>() != null || g.GetComponent<Character>() != null)).ToList())
                         System.Console.WriteLine("  " + go.name + " pos=" + go.transform.position + " yaw=" + go.transform.eulerAngles.y.ToString("F1")
                             + (go.GetComponent<Container>() is Container c ? " items=" + string.Join(",", c.GetInventory().GetAllItems().Select(i => i.m_shared.m_name + "x" + i.m_stack)) : ""));
@@ -198,12 +203,13 @@ namespace ValheimHost
             switch (p[0].ToLowerInvariant())
             {
                 case "player": // moves the named player, or lets a new one join there
+                    var to = new Vector3(F(p[2]), F(p[3]), F(p[4]));
                     if (named == null)
                     {
                         named = new GameObject(p[1]).AddComponent<Player>();
                         named.m_playerName = p[1]; named.m_playerID = 2000L + Player.GetAllPlayers().Count;
                     }
-                    named.transform.position = new Vector3(F(p[2]), F(p[3]), F(p[4]));
+                    named.transform.position = to;
                     break;
                 case "give": // ores and metals cannot go through a portal
                     bool metal = new[] { "Copper", "Tin", "Iron", "Bronze", "Silver" }.Contains(p[2]);
@@ -233,7 +239,13 @@ namespace ValheimHost
                 System.Console.WriteLine("  " + l);
             System.Console.WriteLine("World ready. Type help for commands.");
             string line;
-            while ((line = System.Console.ReadLine()) != null && Execute(line)) { }
+            while ((line = System.Console.ReadLine()) != null)
+            {
+                // A name that matches nothing, an unknown key or a missing number is reported and the line skipped.
+                try { if (!Execute(line)) break; }
+                catch (Exception e) when (e is ArgumentException || e is FormatException || e is IndexOutOfRangeException || e is NullReferenceException)
+                { System.Console.WriteLine("Can't do that: " + e.Message); }
+            }
         }
     }
 }

@@ -91,6 +91,15 @@ namespace MovingDay.Tests
         }
 
         [Fact]
+        public void GameGhostSnappedToAnOffGridPieceTurnsToItsYaw()
+        {
+            Start();
+            Run("aim 19.99 14 19.9", "frame");   // the ghost's right snap point meets the top wall's, which stands at 5 degrees
+            Assert.Equal(5f, PlacementGhost().transform.eulerAngles.y, 1);
+            Assert.True(Vector3.Distance(Wall(2).transform.position, PlacementGhost().transform.position) < 0.01f);
+        }
+
+        [Fact]
         public void ConfirmMovesPiecesRecordsAnimalsChestAndTerrainAndHoldsSupportForAWhile()
         {
             Start(Allow);

@@ -29,7 +29,7 @@ namespace AskaHost
 {
     public static class Host
     {
-        public const int StructureLayer = 8, StructureVolumeLayer = 9;
+        public const int StructureLayer = 8, StructureVolumeLayer = 9, VegetationLayer = 10;
         public static Plugin Plugin;
         public static Character Player;
         public static Settlement Settlement;
@@ -55,6 +55,7 @@ namespace AskaHost
             Paths.ConfigPath = Path.Combine(configDir ?? Environment.CurrentDirectory, "BepInEx", "config");
             LayerMask.SetLayerName(StructureLayer, "Structure");
             LayerMask.SetLayerName(StructureVolumeLayer, "StructureVolume");
+            LayerMask.SetLayerName(VegetationLayer, "Vegetation");
 
             var ground = new GameObject("Ground");
             ground.AddComponent<Terrain>();
@@ -63,6 +64,12 @@ namespace AskaHost
             // The island lies in the sea, a water volume whose surface is just below the shore.
             var sea = new GameObject("Sea").AddComponent<BoxCollider>();
             sea.size = new Vector3(400f, 1f, 400f); sea.center = new Vector3(0f, -0.7f, 0f); sea.isTrigger = true;
+            // A slope tilted 10 degrees, rising eastward from level ground at x 14 (z 11 to 21).
+            var slope = new GameObject("Slope");
+            slope.transform.SetPositionAndRotation(new Vector3(19f, 0.868f, 16f), Quaternion.Euler(0f, 0f, 10f));
+            slope.AddComponent<Terrain>();
+            var sc = slope.AddComponent<BoxCollider>();
+            sc.size = new Vector3(10f, 1f, 10f); sc.center = new Vector3(0f, -0.5f, 0f);
 
             var game = new GameObject("_GameManagers");
             var settlements = game.AddComponent<SettlementManager>();
@@ -94,7 +101,8 @@ namespace AskaHost
             menus.prefabs.Add(Prefab("ConfirmActionMenu").AddComponent<ConfirmActionMenu>());
             menus.prefabs.Add(Prefab("InventoryMenu").AddComponent<Menu>());
 
-            s_tool = new AnchorPointPlacementTool { name = "AnchorPointPlacementTool", footprintCheckMask = 1 << StructureLayer };
+            var refused = new Material(Shader.Find("Standard")) { name = "Ghost_Refused" };
+            s_tool = new AnchorPointPlacementTool { name = "AnchorPointPlacementTool", footprintCheckMask = 1 << StructureLayer, validationMaterial = refused };
             var coreT = Template<SettlementTemplate>("Settlement Core", new Vector3(2f, 2f, 2f));
             coreT.prefab.GetComponent<Structure>().nonDismantlable = true;
             var hutT = Template<StructureTemplate>("Storage Hut", new Vector3(3f, 2f, 3f));
@@ -121,9 +129,12 @@ namespace AskaHost
             towerT.prefab.AddComponent<OutpostStructure>().radius = 10f;
             var sawT = Template<StructureTemplate>("Sawhorse", new Vector3(1.5f, 1.5f, 1.5f));
             var grindT = Template<StructureTemplate>("Grindstone", new Vector3(1.5f, 1.5f, 1.5f));
-            // A marker has neither a solid body nor a footprint.
-            foreach (var c in Template<StructureTemplate>("Item_Markers_GenericMarker", new Vector3(1f, 1f, 1f)).prefab.GetComponentsInChildren<BoxCollider>(true))
+            // A marker has neither a solid body nor a footprint, only a drawn post.
+            var marker = Template<StructureTemplate>("Item_Markers_GenericMarker", new Vector3(1f, 1f, 1f)).prefab;
+            foreach (var c in marker.GetComponentsInChildren<BoxCollider>(true))
                 UnityEngine.Object.DestroyImmediate(c);
+            marker.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "marker_post" };
+            marker.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Marker" };
 
             var playerObj = new GameObject("Player");
             Player = playerObj.AddComponent<Character>();
@@ -267,10 +278,11 @@ namespace AskaHost
             building.GetComponent<ModularBuilding>().AddStructure(addon);
         }
 
-        /// <summary>A vegetation prefab: its collider, a mesh of its name, and a chopping spot.</summary>
+        /// <summary>A vegetation prefab on the trees' own layer: its collider, a mesh of its name, and a chopping spot.</summary>
         static GameObject Vegetation(string name, Vector3 size, bool pickable = true)
         {
             var go = Prefab(name);
+            go.layer = VegetationLayer;
             var c = go.AddComponent<BoxCollider>();
             c.size = size; c.center = new Vector3(0f, size.y / 2f, 0f);
             if (pickable) go.AddComponent<Pickable>();
@@ -301,7 +313,6 @@ namespace AskaHost
             var buffer = BiomeItemInstance.Handler.GetItemDataBuffer(cell, d.biomeItemId, 0, DataAccessMode.Create);
             var rows = buffer.instances;
             int row = rows.Length;
-            rows.healthBars ??= new half[row];
             rows.AllocToSize(row + 1);
             rows.positions[row] = new float3(p.x, p.y, p.z);
             rows.rotations[row] = new float3(0f, yaw, 0f);
@@ -425,14 +436,18 @@ namespace AskaHost
                     break;
                 case "list":
                     foreach (var s in UnityEngine.Object.FindObjectsOfType<Structure>())
-                        Console.WriteLine("  structure " + s.StructureName + Pose(s.transform) + (s.Parent != null ? " on " + s.Parent.StructureName : "") + (StructureMirror.IsMirrored(s) ? " mirrored" : ""));
+                        Console.WriteLine("  structure " + s.StructureName + Pose(s.transform) + (s.Parent != null ? " on " + s.Parent.StructureName : "") + (StructureMirror.IsMirrored(s) ? " mirrored" : "") + (s.Template is SkewedNodeTemplate ? " variant=" + s.ConfigurationIndex : ""));
                     foreach (var v in UnityEngine.Object.FindObjectsOfType<Villager>())
                         Console.WriteLine("  villager " + v.GetName() + Pose(v.transform) + " home=" + (v.GetHomestead() == null ? "none" : v.GetHomestead().name) + " homePoint=" + v.HomeOrigin);
                     Console.WriteLine("  settlement corePoint=" + Settlement._lastCorePosition);
                     foreach (var a in UnityEngine.Object.FindObjectsOfType<Pet>())
                         Console.WriteLine("  animal " + a.GetName() + Pose(a.transform) + " pen=" + (a._kennel == null ? "none" : a._kennel.name));
                     foreach (var n in LiveNaturals())
-                        Console.WriteLine("  tree " + n.Descriptor.itemInfo.Name + Pose(n.gameObject.transform));
+                        Console.WriteLine("  tree " + n.Descriptor.itemInfo.Name + Pose(n.gameObject.transform) + (n is BiomeItemInstance b && b.IsExhausted() ? " spent" : ""));
+                    // What the builder's ghost and the plug-in's natural preview draw, and in what.
+                    var ghost = (Player.GetComponent<PlayerBuilder>().previewData as NodeStructurePreviewData)?.previewInstance;
+                    foreach (var r in new[] { ghost, GameObject.Find("MovingDay natural preview") }.Where(g => g != null).SelectMany(g => g.GetComponentsInChildren<MeshRenderer>()).Where(r => r.enabled))
+                        Console.WriteLine("  drawn " + r.name + Pose(r.transform) + " in " + r.sharedMaterial.name);
                     break;
                 case "help":
                     Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | master on|off | join name | build player template | menu | addon x z template | work villager tree | load villager... | list | help | quit");

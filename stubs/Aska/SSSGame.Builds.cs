@@ -12,8 +12,9 @@ namespace SSSGame
 {
     public enum PlacementValidity
     {
+        // Not refused: the builder takes an unchecked placement as a valid one.
         Unchecked = 0,
-        Valid = 1,
+        Valid = 0,
         PlacementBlocked = 2,
         OutOfRange = 3
     }
@@ -304,9 +305,11 @@ namespace SSSGame
                 }
             }
             placement.Validity = valid ? PlacementValidity.Valid : PlacementValidity.PlacementBlocked;
-            if (Input.GetMouseButtonDown(0) && BuildPlacement != null && BuildPlacement.Validity <= PlacementValidity.Valid)
+            // The ghost's look and the click read the placement as the builder hands it out.
+            var shown = BuildPlacement;
+            if (Input.GetMouseButtonDown(0) && shown != null && shown.Validity == PlacementValidity.Valid)
             {
-                Build(_template, BuildPlacement, settlement, null, new StructureTemplate.Options());
+                Build(_template, shown, settlement, null, new StructureTemplate.Options());
                 _EndBuilding();
             }
         }
@@ -327,6 +330,17 @@ namespace SSSGame.Builds.Placing
     /// <summary>Places on the aimed point and levels the ground under the footprint.</summary>
     public class TerraformingPointPlacementTool : AnchorPointPlacementTool { }
 
-    /// <summary>Places on an anchor point, turned and tilted with the ground.</summary>
-    public class SkewedAnchorPointPlacementTool : AnchorPointPlacementTool { }
+    /// <summary>Places on an anchor point, turned by the tool's angle, in the variant built for the
+    /// ground's tilt under it: one variant a step of tilt, 0 on level ground.</summary>
+    public class SkewedAnchorPointPlacementTool : AnchorPointPlacementTool
+    {
+        public float degreesPerVariant = 5f;
+
+        public override void UpdatePlacement(Placement placement, Vector3 aimedPoint)
+        {
+            base.UpdatePlacement(placement, aimedPoint);
+            placement.configurationIndex = Physics.Raycast(aimedPoint + Vector3.up, Vector3.down, out RaycastHit ground, 2f, 1 << 0)
+                ? Mathf.RoundToInt(Vector3.Angle(ground.normal, Vector3.up) / degreesPerVariant) : 0;
+        }
+    }
 }

@@ -250,7 +250,7 @@ namespace SSSGame
                 cell.containers[Slot] = container;
             }
             if (!container.buffers.TryGetValue(biomeItemId, out var buffer))
-                container.buffers[biomeItemId] = buffer = new BiomeItemInstancesBuffer { instances = new InstancesDataArrays { uniqueIds = new uint[0] } };
+                container.buffers[biomeItemId] = buffer = new BiomeItemInstancesBuffer { instances = new InstancesDataArrays { uniqueIds = new uint[0], healthBars = new half[0] } };
             return buffer;
         }
 

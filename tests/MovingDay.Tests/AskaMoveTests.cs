@@ -40,7 +40,7 @@ namespace MovingDay.Tests
         static string PreviewModel() => GameObject.Find("MovingDay natural preview").transform.GetChild(0).name;
 
         [Fact]
-        public void MovingAHouseAPenAWorkshopAndAFenceBringsSleepersAnimalsAndAddOnsAndKeepsTheVariant()
+        public void MovingAHouseAPenAWorkshopAndAFenceBringsSleepersAnimalsAndAddOnsAndTheFenceTakesItsGroundsVariant()
         {
             Host.Build(NewDir());
             Run("aim 6 1 4", "key Mouse2");
@@ -49,9 +49,9 @@ namespace MovingDay.Tests
                 "aim -6 0.5 4", "key Mouse2", "yes", "aim -12 0 10", "frame 1", "click left", "frame 2",
                 "aim 0 1 9", "key Mouse2", "yes", "aim 0 0 20", "frame 1", "click left", "frame 2");
             var fence = Find("Fence");
-            Run("aim -2 0.5 6", "key Mouse2", "yes", "aim -2 0 14", "click left", "frame 2");
+            Run("aim -2 0.5 6", "key Mouse2", "yes", "aim -2 0 11", "click left", "frame 2");
 
-            Near(new Vector3(-2f, 0f, 14f), Find("Fence").transform.position);
+            Near(new Vector3(-2f, 0f, 11f), Find("Fence").transform.position);
             Assert.Same(fence, Find("Fence"));
             Near(new Vector3(12f, 0f, 8f), Find("House").transform.position);
             Assert.Equal(30f, Find("House").transform.eulerAngles.y, 2);
@@ -61,7 +61,11 @@ namespace MovingDay.Tests
             Assert.All(Object.FindObjectsOfType<Pet>(), p => Assert.InRange(p.transform.position.z, 9.9f, 10.6f));
             Near(new Vector3(-2.5f, 0f, 20f), Find("Sawhorse").transform.position);
             Near(new Vector3(2.5f, 0f, 20f), Find("Grindstone").transform.position);
-            Assert.Equal(new[] { "Moved House.", "Moved Animal Pen.", "Moved Workshop.", "Moved Fence." }, Hud().Where(t => t.StartsWith("Moved")));
+            // Onto the slope, tilted 10 degrees: the fence is rebuilt in its variant for that tilt.
+            Run("aim -2 0.5 11", "key Mouse2", "yes", "aim 20 1.044 16", "frame 1", "click left", "frame 2");
+            Assert.Equal(2, Find("Fence").ConfigurationIndex);
+            Assert.Equal(20f, Find("Fence").transform.position.x, 2);
+            Assert.Equal(new[] { "Moved House.", "Moved Animal Pen.", "Moved Workshop.", "Moved Fence.", "Moved Fence." }, Hud().Where(t => t.StartsWith("Moved")));
             Assert.Equal(MoveState.IDLE, MovingDayTool.CurrentState);
         }
 
@@ -171,7 +175,7 @@ namespace MovingDay.Tests
         }
 
         [Fact]
-        public void ATreeMoveIsRefusedWithAnotherPlayerJoinedOrAVillagerChoppingAndEscapeOrAClickOnTheSeaLeavesTheTreeWhereItStood()
+        public void ATreeMoveIsRefusedWithAnotherPlayerJoinedOrAVillagerChoppingIsDrawnRefusedOverAHouseAndEscapeOrAClickOnTheSeaLeavesTheTreeWhereItStood()
         {
             foreach (var (step, warning) in new[] { ("join Sigrid", "natural object moves are not available with other players connected"), ("work Astrid Pine Tree", "a villager is working on it") })
             {
@@ -181,8 +185,15 @@ namespace MovingDay.Tests
             }
 
             Host.Build(NewDir());
-            Run("aim -5 1 -5", "key Mouse2", "yes", "aim -8 0 -2", "frame 2");
+            Run("aim -5 1 -5", "key Mouse2", "yes", "aim 6 0 4", "frame 2");
             Assert.Equal(MoveState.GHOST, MovingDayTool.CurrentState);
+            // The game's marker carrying the move is hidden; the preview is drawn refused over the house only.
+            var carrier = ((NodeStructurePreviewData)Host.Player.GetComponent<PlayerBuilder>().previewData).previewInstance;
+            Assert.False(carrier.GetComponent<MeshRenderer>().enabled);
+            var look = GameObject.Find("MovingDay natural preview").GetComponentInChildren<MeshRenderer>();
+            Assert.Equal("Ghost_Refused", look.sharedMaterial.name);
+            Run("aim -8 0 -2", "frame 2");
+            Assert.Equal("Bark", look.sharedMaterial.name);
             Run("key Escape");
             Assert.Equal(MoveState.IDLE, MovingDayTool.CurrentState);
             var pine = Natural("Pine Tree");
@@ -193,26 +204,27 @@ namespace MovingDay.Tests
             Assert.Contains("The move was cancelled - the placement could not be read.", Hud());
             Near(new Vector3(-5f, 0f, -5f), pine.gameObject.transform.position);
 
-            Run("aim -5 1 -5", "key Mouse2", "yes", "aim -8 0 -2", "frame 1", "click left", "frame 2");
+            // Aimed at the stump's top, the ray goes on to the ground behind it.
+            Run("aim -5 1 -5", "key Mouse2", "yes", "aim -3 0.6 -7", "frame 1", "click left", "frame 2");
             Assert.Contains("Moved Pine Tree.", Hud());
             pine = Natural("Pine Tree");
-            Near(new Vector3(-8f, 0f, -2f), pine.gameObject.transform.position);
+            Near(new Vector3(-4.286f, 0f, -10f), pine.gameObject.transform.position);
         }
 
         [Fact]
-        public void AStumpASaplingAPlantedPineAndAnUnhighlightedJuniperEachMoveKeepingTheirGrowth()
+        public void AStumpIntoAnotherCellASaplingAPlantedPineAndAnUnhighlightedJuniperEachMoveKeepingTheirGrowth()
         {
             Host.Build(NewDir());
             Run("aim -3 0.3 -7", "key Mouse2", "yes", "frame 1");
             Assert.Equal("pine_stump", PreviewModel());
-            Run("aim -6 0 -9", "frame 1", "click left", "frame 2", "aim 3 0.5 -7", "key Mouse2", "yes", "frame 1");
+            Run("aim 2 0 -9", "frame 1", "click left", "frame 2", "aim 3 0.5 -7", "key Mouse2", "yes", "frame 1");
             Assert.Equal("pine_sapling", PreviewModel());
             Run("aim 3 0 -10", "frame 1", "click left", "frame 2",
                 "aim 5 1 -5", "key Mouse2", "yes", "aim 8 0 -3", "frame 1", "click left", "frame 2",
                 "aim -8 0.5 -10", "key Mouse2", "yes", "aim -12 0 -8", "frame 1", "click left", "frame 2");
 
             Assert.Equal(new[] { "Moved Pine Stump.", "Moved Pine Sapling.", "Moved Planted Pine.", "Moved Juniper." }, Hud().Where(t => t.StartsWith("Moved")));
-            Near(new Vector3(-6f, 0f, -9f), Natural("Pine Stump").gameObject.transform.position);
+            Near(new Vector3(2f, 0f, -9f), Natural("Pine Stump").gameObject.transform.position);
             Assert.True(((BiomeItemInstance)Natural("Pine Stump")).IsExhausted());
             Near(new Vector3(3f, 0f, -10f), Natural("Pine Sapling").gameObject.transform.position);
             Assert.True(((ResourceItem)((InventoryItemInstance)Natural("Pine Sapling")).GetItem()).IsExhausted());
@@ -220,7 +232,7 @@ namespace MovingDay.Tests
             Near(new Vector3(-12f, 0f, -8f), Natural("Juniper").gameObject.transform.position);
             var dirty = Object.FindObjectOfType<PathfindingManager>().TerrainBuilder.dirtyRegions;
             Assert.Contains(dirty, r => r.Contains(new Vector2(-3f, -7f)));
-            Assert.Contains(dirty, r => r.Contains(new Vector2(-6f, -9f)));
+            Assert.Contains(dirty, r => r.Contains(new Vector2(2f, -9f)));
         }
 
         [Fact]

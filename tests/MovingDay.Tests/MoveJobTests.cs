@@ -24,6 +24,7 @@ namespace MovingDay.Tests
             MovingDaySelection.ClearSelection();
             MovingDayGhost.m_activeGhosts.Clear();
             MovingDayPlugin.m_inMoveMode = false;
+            new Harmony("com.example.movingday").UnpatchAll("com.example.movingday");   // the last world's plug-in patches, which a new process never has
             Host.Build(dir);
         }
         static void Run(params string[] lines) { foreach (var l in lines) Host.Execute(l); }

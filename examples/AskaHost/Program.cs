@@ -1,6 +1,6 @@
 // Host example for src/AskaMovingDay: does the loader's and the game's part and no more. It builds a
-// small settlement, loads the real Plugin as the BepInEx 6 chainloader does (Load()), then runs
-// frames driven by typed lines from standard input.
+// loads the real Plugin as the BepInEx 6 chainloader does at game start (Load()), then builds a small
+// settlement, then runs frames driven by typed lines from standard input.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -9,7 +9,6 @@ using System.Linq;
 using AskaMovingDay;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
-using HarmonyLib;
 using SandSailorStudio;
 using SandSailorStudio.Inventory;
 using SandSailorStudio.Localization;
@@ -40,19 +39,18 @@ namespace AskaHost
         static readonly List<StructureTemplate> s_templates = new();
         static uint s_nextRowId = 1;
 
-        /// <summary>Ground, the game's managers, a settlement (core, a house with villagers, a pen with
-        /// goats, a workshop with two add-ons), wild and planted trees, a stump and a sapling, the
-        /// local player as session master, then the plug-in.</summary>
+        /// <summary>The plug-in, then ground, the game's managers, a settlement (core, a house with villagers,
+        /// a pen with goats, a workshop with two add-ons), wild and planted trees, a stump and a sapling,
+        /// the local player as session master.</summary>
         public static void Build(string configDir = null)
         {
-            // A fresh process: no patches, counts from zero.
-            new Harmony(Plugin.PluginGuid).UnpatchAll(Plugin.PluginGuid);
-            ArmingReport.Armed = ArmingReport.Attempted = 0;
             SceneObjects.Clear();
             NotificationMenu.Shown.Clear();
             s_hudShown = 0; s_dialogShown = null;
             s_templates.Clear();
             Paths.ConfigPath = Path.Combine(configDir ?? Environment.CurrentDirectory, "BepInEx", "config");
+            // The loader's part, at game start, before any world exists.
+            Plugin = IL2CPPChainloader.Instance.LoadPlugin<Plugin>();
             LayerMask.SetLayerName(StructureLayer, "Structure");
             LayerMask.SetLayerName(StructureVolumeLayer, "StructureVolume");
 
@@ -219,9 +217,6 @@ namespace AskaHost
 
             Aim(house.transform.position + Vector3.up);
             FrameLoop.RunFrame();
-
-            // The loader's part.
-            Plugin = IL2CPPChainloader.Instance.LoadPlugin<Plugin>();
             FrameLoop.RunFrame();
             Report();
         }

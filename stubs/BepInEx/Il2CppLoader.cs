@@ -1,7 +1,8 @@
 // Stand-in for the BepInEx 6 IL2CPP loader surface: BasePlugin (BepInEx.Unity.IL2CPP), the
 // chainloader's table of loaded plug-ins, and the namespace of the interpolated log handlers
 // (BepInEx.Core.Logging.Interpolation). The loader part (creating a plug-in, giving it its log and
-// config, calling Load) is done by the host through IL2CPPChainloader.LoadPlugin.
+// config, calling Load) is done by the host through IL2CPPChainloader.LoadPlugin; AddUnityComponent
+// gives a plug-in's component the loader's manager object.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -53,6 +54,17 @@ namespace BepInEx.Unity.IL2CPP
             Plugins[meta.GUID] = new Il2CppPluginInfo { Metadata = meta, Instance = plugin };
             plugin.Load();
             return plugin;
+        }
+
+        static UnityEngine.GameObject s_manager;
+
+        /// <summary>Adds a component of an IL2CPP-registered (here: registered now) type to the
+        /// loader's manager object, which outlives every world, so it gets the game's frames.</summary>
+        public static T AddUnityComponent<T>() where T : UnityEngine.Component
+        {
+            Il2CppInterop.Runtime.Injection.ClassInjector.RegisterTypeInIl2Cpp<T>();
+            if (s_manager == null) UnityEngine.Object.DontDestroyOnLoad(s_manager = new UnityEngine.GameObject("BepInEx_Manager"));
+            return s_manager.AddComponent<T>();
         }
     }
 }

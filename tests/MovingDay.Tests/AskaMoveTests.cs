@@ -16,9 +16,13 @@ namespace MovingDay.Tests
     /// <summary>Structure moves driven through AskaHost's typed commands, as a player does them.</summary>
     public class AskaMoveTests
     {
-        /// <summary>A fresh start directory, with the plug-in's .cfg holding the given lines when there are any.</summary>
-        static string NewDir(string config = null)
+        /// <summary>A fresh process (no patches, counts from zero, no world's mirror decision) and start directory, with the plug-in's .cfg
+        /// holding the given lines when there are any.</summary>
+        internal static string NewDir(string config = null)
         {
+            new HarmonyLib.Harmony(Plugin.PluginGuid).UnpatchAll(Plugin.PluginGuid);
+            ArmingReport.Armed = ArmingReport.Attempted = 0;
+            typeof(Plugin).Assembly.GetType("AskaMovingDay.AddonMirror").GetField("_mirrorThisWorld", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             string dir = Path.Combine(Path.GetTempPath(), "aska-move-" + System.Guid.NewGuid());
             if (config == null) return dir;
             Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));

@@ -17,13 +17,24 @@ namespace MovingDay.Tests
             var log = new List<string>();
             System.Action<string, string, string> listen = (level, source, text) => log.Add(text);
             ManualLogSource.LogEvent += listen;
-            try { AskaHost.Host.Build(Path.Combine(Path.GetTempPath(), "aska-start-" + System.Guid.NewGuid())); }
+            try { AskaHost.Host.Build(AskaMoveTests.NewDir()); }
             finally { ManualLogSource.LogEvent -= listen; }
+            // Loaded before the local player exists, the tool goes on the player once one appears.
+            Assert.Equal(new[] { "MovingDay_Tool: the tool goes on the local player once one appears.", "MovingDay_Tool: registered on the local player 'Host'." },
+                log.Where(l => l.StartsWith("MovingDay_Tool")));
 
             Assert.True(Plugin.ConfigRequireConfirmation.Value);
             Assert.Equal(KeyCode.Mouse2, Plugin.ConfigMoveButton.Value);
             Assert.True(Plugin.ConfigMirrorAddons.Value);
             Assert.NotNull(AskaHost.Host.Player.transform.Find("MovingDay_Tool").GetComponent<MovingDayTool>());
+            // The world is left, and the local player of the next one gets the tool again.
+            Object.Destroy(AskaHost.Host.Player.gameObject);
+            FrameLoop.RunFrame();
+            Assert.Null(AskaShared.Game.LocalPlayerTool.LocalCharacter);
+            var next = new GameObject("Player").AddComponent<SSSGame.Character>();
+            next.isLocalPlayer = true;
+            FrameLoop.RunFrame();
+            Assert.NotNull(next.transform.Find("MovingDay_Tool").GetComponent<MovingDayTool>());
 
             var owners = Harmony.GetAllPatchedMethods()
                 .SelectMany(m => Harmony.GetPatchInfo(m).Prefixes.Concat(Harmony.GetPatchInfo(m).Postfixes))

@@ -378,6 +378,8 @@ namespace AskaHost
                     var who = UnityEngine.Object.FindObjectOfType<PlayerManager>().players.First(c => c.characterName == p[1]);
                     var pb = who.GetComponent<PlayerBuilder>();
                     pb.StructureTemplate = TemplateNamed(string.Join(" ", p.Skip(2)));
+                    // The pick is input, so a frame goes by as it is made, as for a key or a click.
+                    FrameLoop.RunFrame();
                     if (who.isLocalPlayer) { pb._StartBuilding(); break; }
                     Physics.Raycast(Camera.main.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f)), out RaycastHit at, 30f, 1);
                     pb._buildPlacement = new Placement { position = at.point };

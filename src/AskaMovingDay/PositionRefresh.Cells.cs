@@ -24,7 +24,9 @@ namespace AskaMovingDay
                 Vector3 at = structure.transform.position;
                 WorldDataCell before = structure._cell;
                 WorldDataCell after = data.OpenCell(at.x, at.z, DataAccessMode.Create);
-                if (after == null || before == after)
+                // Il2Cpp wrappers are compared by native pointer, because two separate wrapper
+                // objects can stand for the same game cell.
+                if (after == null || (before != null && before.Pointer == after.Pointer))
                     continue;
                 data.FileStructure(structure, after);
                 changes.Add($"'{SafeName(structure)}' {FmtCell(before)}->{FmtCell(after)}");

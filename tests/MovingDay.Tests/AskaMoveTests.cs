@@ -166,12 +166,18 @@ namespace MovingDay.Tests
             Host.Build(NewDir());
             Run("aim -9 1 0", "key Mouse2", "yes", "aim -7 0 -1", "frame 1", "click left", "frame 2");
             Near(new Vector3(-7f, 0f, -1f), Find("Watchtower").transform.position);
+            Assert.Same(Object.FindObjectOfType<WorldDataManager>().OpenCell(-7f, -1f, DataAccessMode.Read), Find("Watchtower")._cell);
+
+            // A right click leaves the ghost, and the build picked right after it is no part of the move.
+            Run("aim -7 1 -1", "key Mouse2", "yes", "aim -7 0 -3", "frame 1", "click right", "build Host Storage Hut", "aim 6 0 -12", "frame 1", "click left", "frame 1");
+            Near(new Vector3(-7f, 0f, -1f), Find("Watchtower").transform.position);
+            Assert.Equal(new[] { "Moved Watchtower." }, Hud().Where(t => t.StartsWith("Moved")));
 
             Run("build Host Watchtower", "aim 8 0 12", "frame 1", "click left", "click right", "build Host Storage Hut",
                 "aim 6 0 4", "frame 1", "click left", "aim 10 0 8", "frame 1", "click left", "frame 1");
             Assert.Single(Object.FindObjectsOfType<Structure>(), s => s.StructureName == "Watchtower");
-            Assert.Equal(new[] { new Vector3(12f, 0f, -4f), new Vector3(10f, 0f, 8f) },
-                Object.FindObjectsOfType<Structure>().Where(s => s.StructureName == "Storage Hut").Select(s => s.transform.position));
+            Assert.Equal(new[] { "(12.00, 0.00, -4.00)", "(6.00, 0.00, -12.00)", "(10.00, 0.00, 8.00)" },
+                Object.FindObjectsOfType<Structure>().Where(s => s.StructureName == "Storage Hut").Select(s => s.transform.position.ToString()));
         }
 
         [Fact]

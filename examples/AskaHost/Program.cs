@@ -344,6 +344,7 @@ namespace AskaHost
             {
                 case "key": Input.Press(K(p[1])); FrameLoop.RunFrame(); break;
                 case "click": Input.Press(p.Length > 1 && p[1] == "right" ? KeyCode.Mouse1 : KeyCode.Mouse0); FrameLoop.RunFrame(); break;
+                case "rotate": Input.Scroll(F(p[1]) / Player.GetComponent<PlayerBuilder>().rotateStep); FrameLoop.RunFrame(); break;
                 case "aim": Aim(new Vector3(F(p[1]), F(p[2]), F(p[3]))); break;
                 case "frame": for (int i = 0, n = p.Length > 1 ? int.Parse(p[1]) : 1; i < n; i++) FrameLoop.RunFrame(); break;
                 case "yes":
@@ -432,7 +433,7 @@ namespace AskaHost
                         Console.WriteLine("  tree " + n.Descriptor.itemInfo.Name + Pose(n.gameObject.transform));
                     break;
                 case "help":
-                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | master on|off | join name | build player template | menu | addon x z template | work villager tree | load villager... | list | help | quit");
+                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | rotate degrees | aim x y z | frame n | yes | no | destroy name | master on|off | join name | build player template | menu | addon x z template | work villager tree | load villager... | list | help | quit");
                     break;
                 case "quit": return false;
                 default: Console.WriteLine("Unknown command; type help."); break;

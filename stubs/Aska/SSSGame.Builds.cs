@@ -198,6 +198,8 @@ namespace SSSGame
         public InputManager _inputManager;
         public Settlement settlement;
         public float reach = 30f;
+        /// <summary>Degrees a notch of the mouse wheel turns the anchor tool's angle in build mode.</summary>
+        public float rotateStep = 15f;
         private StructureTemplate _template;
 
         public StructureTemplate StructureTemplate
@@ -284,6 +286,7 @@ namespace SSSGame
             var camera = Camera.main;
             var placement = _buildPlacement;
             if (camera == null || placement == null) return;
+            if (_placementTool is AnchorPointPlacementTool anchor) anchor._angle += Input.mouseScrollDelta.y * rotateStep;
             if (Physics.Raycast(camera.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f)), out RaycastHit hit, reach, 1 << 0))
                 (_placementTool ?? new PlacementTool()).UpdatePlacement(placement, hit.point);
             var data = previewData as NodeStructurePreviewData;

@@ -70,6 +70,16 @@ namespace MovingDay.Tests
         }
 
         [Fact]
+        public void TheMouseWheelTurnsAStructureAndATreeInBuildMode()
+        {
+            Host.Build(NewDir());
+            Run("aim 6 1 4", "key Mouse2", "yes", "aim 12 0 8", "frame 2", "rotate 45", "click left", "frame 2",
+                "aim -5 1 -5", "key Mouse2", "yes", "aim -8 0 -2", "frame 2", "rotate -90", "click left", "frame 2");
+            Assert.Equal(75f, Find("House").transform.eulerAngles.y, 2);
+            Assert.Equal(270f, Natural("Pine Tree").gameObject.transform.eulerAngles.y, 2);
+        }
+
+        [Fact]
         public void WithoutConfirmationTheMoveKeyGoesStraightToTheGhost()
         {
             Host.Build(NewDir("RequireConfirmation = false"));

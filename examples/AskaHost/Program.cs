@@ -113,6 +113,9 @@ namespace AskaHost
             var fenceT = Template<SkewedNodeTemplate>("Fence", new Vector3(3f, 1f, 0.3f));
             fenceT.placementTool = new SSSGame.Builds.Placing.SkewedAnchorPointPlacementTool { name = "SkewedAnchorPointPlacementTool", footprintCheckMask = 1 << StructureLayer };
             var smokeT = Template<StructureTemplate>("Smokehouse", new Vector3(2f, 2f, 2f));
+            // Its score counts the structures within 8 m as neighbours.
+            var score = smokeT.prefab.AddComponent<StructureScoreManager>();
+            score.neighbourRadius = 8f; score._scoreAttr = new SandSailorStudio.Attributes.CustomOperationAttributeModifier();
             var rackT = Template<StructureTemplate>("Drying Rack", new Vector3(1f, 1f, 1f));
             var towerT = Template<StructureTemplate>("Watchtower", new Vector3(2f, 6f, 2f));
             towerT.unique = true;
@@ -427,6 +430,12 @@ namespace AskaHost
                     foreach (var v in UnityEngine.Object.FindObjectsOfType<Villager>())
                         Console.WriteLine("  villager " + v.GetName() + Pose(v.transform) + " home=" + (v.GetHomestead() == null ? "none" : v.GetHomestead().name) + " homePoint=" + v.HomeOrigin);
                     Console.WriteLine("  settlement corePoint=" + Settlement._lastCorePosition);
+                    foreach (var sc in UnityEngine.Object.FindObjectsOfType<StructureScoreManager>())
+                    {
+                        var near = new List<string>();
+                        foreach (var n in sc._neighborsIndividualModifiers) if (n.Key != null) near.Add(n.Key.StructureName);
+                        Console.WriteLine("  score of " + sc.OwnerStructure.StructureName + " neighbours=" + string.Join(",", near));
+                    }
                     foreach (var a in UnityEngine.Object.FindObjectsOfType<Pet>())
                         Console.WriteLine("  animal " + a.GetName() + Pose(a.transform) + " pen=" + (a._kennel == null ? "none" : a._kennel.name));
                     foreach (var n in LiveNaturals())

@@ -40,7 +40,7 @@ namespace AskaMovingDay
         {
             Structure[] own = moved.Root.GetComponentsInChildren<Structure>(true);
             int listeners = 0;
-            int refreshed = 0;
+            List<string> changes = new List<string>();
             foreach (StructureScoreManager scorer in UnityEngine.Object.FindObjectsOfType<StructureScoreManager>())
             {
                 if (scorer == null || !Listens(scorer))
@@ -48,16 +48,20 @@ namespace AskaMovingDay
                 listeners++;
                 foreach (Structure structure in own)
                 {
-                    if (structure == null || structure == scorer.OwnerStructure)
+                    if (structure == null)
                         continue;
-                    if (Occurrences(scorer, structure) > 0 || scorer.IsNeighbour(structure))
-                    {
-                        scorer.RefreshNeighbour(structure);
-                        refreshed++;
-                    }
+                    // A record of the old site goes as the game drops a removed structure's, and the
+                    // game's own check of an added structure decides whether the new site counts.
+                    int before = Occurrences(scorer, structure);
+                    if (before > 0)
+                        scorer._OnStructureRemoved(structure);
+                    scorer._OnStructureAdded(structure);
+                    int after = Occurrences(scorer, structure);
+                    if (after != before)
+                        changes.Add($"'{SafeName(structure)}' {before}->{after} in '{SafeName(scorer.OwnerStructure)}'");
                 }
             }
-            return $"re-checked {refreshed} neighbour record(s) of the moved structure(s) in {listeners} listening score(s).";
+            return $"re-checked the moved structure(s) in {listeners} listening score(s) [{string.Join(" ", changes)}].";
         }
     }
 }

@@ -49,10 +49,10 @@ namespace SSSGame
         HousingPerimeterOwner = 1
     }
 
-    /// <summary>A structure's score (comfort, defence) and the neighbours it counts.</summary>
+    /// <summary>A structure's score (comfort, defence) and the neighbours within its radius it counts.</summary>
     public class StructureScoreManager : MonoBehaviour
     {
-        public Structure OwnerStructure;
+        public Structure OwnerStructure => GetComponent<Structure>();
         public StructureFlags housingFlags;
         public Il2CppSystem.Object _scoreAttr;
         public bool IsWalled;
@@ -60,18 +60,23 @@ namespace SSSGame
         public Il2CppCollections.Dictionary<int, Il2CppCollections.List<Structure>> _neighborsCountTable = new();
         public float neighbourRadius = 15f;
 
-        /// <summary>Whether a structure stands within this score's neighbour radius.</summary>
-        public bool IsNeighbour(Structure structure) =>
-            structure != null && Vector3.Distance(structure.transform.position, transform.position) <= neighbourRadius;
+        // The structures standing within the radius when the score starts count from the start.
+        private void Start() { foreach (var s in FindObjectsOfType<Structure>()) _OnStructureAdded(s); }
 
-        /// <summary>Drops every record of the structure, then records it once if it is a neighbour now.</summary>
-        public void RefreshNeighbour(Structure structure)
+        /// <summary>Counts an added structure once when it stands within the radius.</summary>
+        public void _OnStructureAdded(Structure structure)
+        {
+            if (structure == null || structure == OwnerStructure || _neighborsIndividualModifiers.ContainsKey(structure)) return;
+            if (Vector3.Distance(structure.transform.position, transform.position) <= neighbourRadius)
+                _neighborsIndividualModifiers[structure] = new CustomOperationAttributeModifier { value = 1f };
+        }
+
+        /// <summary>Drops every record of a removed structure.</summary>
+        public void _OnStructureRemoved(Structure structure)
         {
             _neighborsIndividualModifiers.Remove(structure);
             var tables = _neighborsCountTable.GetEnumerator();
             while (tables.MoveNext()) while (tables.Current.Value.Remove(structure)) { }
-            if (!IsNeighbour(structure)) return;
-            _neighborsIndividualModifiers[structure] = new CustomOperationAttributeModifier { value = 1f };
         }
     }
 

@@ -47,6 +47,8 @@ namespace MovingDay.Tests
         public void MovingAHouseAPenAWorkshopAndAFenceBringsSleepersAnimalsAndAddOnsAndKeepsTheVariant()
         {
             Host.Build(NewDir());
+            var score = Find("Smokehouse").GetComponent<StructureScoreManager>()._neighborsIndividualModifiers;
+            Assert.True(score.ContainsKey(Find("House")));
             Run("aim 6 1 4", "key Mouse2");
             Assert.Contains("Are you sure you want to move this? (House)", ((ConfirmActionMenu)MenuManager.Instance.TopMenu).MessageText);
             Run("yes", "aim 12 0 8", "frame 1", "click left", "frame 2",
@@ -58,6 +60,7 @@ namespace MovingDay.Tests
             Near(new Vector3(-2f, 0f, 14f), Find("Fence").transform.position);
             Assert.Same(fence, Find("Fence"));
             Near(new Vector3(12f, 0f, 8f), Find("House").transform.position);
+            Assert.False(score.ContainsKey(Find("House")));
             Assert.Equal(30f, Find("House").transform.eulerAngles.y, 2);
             var sleeper = Object.FindObjectsOfType<Villager>().Single(v => v.GetName() == "Bjorn");
             Near(new Vector3(13.366f, 0.5f, 8.366f), sleeper.transform.position);

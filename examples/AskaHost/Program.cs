@@ -1,6 +1,6 @@
 // Host example for src/AskaMovingDay: does the loader's and the game's part and no more. It builds a
-// small settlement, loads the real Plugin as the BepInEx 6 chainloader does (Load()), then runs
-// frames driven by typed lines from standard input.
+// loads the real Plugin as the BepInEx 6 chainloader does at game start (Load()), then builds a small
+// settlement, then runs frames driven by typed lines from standard input.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -9,7 +9,6 @@ using System.Linq;
 using AskaMovingDay;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
-using HarmonyLib;
 using SandSailorStudio;
 using SandSailorStudio.Inventory;
 using SandSailorStudio.Localization;
@@ -40,19 +39,18 @@ namespace AskaHost
         static readonly List<StructureTemplate> s_templates = new();
         static uint s_nextRowId = 1;
 
-        /// <summary>Ground, the game's managers, a settlement (core, a house with villagers, a pen with
-        /// goats, a workshop with two add-ons), wild and planted trees, a stump and a sapling, the
-        /// local player as session master, then the plug-in.</summary>
+        /// <summary>The plug-in, then ground, the game's managers, a settlement (core, a house with villagers,
+        /// a pen with goats, a workshop with two add-ons), wild and planted trees, a stump and a sapling,
+        /// the local player as session master.</summary>
         public static void Build(string configDir = null)
         {
-            // A fresh process: no patches, counts from zero.
-            new Harmony(Plugin.PluginGuid).UnpatchAll(Plugin.PluginGuid);
-            ArmingReport.Armed = ArmingReport.Attempted = 0;
             SceneObjects.Clear();
             NotificationMenu.Shown.Clear();
             s_hudShown = 0; s_dialogShown = null;
             s_templates.Clear();
             Paths.ConfigPath = Path.Combine(configDir ?? Environment.CurrentDirectory, "BepInEx", "config");
+            // The loader's part, at game start, before any world exists.
+            Plugin = IL2CPPChainloader.Instance.LoadPlugin<Plugin>();
             LayerMask.SetLayerName(StructureLayer, "Structure");
             LayerMask.SetLayerName(StructureVolumeLayer, "StructureVolume");
             LayerMask.SetLayerName(VegetationLayer, "Vegetation");
@@ -123,6 +121,9 @@ namespace AskaHost
             var fenceT = Template<SkewedNodeTemplate>("Fence", new Vector3(3f, 1f, 0.3f));
             fenceT.placementTool = new SSSGame.Builds.Placing.SkewedAnchorPointPlacementTool { name = "SkewedAnchorPointPlacementTool", footprintCheckMask = 1 << StructureLayer };
             var smokeT = Template<StructureTemplate>("Smokehouse", new Vector3(2f, 2f, 2f));
+            // Its score counts the structures within 8 m as neighbours.
+            var score = smokeT.prefab.AddComponent<StructureScoreManager>();
+            score.neighbourRadius = 8f; score._scoreAttr = new SandSailorStudio.Attributes.CustomOperationAttributeModifier();
             var rackT = Template<StructureTemplate>("Drying Rack", new Vector3(1f, 1f, 1f));
             var towerT = Template<StructureTemplate>("Watchtower", new Vector3(2f, 6f, 2f));
             towerT.unique = true;
@@ -230,9 +231,6 @@ namespace AskaHost
 
             Aim(house.transform.position + Vector3.up);
             FrameLoop.RunFrame();
-
-            // The loader's part.
-            Plugin = IL2CPPChainloader.Instance.LoadPlugin<Plugin>();
             FrameLoop.RunFrame();
             Report();
         }
@@ -360,6 +358,7 @@ namespace AskaHost
             {
                 case "key": Input.Press(K(p[1])); FrameLoop.RunFrame(); break;
                 case "click": Input.Press(p.Length > 1 && p[1] == "right" ? KeyCode.Mouse1 : KeyCode.Mouse0); FrameLoop.RunFrame(); break;
+                case "rotate": Input.Scroll(F(p[1]) / Player.GetComponent<PlayerBuilder>().rotateStep); FrameLoop.RunFrame(); break;
                 case "aim": Aim(new Vector3(F(p[1]), F(p[2]), F(p[3]))); break;
                 case "frame": for (int i = 0, n = p.Length > 1 ? int.Parse(p[1]) : 1; i < n; i++) FrameLoop.RunFrame(); break;
                 case "yes":
@@ -394,6 +393,8 @@ namespace AskaHost
                     var who = UnityEngine.Object.FindObjectOfType<PlayerManager>().players.First(c => c.characterName == p[1]);
                     var pb = who.GetComponent<PlayerBuilder>();
                     pb.StructureTemplate = TemplateNamed(string.Join(" ", p.Skip(2)));
+                    // The pick is input, so a frame goes by as it is made, as for a key or a click.
+                    FrameLoop.RunFrame();
                     if (who.isLocalPlayer) { pb._StartBuilding(); break; }
                     Physics.Raycast(Camera.main.ViewportPointToRay(new Vector3(0.5f, 0.5f, 0f)), out RaycastHit at, 30f, 1);
                     pb._buildPlacement = new Placement { position = at.point };
@@ -440,6 +441,12 @@ namespace AskaHost
                     foreach (var v in UnityEngine.Object.FindObjectsOfType<Villager>())
                         Console.WriteLine("  villager " + v.GetName() + Pose(v.transform) + " home=" + (v.GetHomestead() == null ? "none" : v.GetHomestead().name) + " homePoint=" + v.HomeOrigin);
                     Console.WriteLine("  settlement corePoint=" + Settlement._lastCorePosition);
+                    foreach (var sc in UnityEngine.Object.FindObjectsOfType<StructureScoreManager>())
+                    {
+                        var near = new List<string>();
+                        foreach (var n in sc._neighborsIndividualModifiers) if (n.Key != null) near.Add(n.Key.StructureName);
+                        Console.WriteLine("  score of " + sc.OwnerStructure.StructureName + " neighbours=" + string.Join(",", near));
+                    }
                     foreach (var a in UnityEngine.Object.FindObjectsOfType<Pet>())
                         Console.WriteLine("  animal " + a.GetName() + Pose(a.transform) + " pen=" + (a._kennel == null ? "none" : a._kennel.name));
                     foreach (var n in LiveNaturals())
@@ -450,7 +457,7 @@ namespace AskaHost
                         Console.WriteLine("  drawn " + r.name + Pose(r.transform) + " in " + r.sharedMaterial.name);
                     break;
                 case "help":
-                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | aim x y z | frame n | yes | no | destroy name | master on|off | join name | build player template | menu | addon x z template | work villager tree | load villager... | list | help | quit");
+                    Console.WriteLine("key K (Mouse2, Escape, ...) | click left|right | rotate degrees | aim x y z | frame n | yes | no | destroy name | master on|off | join name | build player template | menu | addon x z template | work villager tree | load villager... | list | help | quit");
                     break;
                 case "quit": return false;
                 default: Console.WriteLine("Unknown command; type help."); break;

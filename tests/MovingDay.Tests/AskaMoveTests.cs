@@ -16,9 +16,13 @@ namespace MovingDay.Tests
     /// <summary>Structure moves driven through AskaHost's typed commands, as a player does them.</summary>
     public class AskaMoveTests
     {
-        /// <summary>A fresh start directory, with the plug-in's .cfg holding the given lines when there are any.</summary>
-        static string NewDir(string config = null)
+        /// <summary>A fresh process (no patches, counts from zero, no world's mirror decision) and start directory, with the plug-in's .cfg
+        /// holding the given lines when there are any.</summary>
+        internal static string NewDir(string config = null)
         {
+            new HarmonyLib.Harmony(Plugin.PluginGuid).UnpatchAll(Plugin.PluginGuid);
+            ArmingReport.Armed = ArmingReport.Attempted = 0;
+            typeof(Plugin).Assembly.GetType("AskaMovingDay.AddonMirror").GetField("_mirrorThisWorld", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             string dir = Path.Combine(Path.GetTempPath(), "aska-move-" + System.Guid.NewGuid());
             if (config == null) return dir;
             Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
@@ -43,6 +47,8 @@ namespace MovingDay.Tests
         public void MovingAHouseAPenAWorkshopAndAFenceBringsSleepersAnimalsAndAddOnsAndTheFenceTakesItsGroundsVariant()
         {
             Host.Build(NewDir());
+            var score = Find("Smokehouse").GetComponent<StructureScoreManager>()._neighborsIndividualModifiers;
+            Assert.True(score.ContainsKey(Find("House")));
             Run("aim 6 1 4", "key Mouse2");
             Assert.Contains("Are you sure you want to move this? (House)", ((ConfirmActionMenu)MenuManager.Instance.TopMenu).MessageText);
             Run("yes", "aim 12 0 8", "frame 1", "click left", "frame 2",
@@ -54,6 +60,7 @@ namespace MovingDay.Tests
             Near(new Vector3(-2f, 0f, 11f), Find("Fence").transform.position);
             Assert.Same(fence, Find("Fence"));
             Near(new Vector3(12f, 0f, 8f), Find("House").transform.position);
+            Assert.False(score.ContainsKey(Find("House")));
             Assert.Equal(30f, Find("House").transform.eulerAngles.y, 2);
             var sleeper = Object.FindObjectsOfType<Villager>().Single(v => v.GetName() == "Bjorn");
             Near(new Vector3(13.366f, 0.5f, 8.366f), sleeper.transform.position);
@@ -67,6 +74,16 @@ namespace MovingDay.Tests
             Assert.Equal(20f, Find("Fence").transform.position.x, 2);
             Assert.Equal(new[] { "Moved House.", "Moved Animal Pen.", "Moved Workshop.", "Moved Fence.", "Moved Fence." }, Hud().Where(t => t.StartsWith("Moved")));
             Assert.Equal(MoveState.IDLE, MovingDayTool.CurrentState);
+        }
+
+        [Fact]
+        public void TheMouseWheelTurnsAStructureAndATreeInBuildMode()
+        {
+            Host.Build(NewDir());
+            Run("aim 6 1 4", "key Mouse2", "yes", "aim 12 0 8", "frame 2", "rotate 45", "click left", "frame 2",
+                "aim -5 1 -5", "key Mouse2", "yes", "aim -8 0 -2", "frame 2", "rotate -90", "click left", "frame 2");
+            Assert.Equal(75f, Find("House").transform.eulerAngles.y, 2);
+            Assert.Equal(270f, Natural("Pine Tree").gameObject.transform.eulerAngles.y, 2);
         }
 
         [Fact]
@@ -166,12 +183,18 @@ namespace MovingDay.Tests
             Host.Build(NewDir());
             Run("aim -9 1 0", "key Mouse2", "yes", "aim -7 0 -1", "frame 1", "click left", "frame 2");
             Near(new Vector3(-7f, 0f, -1f), Find("Watchtower").transform.position);
+            Assert.Same(Object.FindObjectOfType<WorldDataManager>().OpenCell(-7f, -1f, DataAccessMode.Read), Find("Watchtower")._cell);
+
+            // A right click leaves the ghost, and the build picked right after it is no part of the move.
+            Run("aim -7 1 -1", "key Mouse2", "yes", "aim -7 0 -3", "frame 1", "click right", "build Host Storage Hut", "aim 6 0 -12", "frame 1", "click left", "frame 1");
+            Near(new Vector3(-7f, 0f, -1f), Find("Watchtower").transform.position);
+            Assert.Equal(new[] { "Moved Watchtower." }, Hud().Where(t => t.StartsWith("Moved")));
 
             Run("build Host Watchtower", "aim 8 0 12", "frame 1", "click left", "click right", "build Host Storage Hut",
                 "aim 6 0 4", "frame 1", "click left", "aim 10 0 8", "frame 1", "click left", "frame 1");
             Assert.Single(Object.FindObjectsOfType<Structure>(), s => s.StructureName == "Watchtower");
-            Assert.Equal(new[] { new Vector3(12f, 0f, -4f), new Vector3(10f, 0f, 8f) },
-                Object.FindObjectsOfType<Structure>().Where(s => s.StructureName == "Storage Hut").Select(s => s.transform.position));
+            Assert.Equal(new[] { "(12.00, 0.00, -4.00)", "(6.00, 0.00, -12.00)", "(10.00, 0.00, 8.00)" },
+                Object.FindObjectsOfType<Structure>().Where(s => s.StructureName == "Storage Hut").Select(s => s.transform.position.ToString()));
         }
 
         [Fact]

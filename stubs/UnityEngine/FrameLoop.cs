@@ -33,7 +33,6 @@ namespace UnityEngine
             foreach (var b in s_behaviours.ToArray())
                 if (Live(b) && b.m_started) b.Invoke("LateUpdate");
             FlushDestroyed();
-            Input.EndFrame();
         }
         static bool Live(MonoBehaviour b) => Object.IsAlive(b) && b.enabled && b.gameObject.activeInHierarchy;
 
@@ -54,8 +53,6 @@ namespace UnityEngine
             if (Step(c)) s_coroutines.Add(c);
             return c;
         }
-        internal static void StopCoroutine(Coroutine c) => s_coroutines.Remove(c);
-        internal static void StopCoroutines(MonoBehaviour owner) => s_coroutines.RemoveAll(c => c.m_owner == (object)owner);
         static void RunCoroutines()
         {
             foreach (var c in s_coroutines.ToArray())
@@ -84,25 +81,20 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
-        public static float unscaledDeltaTime { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
-        public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => time;
         public static int frameCount { get; private set; }
         internal static void Advance(float dt)
         {
             frameCount++;
-            unscaledDeltaTime = dt; unscaledTime += dt;
-            deltaTime = dt * timeScale; time += deltaTime;
+            unscaledTime += dt;
+            deltaTime = dt; time += deltaTime;
         }
-        internal static void Reset() { time = 0f; deltaTime = 0f; unscaledTime = 0f; unscaledDeltaTime = 0f; frameCount = 0; timeScale = 1f; }
+        internal static void Reset() { time = 0f; deltaTime = 0f; unscaledTime = 0f; frameCount = 0; }
     }
 
     /// <summary>Keyboard and mouse. The host sets what is pressed for the next frame (Press, Hold, Release, Scroll).</summary>
     public static partial class Input
     {
-        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>(), s_up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>(), s_down = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> s_pressNext = new HashSet<KeyCode>(), s_holdNext = new HashSet<KeyCode>(), s_releaseNext = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> s_tapped = new HashSet<KeyCode>();
         static float s_scrollNext;
@@ -118,36 +110,28 @@ namespace UnityEngine
 
         internal static void BeginFrame()
         {
-            s_down.Clear(); s_up.Clear();
-            foreach (var k in s_tapped) if (!s_holdNext.Contains(k) && s_held.Remove(k)) s_up.Add(k);
+            s_down.Clear();
+            foreach (var k in s_tapped) if (!s_holdNext.Contains(k)) s_held.Remove(k);
             s_tapped.Clear();
-            foreach (var k in s_releaseNext) if (s_held.Remove(k)) s_up.Add(k);
+            foreach (var k in s_releaseNext) s_held.Remove(k);
             foreach (var k in s_holdNext.Concat(s_pressNext)) { if (s_held.Add(k)) s_down.Add(k); }
             foreach (var k in s_pressNext) if (!s_holdNext.Contains(k)) s_tapped.Add(k);
             s_pressNext.Clear(); s_holdNext.Clear(); s_releaseNext.Clear();
             mouseScrollDelta = new Vector2(0f, s_scrollNext);
             s_scrollNext = 0f;
         }
-        internal static void EndFrame() { }
         internal static void Reset()
         {
-            s_held.Clear(); s_down.Clear(); s_up.Clear(); s_pressNext.Clear(); s_holdNext.Clear(); s_releaseNext.Clear(); s_tapped.Clear();
+            s_held.Clear(); s_down.Clear(); s_pressNext.Clear(); s_holdNext.Clear(); s_releaseNext.Clear(); s_tapped.Clear();
             s_scrollNext = 0f; mouseScrollDelta = Vector2.zero;
         }
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
         public static bool GetKey(string name) => GetKey(KeyFromName(name));
         public static bool GetKeyDown(string name) => GetKeyDown(KeyFromName(name));
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
         public static Vector2 mouseScrollDelta { get; private set; }
-        public static Vector3 mousePosition { get; set; } = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
-        public static float GetAxis(string axis) => axis == "Mouse ScrollWheel" ? mouseScrollDelta.y * 0.1f : 0f;
         static KeyCode KeyFromName(string name) => Enum.TryParse(name, true, out KeyCode k) ? k : KeyCode.None;
     }
 
@@ -157,14 +141,7 @@ namespace UnityEngine
         public static int height { get; set; } = 1080;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
-    public static partial class Cursor
-    {
-        public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; }
-    }
-
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Warning, Log, Exception }
 
     public static partial class Application
     {
@@ -172,13 +149,6 @@ namespace UnityEngine
         /// <summary>Every Debug line goes here after the console; hosts read the log through it.</summary>
         public static event LogCallback logMessageReceived;
         internal static void Emit(string text, LogType type) => logMessageReceived?.Invoke(text, "", type);
-        public static bool isPlaying => true;
-        public static bool isBatchMode => true;
-        public static string version => "stand-in";
-        public static string dataPath => AppContext.BaseDirectory;
-        public static string persistentDataPath => AppContext.BaseDirectory;
-        public static bool isFocused => true;
-        public static void Quit() { }
     }
 
     public static partial class Debug
@@ -195,14 +165,8 @@ namespace UnityEngine
             Application.Emit(text, type);
         }
         public static void Log(object message) => Write(message?.ToString() ?? "Null", LogType.Log);
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => Write(message?.ToString() ?? "Null", LogType.Warning);
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => Write(message?.ToString() ?? "Null", LogType.Error);
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception e) => Write(e?.ToString(), LogType.Exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void DrawLine(Vector3 a, Vector3 b, Color c, float duration = 0f) { }
-        public static void DrawRay(Vector3 a, Vector3 d, Color c, float duration = 0f) { }
     }
 }

@@ -7,7 +7,6 @@ namespace UnityEngine
     public partial class ScriptableObject : Object
     {
         public ScriptableObject() { SceneObjects.Assets.Add(this); }
-        public ScriptableObject(System.IntPtr pointer) : base(pointer) { SceneObjects.Assets.Add(this); }
     }
 
     public static partial class SceneObjects

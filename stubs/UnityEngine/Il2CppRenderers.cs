@@ -16,13 +16,7 @@ namespace UnityEngine
     /// <summary>One detail level: the renderers drawn at it.</summary>
     public class LOD : Il2CppSystem.Object
     {
-        public float screenRelativeTransitionHeight;
         public Il2CppReferenceArray<Renderer> renderers;
-        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
-        {
-            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
-            this.renderers = renderers;
-        }
     }
 
     /// <summary>Switches between detail levels; level 0 is the most detailed.</summary>
@@ -30,8 +24,6 @@ namespace UnityEngine
     {
         LOD[] _lods = new LOD[0];
         public Il2CppReferenceArray<LOD> GetLODs() => (LOD[])_lods.Clone();
-        public void SetLODs(LOD[] lods) => _lods = (LOD[])(lods ?? new LOD[0]).Clone();
-        public int lodCount => _lods.Length;
     }
 
     public partial class Mesh

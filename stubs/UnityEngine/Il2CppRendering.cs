@@ -2,9 +2,9 @@
 // (UnityEngine.Rendering) and the visual effect component (UnityEngine.VFX).
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume, CustomProvided }
+    public enum ShadowCastingMode { Off, On, ShadowsOnly = 3 }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
+    public enum LightProbeUsage { Off, BlendProbes }
 }
 
 namespace UnityEngine.VFX
@@ -12,13 +12,6 @@ namespace UnityEngine.VFX
     /// <summary>A particle effect; Reinit restarts it from where it stands now.</summary>
     public class VisualEffect : Behaviour
     {
-        public int reinitCount;
-        public Vector3 emitterPosition;
-
-        public void Reinit()
-        {
-            reinitCount++;
-            emitterPosition = transform.position;
-        }
+        public void Reinit() { }
     }
 }

@@ -9,8 +9,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Cube }
 
     public partial class Object : Il2CppSystem.Object
     {
@@ -19,11 +18,7 @@ namespace UnityEngine
         string _name = "";
         internal bool m_destroyed;
 
-        public Object() { }
-        public Object(IntPtr pointer) : base(pointer) { }
-
         public virtual string name { get => _name; set => _name = value ?? ""; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => _id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override int GetHashCode() => _id;
@@ -53,13 +48,11 @@ namespace UnityEngine
             obj.DestroyNow();
         }
         internal virtual void DestroyNow() { m_destroyed = true; }
-        public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, null, null, parent);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, position, rotation, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, position, rotation, parent);
-        public static Object Instantiate(Object original) => Clone(original, null, null, null);
 
         static Object Clone(Object original, Vector3? pos, Quaternion? rot, Transform parent)
         {
@@ -110,8 +103,6 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => SceneObjects.Find(typeof(T), false).Cast<T>().ToArray();
-        public static Object FindObjectOfType(Type type) => SceneObjects.Find(type, false).FirstOrDefault();
-        public static Object[] FindObjectsOfType(Type type) => SceneObjects.Find(type, false).ToArray();
     }
 
     /// <summary>Every live GameObject of the stand-in world (the engine's loaded scene).</summary>
@@ -147,14 +138,7 @@ namespace UnityEngine
         bool _activeSelf = true;
         internal bool m_awoken;
 
-        public GameObject() : this("New Game Object") { }
-        public GameObject(IntPtr pointer) : base(pointer) { Init("New Game Object"); }
         public GameObject(string name) { Init(name); }
-        public GameObject(string name, params Type[] components)
-        {
-            Init(name);
-            foreach (var t in components) AddComponent(t);
-        }
         void Init(string n)
         {
             name = n;
@@ -165,7 +149,6 @@ namespace UnityEngine
             m_awoken = true;
         }
 
-        public GameObject gameObject => this;
         public Transform transform => (Transform)m_components[0];
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
@@ -180,7 +163,6 @@ namespace UnityEngine
             if (!before && activeInHierarchy) AwakeTree();
             else if (before && !activeInHierarchy) DisableTree();
         }
-        public bool isStatic { get; set; }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type type)
@@ -194,12 +176,10 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => m_components.FirstOrDefault(c => IsAlive(c) && type.IsInstanceOfType(c));
         public Component GetComponent(string type) => m_components.FirstOrDefault(c => IsAlive(c) && c.GetType().Name == type);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null && (object)component is Object o && IsAlive(o); }
         public T[] GetComponents<T>() => m_components.Where(c => IsAlive(c) && c is T).Cast<T>().ToArray();
         public Component[] GetComponents(Type type) => m_components.Where(c => IsAlive(c) && type.IsInstanceOfType(c)).ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public Component GetComponentInChildren(Type type) => GetComponentsInChildren(type, false).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray();
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
@@ -215,20 +195,12 @@ namespace UnityEngine
             foreach (Transform child in go.transform) Collect(child.gameObject, type, includeInactive, list);
         }
         public T GetComponentInParent<T>() => GetComponentsInParent<T>(false).FirstOrDefault();
-        public T GetComponentInParent<T>(bool includeInactive) => GetComponentsInParent<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInParent<T>(bool includeInactive = false)
         {
             var list = new List<T>();
             for (Transform t = transform; t != null; t = t.parent)
                 if (includeInactive || t.gameObject.activeInHierarchy) list.AddRange(t.gameObject.GetComponents<T>());
             return list.ToArray();
-        }
-        public void SendMessage(string method) => Broadcast(method, false);
-        public void BroadcastMessage(string method) => Broadcast(method, true);
-        void Broadcast(string method, bool children)
-        {
-            foreach (var c in m_components.OfType<MonoBehaviour>().ToArray()) c.Invoke(method);
-            if (children) foreach (Transform child in transform) child.gameObject.Broadcast(method, true);
         }
 
         public static GameObject Find(string name)
@@ -246,9 +218,6 @@ namespace UnityEngine
             }
             return SceneObjects.All.FirstOrDefault(g => IsAlive(g) && g.activeInHierarchy && g.name == name);
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-        public static GameObject FindGameObjectWithTag(string tag) => SceneObjects.All.FirstOrDefault(g => IsAlive(g) && g.activeInHierarchy && g.tag == tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => SceneObjects.All.Where(g => IsAlive(g) && g.activeInHierarchy && g.tag == tag).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -313,29 +282,18 @@ namespace UnityEngine
     public partial class Component : Object
     {
         internal GameObject m_gameObject;
-        public Component() { }
-        public Component(IntPtr pointer) : base(pointer) { }
 
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
         public override string name { get => m_gameObject?.name ?? ""; set { if (m_gameObject != null) m_gameObject.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string t) => gameObject.CompareTag(t);
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public Component GetComponent(string type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObject.GetComponentsInChildren<T>(includeInactive);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string method) => gameObject.SendMessage(method);
 
         internal virtual void RunAwake() { }
         internal virtual void ResetForClone() { }
@@ -350,8 +308,6 @@ namespace UnityEngine
     public partial class Behaviour : Component
     {
         bool _enabled = true;
-        public Behaviour() { }
-        public Behaviour(IntPtr pointer) : base(pointer) { }
         public bool enabled
         {
             get => _enabled;
@@ -362,14 +318,11 @@ namespace UnityEngine
                 if (this is MonoBehaviour mb && mb.m_awoken && gameObject.activeInHierarchy) mb.Invoke(value ? "OnEnable" : "OnDisable");
             }
         }
-        public bool isActiveAndEnabled => _enabled && gameObject != null && gameObject.activeInHierarchy;
     }
 
     public partial class MonoBehaviour : Behaviour
     {
         internal bool m_awoken, m_started;
-        public MonoBehaviour() { }
-        public MonoBehaviour(IntPtr pointer) : base(pointer) { }
 
         static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
         internal static MethodInfo Message(Type type, string name)
@@ -412,16 +365,10 @@ namespace UnityEngine
             base.DestroyNow();
         }
 
-        public void Invoke(string methodName, float time) => Invoke(methodName);
-        public void CancelInvoke() { }
         public Coroutine StartCoroutine(IEnumerator routine) => FrameLoop.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) => FrameLoop.StopCoroutine(routine);
-        public void StopAllCoroutines() => FrameLoop.StopCoroutines(this);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public partial class Coroutine { internal IEnumerator m_routine; internal MonoBehaviour m_owner; internal float m_waitUntil; }
     public partial class YieldInstruction { }
     public partial class WaitForSeconds : YieldInstruction { internal float m_seconds; public WaitForSeconds(float seconds) { m_seconds = seconds; } }
-    public partial class WaitForEndOfFrame : YieldInstruction { }
 }

@@ -8,14 +8,11 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
-    public enum RigidbodyConstraints { None = 0, FreezeAll = 126 }
 
     public partial struct LayerMask
     {
         int m_Mask;
         public int value { get => m_Mask; set => m_Mask = value; }
-        public static implicit operator int(LayerMask m) => m.m_Mask;
         public static implicit operator LayerMask(int v) => new LayerMask { m_Mask = v };
 
         static readonly string[] s_names = new string[32];
@@ -26,7 +23,6 @@ namespace UnityEngine
         /// <summary>Names a user layer (the game's project settings do this in the engine).</summary>
         public static void SetLayerName(int layer, string name) => s_names[layer] = name;
         public static int NameToLayer(string name) => Array.IndexOf(s_names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
         public static int GetMask(params string[] names)
         {
             int mask = 0;
@@ -41,23 +37,16 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider?.transform;
-        public Rigidbody rigidbody => collider?.attachedRigidbody;
     }
 
     public partial class Collider : Component
     {
         bool _enabled = true;
-        public Collider() { }
-        public Collider(IntPtr pointer) : base(pointer) { }
         public bool enabled { get => _enabled; set => _enabled = value; }
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
-        public Material sharedMaterial { get; set; }
 
         // Local shape, tested in the collider's own space (the transform's matrix carries scale).
         internal virtual bool LocalRaycast(Vector3 o, Vector3 d, out float t, out Vector3 n) { t = 0f; n = Vector3.zero; return false; }
-        internal virtual Vector3 LocalClosestPoint(Vector3 p) => p;
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
 
         public Bounds bounds
@@ -88,10 +77,6 @@ namespace UnityEngine
             return true;
         }
 
-        public Vector3 ClosestPoint(Vector3 position) =>
-            transform.TransformPoint(LocalClosestPoint(transform.InverseTransformPoint(position)));
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-
         // The corners of the collider's local box in world space, for box overlap tests.
         internal Vector3[] WorldBoxAxes(out Vector3 center, out Vector3 half)
         {
@@ -104,19 +89,15 @@ namespace UnityEngine
         }
         internal virtual bool OverlapsBox(Vector3 c, Vector3 h, Quaternion r) =>
             Physics.BoxesOverlap(c, h, new[] { r * Vector3.right, r * Vector3.up, r * Vector3.forward }, this);
-        internal virtual bool OverlapsSphere(Vector3 c, float radius) => (ClosestPoint(c) - c).sqrMagnitude <= radius * radius;
 
         internal override void DestroyNow() { base.DestroyNow(); }
     }
 
     public partial class BoxCollider : Collider
     {
-        public BoxCollider() { }
-        public BoxCollider(IntPtr pointer) : base(pointer) { }
         public Vector3 center { get; set; } = Vector3.zero;
         public Vector3 size { get; set; } = Vector3.one;
         internal override Bounds LocalBounds => new Bounds(center, size);
-        internal override Vector3 LocalClosestPoint(Vector3 p) => LocalBounds.ClosestPoint(p);
         internal override bool LocalRaycast(Vector3 o, Vector3 d, out float t, out Vector3 n)
         {
             Bounds b = LocalBounds;
@@ -139,24 +120,15 @@ namespace UnityEngine
 
     public partial class SphereCollider : Collider
     {
-        public SphereCollider() { }
-        public SphereCollider(IntPtr pointer) : base(pointer) { }
         public Vector3 center { get; set; } = Vector3.zero;
         public float radius { get; set; } = 0.5f;
         internal override Bounds LocalBounds => new Bounds(center, Vector3.one * (radius * 2f));
-        internal override Vector3 LocalClosestPoint(Vector3 p)
-        {
-            Vector3 d = p - center;
-            return d.magnitude <= radius ? p : center + d.normalized * radius;
-        }
         internal override bool LocalRaycast(Vector3 o, Vector3 d, out float t, out Vector3 n) =>
             Physics.RaySphere(o, d, center, radius, out t, out n);
     }
 
     public partial class CapsuleCollider : Collider
     {
-        public CapsuleCollider() { }
-        public CapsuleCollider(IntPtr pointer) : base(pointer) { }
         public Vector3 center { get; set; } = Vector3.zero;
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
@@ -166,11 +138,6 @@ namespace UnityEngine
         float HalfSegment => Mathf.Max(0f, height * 0.5f - radius);
         internal override Bounds LocalBounds { get { var s = Vector3.one * (radius * 2f); s[direction] = Mathf.Max(height, radius * 2f); return new Bounds(center, s); } }
         Vector3 SegmentPoint(Vector3 p) => center + Axis * Mathf.Clamp(Vector3.Dot(p - center, Axis), -HalfSegment, HalfSegment);
-        internal override Vector3 LocalClosestPoint(Vector3 p)
-        {
-            Vector3 s = SegmentPoint(p), d = p - s;
-            return d.magnitude <= radius ? p : s + d.normalized * radius;
-        }
         internal override bool LocalRaycast(Vector3 o, Vector3 d, out float t, out Vector3 n)
         {
             // The nearest of the two end spheres and the side cylinder.
@@ -199,10 +166,7 @@ namespace UnityEngine
 
     public partial class MeshCollider : Collider
     {
-        public MeshCollider() { }
-        public MeshCollider(IntPtr pointer) : base(pointer) { }
         public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero);
         internal override bool LocalRaycast(Vector3 o, Vector3 d, out float t, out Vector3 n)
         {
@@ -233,49 +197,22 @@ namespace UnityEngine
             }
             return t < float.MaxValue;
         }
-        internal override Vector3 LocalClosestPoint(Vector3 p)
-        {
-            if (sharedMesh == null) return p;
-            Vector3[] v = sharedMesh.vertices; int[] tri = sharedMesh.triangles;
-            Vector3 best = p; float bestD = float.MaxValue;
-            for (int i = 0; i + 2 < tri.Length; i += 3)
-            {
-                Vector3 c = Physics.ClosestOnTriangle(p, v[tri[i]], v[tri[i + 1]], v[tri[i + 2]]);
-                float dd = (c - p).sqrMagnitude;
-                if (dd < bestD) { bestD = dd; best = c; }
-            }
-            return best;
-        }
     }
 
     public partial class Rigidbody : Component
     {
-        public Rigidbody() { }
-        public Rigidbody(IntPtr pointer) : base(pointer) { }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public Vector3 velocity { get; set; }
         public Vector3 linearVelocity { get => velocity; set => velocity = value; }
         public Vector3 angularVelocity { get; set; }
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public float mass { get; set; } = 1f;
-        public RigidbodyConstraints constraints { get; set; }
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (mode == ForceMode.VelocityChange) velocity += force; else if (mode == ForceMode.Impulse) velocity += force / mass; }
-        public void WakeUp() { }
-        public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
     }
 
     public static partial class Physics
     {
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
@@ -308,56 +245,13 @@ namespace UnityEngine
         }
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Raycast(new Ray(origin, direction), out hitInfo, maxDistance, layerMask, q);
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray, out _, maxDistance, layerMask, q);
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(new Ray(origin, direction), out _, maxDistance, layerMask, q);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Fill(RaycastAll(ray, maxDistance, layerMask, q), results);
 
-        /// <summary>Sweeps a sphere: a collider is hit where it comes within radius of the ray (sampled along the ray).</summary>
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            var hits = new List<RaycastHit>();
-            Vector3 dir = direction.normalized;
-            float limit = float.IsInfinity(maxDistance) ? 1000f : maxDistance, step = Mathf.Max(radius * 0.25f, 0.01f);
-            foreach (var c in Candidates(layerMask, q))
-                for (float t = 0f; t <= limit; t += step)
-                {
-                    Vector3 p = origin + dir * t, cp = c.ClosestPoint(p);
-                    if ((cp - p).sqrMagnitude <= radius * radius)
-                    {
-                        hits.Add(new RaycastHit { point = cp, normal = (p - cp).sqrMagnitude > 0f ? (p - cp).normalized : -dir, distance = t, collider = c });
-                        break;
-                    }
-                }
-            return hits.ToArray();
-        }
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
-        {
-            var all = SphereCastAll(origin, radius, direction, maxDistance, layerMask, q);
-            hitInfo = all.OrderBy(h => h.distance).FirstOrDefault();
-            return all.Length > 0;
-        }
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, q);
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Candidates(layerMask, q).Where(c => c.OverlapsSphere(position, radius)).ToArray();
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            Fill(OverlapSphere(position, radius, layerMask, q), results);
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            OverlapSphere(position, radius, layerMask, q).Length > 0;
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents) => OverlapBox(center, halfExtents, Quaternion.identity);
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Candidates(layerMask, q).Where(c => c.OverlapsBox(center, halfExtents, orientation)).ToArray();
         public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation, int mask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
             Fill(OverlapBox(center, halfExtents, orientation, mask, q), results);
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            OverlapBox(center, halfExtents, orientation, layerMask, q).Length > 0;
         /// <summary>Transforms are read live, so there is nothing to sync.</summary>
         public static void SyncTransforms() { }
-        public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
 
         static int Fill<T>(T[] found, T[] results)
         {
@@ -402,23 +296,5 @@ namespace UnityEngine
             return true;
         }
 
-        internal static Vector3 ClosestOnTriangle(Vector3 p, Vector3 a, Vector3 b, Vector3 c)
-        {
-            Vector3 ab = b - a, ac = c - a, ap = p - a;
-            float d1 = Vector3.Dot(ab, ap), d2 = Vector3.Dot(ac, ap);
-            if (d1 <= 0f && d2 <= 0f) return a;
-            Vector3 bp = p - b; float d3 = Vector3.Dot(ab, bp), d4 = Vector3.Dot(ac, bp);
-            if (d3 >= 0f && d4 <= d3) return b;
-            float vc = d1 * d4 - d3 * d2;
-            if (vc <= 0f && d1 >= 0f && d3 <= 0f) return a + ab * (d1 / (d1 - d3));
-            Vector3 cp = p - c; float d5 = Vector3.Dot(ab, cp), d6 = Vector3.Dot(ac, cp);
-            if (d6 >= 0f && d5 <= d6) return c;
-            float vb = d5 * d2 - d1 * d6;
-            if (vb <= 0f && d2 >= 0f && d6 <= 0f) return a + ac * (d2 / (d2 - d6));
-            float va = d3 * d6 - d5 * d4;
-            if (va <= 0f && d4 - d3 >= 0f && d5 - d6 >= 0f) return b + (c - b) * ((d4 - d3) / ((d4 - d3) + (d5 - d6)));
-            float den = 1f / (va + vb + vc);
-            return a + ab * (vb * den) + ac * (vc * den);
-        }
     }
 }

@@ -20,12 +20,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     /// <summary>Where the loader keeps its files; the host sets the config folder.</summary>
@@ -72,10 +70,8 @@ namespace BepInEx.Logging
         }
 
         public void LogInfo(object data) => Log("Info", data);
-        public void LogMessage(object data) => Log("Message", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogDebug(object data) => Log("Debug", data);
     }
 }
 
@@ -146,11 +142,8 @@ namespace BepInEx.Configuration
             : base(section, key, description)
         {
             _file = file;
-            DefaultValue = defaultValue;
             _value = defaultValue;
         }
-
-        public T DefaultValue { get; }
 
         public T Value
         {

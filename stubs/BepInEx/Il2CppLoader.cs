@@ -26,14 +26,11 @@ namespace BepInEx.Unity.IL2CPP
         public ConfigFile Config { get; }
 
         public abstract void Load();
-
-        public virtual bool Unload() => false;
     }
 
     /// <summary>A loaded plug-in as the chainloader lists it.</summary>
     public class Il2CppPluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public object Instance { get; internal set; }
     }
 
@@ -50,7 +47,7 @@ namespace BepInEx.Unity.IL2CPP
             var meta = typeof(T).GetCustomAttribute<BepInPlugin>()
                 ?? throw new InvalidOperationException($"{typeof(T).Name} has no BepInPlugin attribute");
             var plugin = new T();
-            Plugins[meta.GUID] = new Il2CppPluginInfo { Metadata = meta, Instance = plugin };
+            Plugins[meta.GUID] = new Il2CppPluginInfo { Instance = plugin };
             plugin.Load();
             return plugin;
         }
@@ -59,20 +56,7 @@ namespace BepInEx.Unity.IL2CPP
 
 namespace BepInEx.Core.Logging.Interpolation
 {
-    /// <summary>Builds a log line from an interpolated string, as the loader's handlers do.</summary>
-    [System.Runtime.CompilerServices.InterpolatedStringHandler]
-    public ref struct BepInExLogInterpolatedStringHandler
-    {
-        private System.Text.StringBuilder _text;
-
-        public BepInExLogInterpolatedStringHandler(int literalLength, int formattedCount)
-        {
-            _text = new System.Text.StringBuilder(literalLength);
-        }
-
-        public void AppendLiteral(string s) => _text.Append(s);
-        public void AppendFormatted<T>(T value) => _text.Append(value);
-        public void AppendFormatted<T>(T value, string format) => _text.Append(value is IFormattable f ? f.ToString(format, null) : value?.ToString());
-        public override string ToString() => _text.ToString();
-    }
+    /// <summary>The loader's log handler type; the plug-in's files import this namespace, but none of
+    /// their log calls takes a handler.</summary>
+    public ref struct BepInExLogInterpolatedStringHandler { }
 }

@@ -11,7 +11,6 @@ namespace Il2CppSystem
         public Type(System.Type managed) { Managed = managed; }
         public System.Type Managed { get; }
         public string Name => Managed.Name;
-        public string FullName => Managed.FullName;
     }
 
     /// <summary>A delegate living in the IL2CPP domain; it carries the managed invocation list.</summary>
@@ -41,8 +40,6 @@ namespace Il2CppSystem
     {
         public Action(System.Delegate managed) : base(managed) { }
         public void Invoke(T arg) => ((System.Action<T>)Managed)(arg);
-        public static Action<T> operator +(Action<T> a, Action<T> b) => Combine(a, b, false);
-        public static Action<T> operator -(Action<T> a, Action<T> b) => Combine(a, b, true);
     }
 }
 
@@ -66,7 +63,6 @@ namespace Il2CppSystem.Collections.Generic
         public abstract void Add(T item);
         public abstract bool Remove(T item);
         public abstract bool Contains(T item);
-        public abstract void Clear();
     }
 
     public class List<T> : ICollection<T>, IEnumerable<T>
@@ -90,8 +86,6 @@ namespace Il2CppSystem.Collections.Generic
         public void RemoveAt(int index) { _items.RemoveAt(index); _version++; }
         public override bool Contains(T item) => _items.Contains(item);
         public int IndexOf(T item) => _items.IndexOf(item);
-        public override void Clear() { _items.Clear(); _version++; }
-        public T[] ToArray() => _items.ToArray();
         public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -107,12 +101,8 @@ namespace Il2CppSystem.Collections.Generic
     {
         private readonly System.Collections.Generic.Dictionary<TKey, TValue> _items = new();
 
-        public int Count => _items.Count;
         public TValue this[TKey key] { get => _items[key]; set => _items[key] = value; }
-        public void Add(TKey key, TValue value) => _items.Add(key, value);
         public bool Remove(TKey key) => _items.Remove(key);
-        public bool ContainsKey(TKey key) => _items.ContainsKey(key);
-        public bool TryGetValue(TKey key, out TValue value) => _items.TryGetValue(key, out value);
         public Enumerator GetEnumerator() => new(_items.GetEnumerator());
 
         public class Enumerator : Object

@@ -1,6 +1,6 @@
 // Stand-in for Il2CppInterop.Runtime: IL2CPP arrays, type lookup, delegate conversion and class
 // injection. With no native domain, an array wraps a managed array, a type is the managed type,
-// and injecting a class records it as known to the domain.
+// and injecting a class checks that it derives from an IL2CPP type.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,7 +11,6 @@ namespace Il2CppInterop.Runtime
     public static class Il2CppType
     {
         public static Il2CppSystem.Type Of<T>() => new(typeof(T));
-        public static Il2CppSystem.Type From(Type type) => new(type);
     }
 
     public static class DelegateSupport
@@ -29,19 +28,11 @@ namespace Il2CppInterop.Runtime.Injection
 {
     public static class ClassInjector
     {
-        private static readonly HashSet<Type> Injected = new();
-
         /// <summary>Makes a managed class known to the IL2CPP domain, so the game can create it by type.</summary>
         public static void RegisterTypeInIl2Cpp<T>() where T : class
         {
             if (!typeof(Il2CppObjectBase).IsAssignableFrom(typeof(T)))
                 throw new ArgumentException($"{typeof(T).Name} does not derive from an IL2CPP type");
-            lock (Injected) Injected.Add(typeof(T));
-        }
-
-        public static bool IsTypeRegisteredInIl2Cpp(Type type)
-        {
-            lock (Injected) return Injected.Contains(type);
         }
     }
 }
@@ -56,7 +47,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected Il2CppArrayBase(T[] items) { Items = items ?? throw new ArgumentNullException(nameof(items)); }
 
         public int Length => Items.Length;
-        public int Count => Items.Length;
         public T this[int index] { get => Items[index]; set => Items[index] = value; }
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => Items.GetEnumerator();
@@ -71,13 +61,5 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppReferenceArray(T[] items) : base(items) { }
 
         public static implicit operator Il2CppReferenceArray<T>(T[] items) => items == null ? null : new Il2CppReferenceArray<T>(items);
-    }
-
-    public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
-    {
-        public Il2CppStructArray(long size) : base(new T[size]) { }
-        public Il2CppStructArray(T[] items) : base(items) { }
-
-        public static implicit operator Il2CppStructArray<T>(T[] items) => items == null ? null : new Il2CppStructArray<T>(items);
     }
 }

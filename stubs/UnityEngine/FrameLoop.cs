@@ -128,11 +128,8 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKey(string name) => GetKey(KeyFromName(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(KeyFromName(name));
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static Vector2 mouseScrollDelta { get; private set; }
-        static KeyCode KeyFromName(string name) => Enum.TryParse(name, true, out KeyCode k) ? k : KeyCode.None;
     }
 
     public static partial class Screen

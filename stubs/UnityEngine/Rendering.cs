@@ -118,11 +118,10 @@ namespace UnityEngine
         public Material(Material source)
         {
             SceneObjects.Assets.Add(this);
-            shader = source.shader; name = source.name; renderQueue = source.renderQueue;
+            shader = source.shader; name = source.name;
             foreach (var p in source._props) _props[p.Key] = p.Value;
         }
         public Shader shader { get; set; }
-        public int renderQueue { get; set; } = 2000;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         /// <summary>True for a property the material's shader declares, or one set on the material.</summary>
         public bool HasProperty(string name) => _props.ContainsKey(name) || shader != null && Array.IndexOf(shader.m_properties, name) >= 0;

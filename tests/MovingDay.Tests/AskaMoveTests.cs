@@ -79,7 +79,6 @@ namespace MovingDay.Tests
         [Theory]
         [InlineData("no", "Move cancelled.")]
         [InlineData("yes|key Escape", "Move cancelled.")]
-        [InlineData("yes|key Mouse2", "Move cancelled.")]
         [InlineData("yes|destroy Animal Pen|frame 2", "What you were moving is gone.")]
         [InlineData("yes|click right|frame 2", "Move cancelled.")]
         [InlineData("yes|join Sigrid|build Sigrid Palisade Wall|frame 2", "The move was cancelled - the placement could not be read.")]

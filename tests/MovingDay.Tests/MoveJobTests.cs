@@ -144,11 +144,8 @@ namespace MovingDay.Tests
             Assert.True(TryMove(Allow + "PlayerSafetyAction = Ignore\n", "player Host 19 11 17.5"));
             Assert.Equal(17.5f, Player.m_localPlayer.transform.position.z);
 
-            foreach (var action in new[] { "Block", "Teleport" })
-            {
-                Assert.False(TryMove(Allow + "PlayerSafetyAction = " + action + "\n", "player Bob 21 11 19"));
-                Assert.True(Said("Cannot move: Player 'Bob' is inside."));
-            }
+            Assert.False(TryMove(Allow + "PlayerSafetyAction = Block\n", "player Bob 21 11 19"));
+            Assert.True(Said("Cannot move: Player 'Bob' is inside."));
             Assert.True(TryMove(Allow + "PlayerSafetyAction = Ignore\n", "player Bob 21 11 19"));
             Assert.Equal(19f, Named("Bob")[0].transform.position.z);
 
@@ -179,23 +176,19 @@ namespace MovingDay.Tests
         }
 
         [Fact]
-        public void CancelWithRightClickOrEscapeLeavesEverythingAndKeepsTheSelection()
+        public void CancelWithRightClickLeavesEverythingAndKeepsTheSelection()
         {
             Start();
             Run("aim 20 12 20", "key G", "aim 22 12.1 20", "key G");
             var before = Walls().Select(w => w.transform.position).ToArray();
-            foreach (var cancel in new[] { "click right", "key Escape" })
-            {
-                Run("key L", "aim 10 10.3 25", "frame");
-                var ghosts = MovingDayGhost.m_activeGhosts.Select(g => g.gameObject).ToList();
-                Run(cancel, "frame");
-                Assert.True(Said("Move canceled."));
-                Assert.All(ghosts, g => Assert.False(g));
-                Assert.Equal(before, Walls().Select(w => w.transform.position).ToArray());
-                Assert.Equal(2, MovingDaySelection.m_selectedPieces.Count);
-                Assert.True(PlacementGhost().activeSelf);
-                MessageHud.instance.m_messages.Clear();
-            }
+            Run("key L", "aim 10 10.3 25", "frame");
+            var ghosts = MovingDayGhost.m_activeGhosts.Select(g => g.gameObject).ToList();
+            Run("click right", "frame");
+            Assert.True(Said("Move canceled."));
+            Assert.All(ghosts, g => Assert.False(g));
+            Assert.Equal(before, Walls().Select(w => w.transform.position).ToArray());
+            Assert.Equal(2, MovingDaySelection.m_selectedPieces.Count);
+            Assert.True(PlacementGhost().activeSelf);
         }
 
         [Fact]

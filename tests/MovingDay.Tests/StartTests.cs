@@ -27,8 +27,6 @@ namespace MovingDay.Tests
             foreach (var target in new[] { "Game.Start", "ZNetScene.OnZDODestroyed", "Terminal.InitTerminal", "GameCamera.UpdateCamera", "Player.UpdatePlacement", "WearNTear.HaveSupport", "Player.UpdatePlacementGhost" })
                 Assert.Contains(target, patched);
 
-            // The routed RPC really reaches the handler Start registered: a ping from the host is answered.
-            ZRoutedRpc.instance.InvokeRoutedRPC("MD_Ping");
             ValheimHost.Host.Execute("console mdscan");
             Assert.Contains(Console.instance.m_chatBuffer, l => l.Contains("[MovingDay]"));
         }

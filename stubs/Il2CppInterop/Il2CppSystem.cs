@@ -103,6 +103,7 @@ namespace Il2CppSystem.Collections.Generic
 
         public TValue this[TKey key] { get => _items[key]; set => _items[key] = value; }
         public bool Remove(TKey key) => _items.Remove(key);
+        public bool ContainsKey(TKey key) => _items.ContainsKey(key);
         public Enumerator GetEnumerator() => new(_items.GetEnumerator());
 
         public class Enumerator : Object

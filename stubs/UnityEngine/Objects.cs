@@ -48,6 +48,7 @@ namespace UnityEngine
             obj.DestroyNow();
         }
         internal virtual void DestroyNow() { m_destroyed = true; }
+        public static void DontDestroyOnLoad(Object target) { }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, null, null, parent);

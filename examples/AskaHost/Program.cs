@@ -85,7 +85,6 @@ namespace AskaHost
             for (int x = -2; x < 2; x++)
                 for (int z = -2; z < 2; z++)
                     vegetation.VegetationCellList.Add(new VegetationCell { VegetationCellBounds = new Bounds(new Vector3(x * 32f + 16f, 0f, z * 32f + 16f), new Vector3(32f, 64f, 32f)), cached = true });
-            var input = game.AddComponent<InputManager>();
             BiomeItemInstance.Handler = new BiomeProceduralDataHandler { DataManager = worldData };
             InventoryItemInstance.Handler = new InventoryItemsDataHandler { DataManager = worldData };
 
@@ -143,8 +142,6 @@ namespace AskaHost
             players.players.Add(Player);
             colliders.centre = playerObj.transform;
             var builder = playerObj.AddComponent<PlayerBuilder_NewController>();
-            builder._inputManager = input;
-            builder.buildingContext = new InputContext.Context { name = "Building" };
             var cam = new GameObject("Main Camera") { tag = "MainCamera" };
             cam.AddComponent<Camera>();
 

@@ -15,8 +15,7 @@ namespace SSSGame
         // Not refused: the builder takes an unchecked placement as a valid one.
         Unchecked = 0,
         Valid = 0,
-        PlacementBlocked = 2,
-        OutOfRange = 3
+        PlacementBlocked = 2
     }
 
     /// <summary>Where and how a structure would be built.</summary>
@@ -169,7 +168,6 @@ namespace SSSGame
     {
         private readonly List<InputContext.Context> _stack = new();
         public bool HasContext(InputContext.Context context) => _stack.Contains(context);
-        public void AddContext(InputContext.Context context) => _stack.Add(context);
         public void RemoveContext(InputContext.Context context) => _stack.Remove(context);
     }
 
@@ -330,9 +328,6 @@ namespace SSSGame
 
 namespace SSSGame.Builds.Placing
 {
-    /// <summary>Places on the aimed point and levels the ground under the footprint.</summary>
-    public class TerraformingPointPlacementTool : AnchorPointPlacementTool { }
-
     /// <summary>Places on an anchor point, turned by the tool's angle, in the variant built for the
     /// ground's tilt under it: one variant a step of tilt, 0 on level ground.</summary>
     public class SkewedAnchorPointPlacementTool : AnchorPointPlacementTool

@@ -14,14 +14,12 @@ namespace SSSGame
     /// <summary>Something that can take part in an interaction.</summary>
     public interface IInteractionAgent
     {
-        IntPtr Pointer { get; }
         T TryCast<T>() where T : Il2CppObjectBase;
     }
 
     /// <summary>Something that can be given tasks (a resident of a homestead).</summary>
     public interface ITaskAgent
     {
-        IntPtr Pointer { get; }
         T TryCast<T>() where T : Il2CppObjectBase;
     }
 
@@ -101,8 +99,6 @@ namespace SSSGame
             if (agent is Character character) character.MatchTarget(transform, true);
             return session;
         }
-
-        public void End(InteractionSession session) => _activeSessions.Remove(session);
     }
 
     /// <summary>The villagers of the world, and the loading of them from a save.</summary>

@@ -124,7 +124,6 @@ namespace SSSGame
     public enum ActionType
     {
         None = 0,
-        Harvesting = 1,
         Planting = 2
     }
 
@@ -262,7 +261,6 @@ namespace SSSGame.Pathfinding
         public bool generateLocalNavMesh;
         public NavMeshDataInstance _navMeshDataInstance;
         public Il2CppCollections.List<NavLink> links = new();
-        public int localNavMeshBuilds;
 
         public void _PrecalculateFullBounds()
         {
@@ -282,7 +280,7 @@ namespace SSSGame.Pathfinding
 
         public void RemoveData() => _navMeshDataInstance = default;
         public void AddData() => _navMeshDataInstance = new NavMeshDataInstance { valid = true };
-        public void UpdateLocalNavMesh() => localNavMeshBuilds++;
+        public void UpdateLocalNavMesh() { }
 
         public void _EnableLinksBasedOnLayer(bool force)
         {

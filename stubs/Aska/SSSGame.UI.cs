@@ -111,13 +111,6 @@ namespace SSSGame.UI
             MenuManager.Instance?.CloseMenu(this);
         }
 
-        public override bool OnEscape()
-        {
-            if (Parameters != null && Parameters.DontCloseOnEscape) return false;
-            Parameters?.OnCancel?.Invoke(this);
-            return true;
-        }
-
         private void Update()
         {
             if (Input.GetKeyDown(KeyCode.Return)) Confirm();

@@ -15,7 +15,7 @@ namespace SSSGame
 {
     public enum DataAccessMode { Read, Create, StereoTile }
     public enum InstanceActivationContext { None, Player, Maintenance, PlacementToolConstructed }
-    public enum InstanceDestructionLevel { None, Full }
+    public enum InstanceDestructionLevel { None }
     public enum VegetationType { Grass, Bush, Tree }
 
     /// <summary>Per-cell data kept by one data handler.</summary>
@@ -135,7 +135,6 @@ namespace SSSGame
         public WorldItemDescriptor Descriptor => _descriptor;
         public bool HasActiveContext(InstanceActivationContext context) => _contexts.Contains(context);
         public void ActivateContext(InstanceActivationContext context) => _contexts.Add(context);
-        public void DeactivateContext(InstanceActivationContext context) => _contexts.Remove(context);
     }
 }
 
@@ -228,7 +227,6 @@ namespace SSSGame
         public WorldDataManager DataManager;
         public readonly List<BiomeItemDescriptor> descriptors = new();
         public readonly List<BiomeItemInstance> instances = new();
-        public readonly HashSet<WorldDataCell> dirtyCells = new();
 
         public bool IsPersistent(BiomeInfo info) => info != null && info.persistent;
 
@@ -238,7 +236,7 @@ namespace SSSGame
             return null;
         }
 
-        public void SetDirty(WorldDataCell cell) { if (cell != null) dirtyCells.Add(cell); }
+        public void SetDirty(WorldDataCell cell) { }
 
         public BiomeItemInstancesBuffer GetItemDataBuffer(WorldDataCell cell, int biomeItemId, int lod, DataAccessMode mode)
         {
@@ -318,13 +316,11 @@ namespace SSSGame
     {
         public uint Data;
         public bool exhausted;
-        public bool highlighted;
-        public bool touched;
         public float health = 100f;
         public float GetHealth() => health;
         public bool IsExhausted() => exhausted;
-        public void SetHighlighted(bool on) => highlighted = on;
-        public void SetTouched(bool on) => touched = on;
+        public void SetHighlighted(bool on) { }
+        public void SetTouched(bool on) { }
     }
 
     /// <summary>A planted tree or sapling.</summary>
@@ -397,12 +393,11 @@ namespace SSSGame
         public Item _item;
         public NetworkID AttachedObjectNetworkID;
         public InventoryItemInstancesBufferBase _buffer;
-        public bool containerDirty;
 
         public Item GetItem() => _item;
         public InventoryItemInstancesBufferBase GetBuffer() => _buffer;
         public bool IsRemovable(InstanceDestructionLevel level) => !Destroyed && !AttachedObjectNetworkID.IsValid;
-        public void _SetDirtyContainer() => containerDirty = true;
+        public void _SetDirtyContainer() { }
 
         public void UpdatePositionAndRotation(ref Vector3 position, ref Quaternion rotation, ref bool updateProxy, ref bool notify)
         {

@@ -17,8 +17,6 @@ namespace SandSailorStudio
             if (!Managers.Contains(manager)) Managers.Add(manager);
         }
 
-        public static void Unregister(object manager) => Managers.Remove(manager);
-
         public static bool TryGet<T>(out T manager) where T : class
         {
             Managers.RemoveAll(m => m is UnityEngine.Object o && o == null);
@@ -39,9 +37,6 @@ namespace SandSailorStudio.UI
 
         /// <summary>Fills the opened menu from its parameters; each menu type reads its own.</summary>
         public virtual void Open(object parameters) { }
-
-        /// <summary>Esc on an open menu; a menu that may be escaped closes.</summary>
-        public virtual bool OnEscape() => true;
     }
 
     /// <summary>The game's menu stack: opens menu prefabs as copies, closes them, knows the prefabs.</summary>
@@ -83,15 +78,6 @@ namespace SandSailorStudio.UI
         {
             if (menu == null || !_stack.Remove(menu)) return;
             UnityEngine.Object.Destroy(menu.gameObject);
-        }
-
-        /// <summary>Esc closes the top menu unless it refuses.</summary>
-        public bool HandleEscape()
-        {
-            var top = TopMenu;
-            if (top == null || !top.OnEscape()) return false;
-            CloseMenu(top);
-            return true;
         }
     }
 }

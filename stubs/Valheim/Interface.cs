@@ -13,7 +13,6 @@ public class Terminal : MonoBehaviour
     public class ConsoleEventArgs
     {
         public string FullLine;
-        public string[] Args;
         public Terminal Context;
     }
     public delegate void ConsoleEvent(ConsoleEventArgs args);
@@ -50,13 +49,13 @@ public class Terminal : MonoBehaviour
         m_chatBuffer.Add(text);
         System.Console.WriteLine("[console] " + text);
     }
-    /// <summary>Runs a typed line: the first word names the command and the rest are its arguments.</summary>
+    /// <summary>Runs a typed line: the first word names the command, which gets the whole line.</summary>
     public void TryRunCommand(string text)
     {
         string[] parts = text.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0) return;
         if (commands.TryGetValue(parts[0].ToLowerInvariant(), out ConsoleCommand cmd))
-            cmd.Action(new ConsoleEventArgs { FullLine = text, Args = parts, Context = this });
+            cmd.Action(new ConsoleEventArgs { FullLine = text, Context = this });
         else AddString("Unknown command: " + parts[0]);
     }
 }
@@ -75,7 +74,7 @@ public class Chat : Terminal
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { Center = 2 }
     public static MessageHud instance;
     public readonly List<string> m_messages = new List<string>();
     void Awake() { instance = this; }
@@ -109,8 +108,6 @@ public class GameCamera : MonoBehaviour
 
 public class Game : MonoBehaviour
 {
-    public static Game instance;
-    void Awake() { instance = this; }
     private void Start() { Debug.Log("Game started"); }
 }
 

@@ -197,8 +197,7 @@ public class ZoneSystem : MonoBehaviour
 public class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance;
-    public readonly List<Vector3> m_resetPoints = new List<Vector3>();
     void Awake() { instance = this; }
-    /// <summary>Grass regrows to match the ground around center.</summary>
-    public void ResetGrass(Vector3 center, float radius) => m_resetPoints.Add(center);
+    /// <summary>Grass regrows to match the ground around center; no grass is drawn here.</summary>
+    public void ResetGrass(Vector3 center, float radius) { }
 }

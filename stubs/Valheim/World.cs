@@ -236,7 +236,6 @@ public class ItemDrop : MonoBehaviour
     {
         public string m_name = "";
         public bool m_teleportable = true;
-        public int m_maxStackSize = 50;
         public PieceTable m_buildPieces;
     }
 }

@@ -13,11 +13,7 @@ namespace MovingDay.Tests
     /// <summary>The mdscan / mdclean console commands typed into the host world, which seeds one orphan of each kind beside healthy records.</summary>
     public class ConsoleCommandTests
     {
-        static void Build()
-        {
-            new Harmony("com.example.movingday").UnpatchAll("com.example.movingday");   // the last world's plug-in patches, which a new process never has
-            Host.Build(Path.Combine(Path.GetTempPath(), "md-console-" + System.Guid.NewGuid()));
-        }
+        static void Build() => MoveJobTests.Build(Path.Combine(Path.GetTempPath(), "md-console-" + System.Guid.NewGuid()));
 
         /// <summary>Types the lines and returns what the console printed for them.</summary>
         static List<string> Type(params string[] lines)

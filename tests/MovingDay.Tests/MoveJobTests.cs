@@ -24,7 +24,12 @@ namespace MovingDay.Tests
             MovingDaySelection.ClearSelection();
             MovingDayGhost.m_activeGhosts.Clear();
             MovingDayPlugin.m_inMoveMode = false;
-            new Harmony("com.example.movingday").UnpatchAll("com.example.movingday");   // the last world's plug-in patches, which a new process never has
+            Build(dir);
+        }
+        /// <summary>A world built as in a new process: without the last world's plug-in patches.</summary>
+        internal static void Build(string dir)
+        {
+            new Harmony("com.example.movingday").UnpatchAll("com.example.movingday");
             Host.Build(dir);
         }
         static void Run(params string[] lines) { foreach (var l in lines) Host.Execute(l); }

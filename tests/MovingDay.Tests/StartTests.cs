@@ -13,8 +13,7 @@ namespace MovingDay.Tests
         public void AwakeAndStartBindDefaultsRegisterRpcsAndCommandsAndPatch()
         {
             string dir = Path.Combine(Path.GetTempPath(), "md-start-" + System.Guid.NewGuid());
-            new Harmony("com.example.movingday").UnpatchAll("com.example.movingday");   // the last world's plug-in patches, which a new process never has
-            ValheimHost.Host.Build(dir);
+            MoveJobTests.Build(dir);
 
             Assert.Equal(KeyCode.G, MovingDayPlugin.configSelectHotkey.Value.MainKey);
             Assert.Equal(KeyCode.H, MovingDayPlugin.configSelectConnectedHotkey.Value.MainKey);

@@ -108,14 +108,14 @@ namespace AskaMovingDay
         }
 
         /// <summary>
-        /// Wraps one refresh so that any exception it throws is logged with the system name and
-        /// swallowed, which lets Run move on to the next system.
+        /// Wraps one refresh so that its summary is logged with the system name, and any exception
+        /// it throws is logged and swallowed, which lets Run move on to the next system.
         /// </summary>
         private static void RunSystem(string system, Func<MovedRoot, string> refresh, MovedRoot moved)
         {
             try
             {
-                refresh(moved);
+                Plugin.Log.LogInfo($"{Prefix} '{moved.Name}' {system}: {refresh(moved)}");
             }
             catch (Exception exception)
             {

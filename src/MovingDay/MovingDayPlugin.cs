@@ -108,7 +108,7 @@ namespace MovingDay
             }
             foreach (var key in toRemove)
             {
-                if (key != null)
+                if ((object)key != null)
                     m_recentlyMovedPieces.Remove(key);
             }
         }
@@ -1879,8 +1879,8 @@ namespace MovingDay
                 {
                     foreach (var p in players)
                     {
-                        var charId = p.m_characterID;
-                        if (charId.UserID == creatorId && !string.IsNullOrEmpty(p.m_name))
+                        ZDO charZdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(p.m_characterID) : null;
+                        if (charZdo != null && charZdo.GetLong(ZDOVars.s_playerID) == creatorId && !string.IsNullOrEmpty(p.m_name))
                         {
                             return p.m_name;
                         }
@@ -2286,11 +2286,12 @@ namespace MovingDay
             }
 
             // Ownership is taken before DestroyZDO so this client is allowed to remove the ZDO.
-            // The message then reads the position from the ZDO that has just been destroyed.
+            // The position is read first, as a destroyed ZDO is reset.
+            Vector3 position = zdo.GetPosition();
             zdo.SetOwner(ZDOMan.GetSessionID());
             ZDOMan.instance.DestroyZDO(zdo);
 
-            string successMsg = "Cleaned ZDO " + zdoid.ToString() + " (" + zdo.GetPosition() + ")";
+            string successMsg = "Cleaned ZDO " + zdoid.ToString() + " (" + position + ")";
             OutputMessage(terminal, "[MovingDay] " + successMsg, true);
         }
 
@@ -2545,6 +2546,7 @@ namespace MovingDay
                 ZDO zdo = ZDOMan.instance.GetZDO(zdoid);
                 if (zdo != null && zdo.IsValid())
                 {
+                    zdo.SetOwner(ZDOMan.GetSessionID());
                     ZDOMan.instance.DestroyZDO(zdo);
                     cleaned = 1;
                 }
@@ -2556,6 +2558,7 @@ namespace MovingDay
                 {
                     if (target.zdo != null && target.zdo.IsValid())
                     {
+                        target.zdo.SetOwner(ZDOMan.GetSessionID());
                         ZDOMan.instance.DestroyZDO(target.zdo);
                         cleaned++;
                     }

@@ -111,6 +111,7 @@ public static class ZDOVars
     public static readonly int s_authorDisplayName = "authorDisplayName".GetStableHashCode();
     public static readonly int s_author = "author".GetStableHashCode();
     public static readonly int s_creatorIndex = "creatorIndex".GetStableHashCode();
+    public static readonly int s_playerID = "playerID".GetStableHashCode();
     public static readonly int s_tag = "tag".GetStableHashCode();
     public static readonly int s_text = "text".GetStableHashCode();
     public static readonly int s_dataCount = "dataCount".GetStableHashCode();

@@ -78,6 +78,8 @@ namespace MovingDay.Tests
             var scan = Type("console mdscan");
             Assert.Contains("[MovingDay] MovingDay Server Scan: Found 4 orphaned ZDO(s) across world.", scan);
             Assert.Contains(scan, l => l.StartsWith("[Server MD]") && l.Contains("[Void]"));
+            // Records another client owns: the server takes them over, as only an owner's destroy counts.
+            foreach (string tag in new[] { "Ghost Tag", "Void" }) Zdo(IdOf(scan, tag)).SetOwner(3003L);
             Assert.Contains("[MovingDay] Server permanently cleaned 2 orphaned ZDO(s) across world.", Type("console mdclean here"));
             Assert.Contains("[MovingDay] Server permanently cleaned 1 orphaned ZDO(s) across world.", Type("console mdclean " + IdOf(scan, "Void")));
             Assert.Equal(before.Except(new[] { IdOf(scan, "Ghost Tag"), IdOf(scan, "Missing Prefab"), IdOf(scan, "Void") }), LiveIds());

@@ -1,4 +1,4 @@
-// Host example for src/AskaMovingDay: does the loader's and the game's part and no more. It builds a
+// Host example for src/AskaMovingDay: does the loader's and the game's part and no more. It
 // loads the real Plugin as the BepInEx 6 chainloader does at game start (Load()), then builds a small
 // settlement, then runs frames driven by typed lines from standard input.
 using System;

@@ -45,10 +45,10 @@ namespace MovingDay
                         UnityEngine.Object.Destroy(highlight);
                     }
                     // Clean up any highlight component looked up by name
-                    var rot = piece.GetComponent("PrefabSelectionHighlight");
-                    if (rot != null)
+                    var sharedHighlight = piece.GetComponent("PrefabSelectionHighlight");
+                    if (sharedHighlight != null)
                     {
-                        UnityEngine.Object.Destroy((UnityEngine.Object)rot);
+                        UnityEngine.Object.Destroy(sharedHighlight);
                     }
                 }
             }
@@ -66,8 +66,7 @@ namespace MovingDay
         {
             if (piece == null || !piece.IsPlacedByPlayer()) return;
 
-            bool added = m_selectedPieces.Add(piece);
-            if (added)
+            if (m_selectedPieces.Add(piece))
             {
                 if (m_anchorPiece == null)
                 {
@@ -119,10 +118,10 @@ namespace MovingDay
                 {
                     UnityEngine.Object.Destroy(highlight);
                 }
-                var rot = piece.GetComponent("PrefabSelectionHighlight");
-                if (rot != null)
+                var sharedHighlight = piece.GetComponent("PrefabSelectionHighlight");
+                if (sharedHighlight != null)
                 {
-                    UnityEngine.Object.Destroy((UnityEngine.Object)rot);
+                    UnityEngine.Object.Destroy(sharedHighlight);
                 }
             }
 
@@ -245,12 +244,12 @@ namespace MovingDay
     }
 
     // --- Simple Custom Outline Highlight ---
+    /// <summary>
+    /// Draws a translucent copy of every visible mesh of the piece under a child root, sharing
+    /// one material per component so a single color change pulses all of them.
+    /// </summary>
     public class MovingDaySelectionHighlight : MonoBehaviour
     {
-        /// <summary>
-        /// Draws a translucent copy of every visible mesh of the piece under a child root, sharing
-        /// one material per component so a single color change pulses all of them.
-        /// </summary>
         private GameObject m_highlightRoot;
         private Material m_material;
         private List<MeshRenderer> m_renderers = new List<MeshRenderer>();

@@ -80,9 +80,9 @@ namespace MovingDay
         {
             if (wear == null) return false;
             float now = Time.time;
-            if (m_recentlyMovedPieces.TryGetValue(wear, out float expieresAt))
+            if (m_recentlyMovedPieces.TryGetValue(wear, out float expiresAt))
             {
-                if (now < expieresAt)
+                if (now < expiresAt)
                 {
                     return true;
                 }
@@ -235,8 +235,8 @@ namespace MovingDay
                     if (h != null) UnityEngine.Object.Destroy(h);
                     // The component name from the shared selection is also removed, because either
                     // plugin may have added the highlight.
-                    var hOld = p.GetComponent("PrefabSelectionHighlight");
-                    if (hOld != null) UnityEngine.Object.Destroy(hOld);
+                    var sharedHighlight = p.GetComponent("PrefabSelectionHighlight");
+                    if (sharedHighlight != null) UnityEngine.Object.Destroy(sharedHighlight);
                 }
             }
             MovingDaySelection.m_selectedPieces.Clear();
@@ -745,7 +745,7 @@ namespace MovingDay
                 m_inMoveMode = true;
                 // The starting turn is chosen so that the player's rounded facing plus m_targetYaw
                 // reproduces the pivot's rounded yaw. For example, a player at 10 degrees rounds
-                // to 0 and a pivot at 100 rounds to 101.25, so m_targetYaw starts at 101.25 and
+                // to 0 and a pivot at 100 rounds to 90, so m_targetYaw starts at 90 and
                 // the ghost first appears unrotated.
                 float pYaw = player.transform.eulerAngles.y;
                 float flatPYaw = Mathf.Round(pYaw / 22.5f) * 22.5f;
@@ -1246,7 +1246,7 @@ namespace MovingDay
                     Vector3 newC = targetPos + targetRot * relC;
 
                     Vector3 currentCRot = c.transform.rotation.eulerAngles;
-                    float deltaYaw = (targetRot.eulerAngles.y - pivotYaw);
+                    float deltaYaw = targetRot.eulerAngles.y - pivotYaw;
                     Quaternion newCRot = Quaternion.Euler(currentCRot.x, currentCRot.y + deltaYaw, currentCRot.z);
                     newCRot = NormalizeQuaternion(newCRot);
                     
@@ -1286,8 +1286,8 @@ namespace MovingDay
                 Vector3 newP = targetPos + targetRot * relP;
 
                 Vector3 currentPRot = Player.m_localPlayer.transform.rotation.eulerAngles;
-                float deltaYaw2 = (targetRot.eulerAngles.y - pivotYaw);
-                Quaternion newPRot = Quaternion.Euler(currentPRot.x, currentPRot.y + deltaYaw2, currentPRot.z);
+                float deltaYaw = targetRot.eulerAngles.y - pivotYaw;
+                Quaternion newPRot = Quaternion.Euler(currentPRot.x, currentPRot.y + deltaYaw, currentPRot.z);
                 newPRot = NormalizeQuaternion(newPRot);
 
                 Player.m_localPlayer.TeleportTo(newP, newPRot, true);
@@ -1380,7 +1380,7 @@ namespace MovingDay
                 // 2. Clear internal reflection-level caches
                 SetField(wear, "m_connectedHeightMap", null);
                 SetField(wear, "m_heightmap", null);
-                SetField(wear, "m_biome", (int)0);
+                SetField(wear, "m_biome", 0);
                 SetField(wear, "m_groundDist", 0f);
                 SetField(wear, "m_haveRoof", false);
                 SetField(wear, "m_haveAshRoof", false);
@@ -1737,10 +1737,10 @@ namespace MovingDay
         private delegate bool FindClosestSnapPointsDelegate(Player player, Transform ghost, float maxSnapDistance, out Transform bestGhostSnap, out Transform bestExistingSnap, List<Piece> pieces);
         private static FindClosestSnapPointsDelegate m_findClosestSnapPoints = null;
 
-        private static bool FindClosestSnapPoints(Player player, Transform ghost, float maxSnapDistance, out Transform a, out Transform b, List<Piece> pieces)
+        private static bool FindClosestSnapPoints(Player player, Transform ghost, float maxSnapDistance, out Transform bestGhostSnap, out Transform bestExistingSnap, List<Piece> pieces)
         {
-            a = null;
-            b = null;
+            bestGhostSnap = null;
+            bestExistingSnap = null;
 
             try
             {
@@ -1754,7 +1754,7 @@ namespace MovingDay
                 }
                 if (m_findClosestSnapPoints != null)
                 {
-                    return m_findClosestSnapPoints(player, ghost, maxSnapDistance, out a, out b, pieces);
+                    return m_findClosestSnapPoints(player, ghost, maxSnapDistance, out bestGhostSnap, out bestExistingSnap, pieces);
                 }
             }
             catch (Exception e)
@@ -1772,8 +1772,8 @@ namespace MovingDay
                     // array. Slots 2 and 3 hold the two snap transforms after the call.
                     object[] parameters = new object[] { ghost, maxSnapDistance, null, null, pieces };
                     bool result = (bool)method.Invoke(player, parameters);
-                    a = (Transform)parameters[2];
-                    b = (Transform)parameters[3];
+                    bestGhostSnap = (Transform)parameters[2];
+                    bestExistingSnap = (Transform)parameters[3];
                     return result;
                 }
             }
@@ -2215,13 +2215,12 @@ namespace MovingDay
                 return new List<OrphanedZDOInfo>();
             }
 
-            // Local singleplayer host or Admin client
+            // The server, or a client whose server has not answered MD_Ping
             List<OrphanedZDOInfo> results = ScanOrphanedZDOsInternal(center, radius);
 
             foreach (var r in results)
             {
-                string logLine = FormatOrphanLine(r, "[MovingDay Scan]");
-                UnityEngine.Debug.Log(logLine);
+                UnityEngine.Debug.Log(FormatOrphanLine(r, "[MovingDay Scan]"));
             }
 
             string rangeStr = (center.HasValue && radius > 0) ? ("within " + radius + "m") : "across loaded sectors";
@@ -2291,8 +2290,7 @@ namespace MovingDay
             zdo.SetOwner(ZDOMan.GetSessionID());
             ZDOMan.instance.DestroyZDO(zdo);
 
-            string successMsg = "Cleaned ZDO " + zdoid.ToString() + " (" + position + ")";
-            OutputMessage(terminal, "[MovingDay] " + successMsg, true);
+            OutputMessage(terminal, "[MovingDay] Cleaned ZDO " + zdoid.ToString() + " (" + position + ")", true);
         }
 
         /// <summary>
@@ -2311,8 +2309,7 @@ namespace MovingDay
 
             if (targets == null || targets.Count == 0 || ZDOMan.instance == null)
             {
-                string msg = "No orphaned ZDOs found to clean.";
-                OutputMessage(terminal, "[MovingDay] " + msg);
+                OutputMessage(terminal, "[MovingDay] No orphaned ZDOs found to clean.");
                 return;
             }
 
@@ -2329,8 +2326,7 @@ namespace MovingDay
                 }
             }
 
-            string msgStr = "Cleaned " + cleaned + " orphaned ZDO(s).";
-            OutputMessage(terminal, "[MovingDay] " + msgStr, true);
+            OutputMessage(terminal, "[MovingDay] Cleaned " + cleaned + " orphaned ZDO(s).", true);
         }
 
         public static void CleanAreaZDOs(Vector3 center, float radius, Terminal terminal = null)
@@ -2405,8 +2401,8 @@ namespace MovingDay
 
             // Validate sender is admin
             ZNetPeer peer = ZNet.instance.GetPeer(sender);
-            string ip = peer != null && peer.m_socket != null ? peer.m_socket.GetHostName() : "";
-            if (!ZNet.instance.IsAdmin(ip))
+            string hostName = peer != null && peer.m_socket != null ? peer.m_socket.GetHostName() : "";
+            if (!ZNet.instance.IsAdmin(hostName))
             {
                 ZPackage errorPkg = new ZPackage();
                 errorPkg.Write(false);
@@ -2486,8 +2482,7 @@ namespace MovingDay
                 info.cause = cause;
                 results.Add(info);
 
-                string logLine = FormatOrphanLine(info, "[MovingDay Server Scan]");
-                UnityEngine.Debug.Log(logLine);
+                UnityEngine.Debug.Log(FormatOrphanLine(info, "[MovingDay Server Scan]"));
             }
 
             // The server range is always reported as the whole world, whatever radius was
@@ -2521,8 +2516,8 @@ namespace MovingDay
 
             // Validate sender is admin
             ZNetPeer peer = ZNet.instance.GetPeer(sender);
-            string ip = peer != null && peer.m_socket != null ? peer.m_socket.GetHostName() : "";
-            if (!ZNet.instance.IsAdmin(ip))
+            string hostName = peer != null && peer.m_socket != null ? peer.m_socket.GetHostName() : "";
+            if (!ZNet.instance.IsAdmin(hostName))
             {
                 ZPackage errorPkg = new ZPackage();
                 errorPkg.Write(false);
@@ -2583,8 +2578,7 @@ namespace MovingDay
             }
 
             int count = pkg.ReadInt();
-            string msg = "Server permanently cleaned " + count + " orphaned ZDO(s) across world.";
-            OutputMessage(null, "[MovingDay] " + msg, true);
+            OutputMessage(null, "[MovingDay] Server permanently cleaned " + count + " orphaned ZDO(s) across world.", true);
         }
 
         public static void RegisterTerminalCommands()
@@ -2919,14 +2913,12 @@ namespace MovingDay
                                 if (Mathf.Abs(diff) > 0.01f)
                                 {
                                     Vector3 currentEulers = ghost.transform.rotation.eulerAngles;
-                                    Quaternion newRot = Quaternion.Euler(currentEulers.x, currentEulers.y + diff, currentEulers.z);
-                                    ghost.transform.rotation = newRot;
+                                    ghost.transform.rotation = Quaternion.Euler(currentEulers.x, currentEulers.y + diff, currentEulers.z);
 
                                     // The position is re-aligned after the rotation, because
                                     // turning the ghost moves its snap point away from the
                                     // existing one.
-                                    Vector3 newPos = bestE.position - bestG.position + ghost.transform.position;
-                                    ghost.transform.position = newPos;
+                                    ghost.transform.position = bestE.position - bestG.position + ghost.transform.position;
                                 }
                             }
                         }

@@ -259,24 +259,24 @@ namespace MovingDay {
                 foreach (Heightmap hmapToApply in nearbyHeightmaps) {
                     if (hmapToApply == null) continue;
 
-                    TerrainComp comp2 = GetOrCreateCompilerForHeightmap(hmapToApply);
-                    if (comp2 == null) {
+                    TerrainComp comp = GetOrCreateCompilerForHeightmap(hmapToApply);
+                    if (comp == null) {
                         continue;
                     }
 
-                    affectedComps.Add(comp2);
+                    affectedComps.Add(comp);
 
-                    int vertX2 = 0, vertY2 = 0;
-                    hmapToApply.WorldToVertex(targetVertWorld, out vertX2, out vertY2);
+                    int vertX = 0, vertY = 0;
+                    hmapToApply.WorldToVertex(targetVertWorld, out vertX, out vertY);
 
-                    int width2 = GetField<int>(comp2, "m_width");
-                    int gridW2 = width2 + 1;
+                    int width = GetField<int>(comp, "m_width");
+                    int gridW = width + 1;
                     // Vertex grids are (width + 1) squared, so width itself is a valid index.
-                    if (vertX2 < 0 || vertX2 > width2 || vertY2 < 0 || vertY2 > width2) {
+                    if (vertX < 0 || vertX > width || vertY < 0 || vertY > width) {
                         continue;
                     }
 
-                    int idx2 = vertY2 * gridW2 + vertX2;
+                    int idx = vertY * gridW + vertX;
 
                     // Example: old base 30, level 1 and smooth 0.5 give 31.5. With the old pivot
                     // at y 30, that is 1.5 above it. At a target pivot of y 50 it becomes 51.5.
@@ -293,23 +293,23 @@ namespace MovingDay {
                     // differences are cut off.
                     newRelDelta = Mathf.Clamp(newRelDelta, -8f, 8f);
 
-                    float[] levelDelta = GetField<float[]>(comp2, "m_levelDelta");
-                    float[] smoothDelta = GetField<float[]>(comp2, "m_smoothDelta");
-                    bool[] modifiedHeight = GetField<bool[]>(comp2, "m_modifiedHeight");
+                    float[] levelDelta = GetField<float[]>(comp, "m_levelDelta");
+                    float[] smoothDelta = GetField<float[]>(comp, "m_smoothDelta");
+                    bool[] modifiedHeight = GetField<bool[]>(comp, "m_modifiedHeight");
 
                     if (tp.modifiedHeight) {
-                        if (levelDelta != null && idx2 < levelDelta.Length) levelDelta[idx2] = newRelDelta;
+                        if (levelDelta != null && idx < levelDelta.Length) levelDelta[idx] = newRelDelta;
                         // The whole offset is now in levelDelta, so smoothDelta is zeroed rather
                         // than counted twice.
-                        if (smoothDelta != null && idx2 < smoothDelta.Length) smoothDelta[idx2] = 0f;
-                        if (modifiedHeight != null && idx2 < modifiedHeight.Length) modifiedHeight[idx2] = true;
+                        if (smoothDelta != null && idx < smoothDelta.Length) smoothDelta[idx] = 0f;
+                        if (modifiedHeight != null && idx < modifiedHeight.Length) modifiedHeight[idx] = true;
                     }
 
                     if (tp.modifiedPaint) {
-                        Color[] paintMask = GetField<Color[]>(comp2, "m_paintMask");
-                        bool[] modifiedPaint = GetField<bool[]>(comp2, "m_modifiedPaint");
-                        if (paintMask != null && idx2 < paintMask.Length) paintMask[idx2] = tp.paintMask;
-                        if (modifiedPaint != null && idx2 < modifiedPaint.Length) modifiedPaint[idx2] = true;
+                        Color[] paintMask = GetField<Color[]>(comp, "m_paintMask");
+                        bool[] modifiedPaint = GetField<bool[]>(comp, "m_modifiedPaint");
+                        if (paintMask != null && idx < paintMask.Length) paintMask[idx] = tp.paintMask;
+                        if (modifiedPaint != null && idx < modifiedPaint.Length) modifiedPaint[idx] = true;
                     }
 
                     totalVerts++;

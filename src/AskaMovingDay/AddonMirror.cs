@@ -255,6 +255,6 @@ internal static class AddonMirror
         return top;
     }
 
-    /// <summary>Whether a structure is one of the add-ons that this class can mirror, which is distinguished by its name.</summary>
+    /// <summary>Whether a structure is a Workshop structure, which is distinguished by its name.</summary>
     private static bool IsWorkshop(Structure structure) => structure.name.StartsWith(WorkshopPrefix, StringComparison.Ordinal);
 }

@@ -315,8 +315,8 @@ namespace AskaMovingDay
             int disabled = 0;
             int inactive = 0;
             int lodRejected = 0;
-            int noMesh = 0;
-            int noMesh2 = 0;
+            int noMeshFilter = 0;
+            int noSharedMesh = 0;
             int noMeshMaterials = 0;
             int unreadable = 0;
             for (int i = 0; i < total; i++)
@@ -339,8 +339,8 @@ namespace AskaMovingDay
                         disabled++;
                         continue;
                     }
-                    var ownerCheck = source.gameObject;
-                    if (ownerCheck == null || !ownerCheck.activeInHierarchy)
+                    var owner = source.gameObject;
+                    if (owner == null || !owner.activeInHierarchy)
                     {
                         inactive++;
                         continue;
@@ -352,12 +352,10 @@ namespace AskaMovingDay
                         lodRejected++;
                         continue;
                     }
-
-                    var owner = ownerCheck;
                     var meshFilter = owner.GetComponent<MeshFilter>();
                     if (meshFilter == null)
                     {
-                        noMesh++;
+                        noMeshFilter++;
                         continue;
                     }
                     // sharedMesh is read rather than mesh, so the clone refers to the annex's mesh
@@ -365,7 +363,7 @@ namespace AskaMovingDay
                     var mesh = meshFilter.sharedMesh;
                     if (mesh == null)
                     {
-                        noMesh2++;
+                        noSharedMesh++;
                         continue;
                     }
                     // These materials are the clone's clear look, and their count sets how many
@@ -404,7 +402,7 @@ namespace AskaMovingDay
             {
                 NoteNoGeometry(
                     name,
-                    $"all {total} of its MeshRenderer(s) were refused - {disabled} disabled, {inactive} inactive, {lodRejected} on a non-zero LOD level, {noMesh} with no MeshFilter, {noMesh2} with a null sharedMesh, {noMeshMaterials} with no materials, {unreadable} unreadable");
+                    $"all {total} of its MeshRenderer(s) were refused - {disabled} disabled, {inactive} inactive, {lodRejected} on a non-zero LOD level, {noMeshFilter} with no MeshFilter, {noSharedMesh} with a null sharedMesh, {noMeshMaterials} with no materials, {unreadable} unreadable");
             }
             return built;
         }
@@ -1179,19 +1177,19 @@ namespace AskaMovingDay
 
         // -- layers, colliders and teardown --
 
-        static void ApplyLayer(GameObject cube)
+        static void ApplyLayer(GameObject obj)
         {
             try
             {
                 // -1 means the layer could not be read, so the object keeps the layer Unity gave
                 // it.
-                if (cube == null || _previewLayer < 0)
+                if (obj == null || _previewLayer < 0)
                 {
                     return;
                 }
                 // The recursion covers any children, so every object under this one gets the
                 // preview's layer.
-                SetLayerRecursively(cube.transform, _previewLayer);
+                SetLayerRecursively(obj.transform, _previewLayer);
             }
             catch { }
         }

@@ -111,7 +111,7 @@ internal static class CommitEngine
     /// <summary>
     /// Returns false only to refuse the move, and replace reports whether a swap is needed. A
     /// structure whose template is not a SkewedNodeTemplate never needs one. For a skewed-node
-    /// structure, int.MinValue means no variant was found. Otherwise a swap is needed only when the
+    /// structure, UnknownConfigurationIndex means no variant was found. Otherwise a swap is needed only when the
     /// index differs: current 2 with confirmed 2 gives replace false, and confirmed 3 gives true.
     /// </summary>
     private static bool TryResolveVariant(Structure target, int configurationIndex, string name, out bool replace)
@@ -128,7 +128,7 @@ internal static class CommitEngine
                 return true;
             }
             // An unusable index for a skewed-node structure is a refusal.
-            if (configurationIndex == int.MinValue)
+            if (configurationIndex == PlacementPatches.UnknownConfigurationIndex)
             {
                 Plugin.Log.LogWarning($"{Prefix} refused for '{name}': the confirmed placement did not yield a variant to build it as.");
                 return false;
@@ -226,8 +226,7 @@ internal static class CommitEngine
     {
         try
         {
-            Quaternion rotation = transform.rotation;
-            return rotation.eulerAngles;
+            return transform.rotation.eulerAngles;
         }
         catch (Exception ex)
         {

@@ -67,9 +67,9 @@ internal static class InventoryTreeCommit
         var position = buffer.GetPosAt(ref slot);
         // Squared distance is compared with 0.01 squared: a drift of 0.02 along x gives 0.0004 and
         // is refused, while 0.005 gives 0.000025 and passes.
-        if ((position - from).sqrMagnitude > 0.0001f)
+        if ((position - from).sqrMagnitude > NaturalCommit.OriginToleranceSqr)
         {
-            // Further than a centimetre from where the drag started, the slot no longer holds the
+            // Further than a centimetre from where the move began, the slot no longer holds the
             // picked tree.
             failReason = "it is no longer there";
             Plugin.Log.LogWarning($"{Prefix} refused for '{name}': slot {slot} now holds a record at ({position.x:F2},{position.y:F2},{position.z:F2}), not the picked tree.");

@@ -19,9 +19,9 @@ namespace AskaMovingDay;
 /// <summary>
 /// Puts a moved settlement back in its resting place when the host next loads the save.
 ///
-/// The repair waits for the end of the population load and then, on the session's master only,
-/// sets each villager's home again from its homestead and the settlement's core from its core
-/// structure.
+/// The repair waits for a villager to be reported lost while the population loads and then, on
+/// the session's master only, sets each villager's home again from its homestead and the
+/// settlement's core from its core structure.
 /// </summary>
 internal static class LoadRepair
 {
@@ -33,14 +33,14 @@ internal static class LoadRepair
     private const float MinChange = 0.01f;
 
     /// <summary>
-    /// The manager whose load end this repair is waiting for, kept so the watch can be withdrawn.
+    /// The manager whose load this repair is watching, kept so the watch can be withdrawn.
     /// </summary>
     private static PopulationManager _loading;
     /// <summary>
     /// Converted once and reused, so removal hands the event the same delegate object that was
     /// added.
     /// </summary>
-    private static Il2CppSystem.Action _onLoadEnd;
+    private static Il2CppSystem.Action _onVillagerLost;
 
     internal static void Arm(Harmony harmony)
     {
@@ -52,7 +52,7 @@ internal static class LoadRepair
     }
 
     /// <summary>
-    /// Starts a load pass. Any earlier watch is withdrawn first, so two loads cannot repair the rigs
+    /// Starts a load pass. Any earlier watch is withdrawn first, so two loads cannot repair
     /// twice.
     /// </summary>
     public static void PopulationLoadPrefix(PopulationManager __instance)
@@ -61,14 +61,14 @@ internal static class LoadRepair
         {
             // Drops the watch on any earlier manager before hooking this one.
             Unsubscribe();
-            _onLoadEnd ??= DelegateSupport.ConvertDelegate<Il2CppSystem.Action>((Action)OnLoadEnd);
-            __instance.OnVillagerLost += _onLoadEnd;
+            _onVillagerLost ??= DelegateSupport.ConvertDelegate<Il2CppSystem.Action>((Action)OnVillagerLostWhileLoading);
+            __instance.OnVillagerLost += _onVillagerLost;
             _loading = __instance;
         }
         catch (Exception e) { Plugin.Log.LogError($"{Prefix} subscribing to the end of the population load threw: {e}"); }
     }
 
-    private static void OnLoadEnd()
+    private static void OnVillagerLostWhileLoading()
     {
         var manager = _loading;
         // With no manager watched, or one that has finished loading, the event is ignored and the
@@ -89,11 +89,11 @@ internal static class LoadRepair
     private static void Unsubscribe()
     {
         var manager = _loading;
-        // Cleared before the removal is tried, so even if removal throws, OnLoadEnd no longer sees
-        // that manager as being loaded.
+        // Cleared before the removal is tried, so even if removal throws,
+        // OnVillagerLostWhileLoading no longer sees that manager as being loaded.
         _loading = null;
-        if (manager == null || _onLoadEnd == null) return;
-        try { manager.OnVillagerLost -= _onLoadEnd; }
+        if (manager == null || _onVillagerLost == null) return;
+        try { manager.OnVillagerLost -= _onVillagerLost; }
         catch (Exception e) { Plugin.Log.LogWarning($"{Prefix} unsubscribing from an earlier population load threw: {e.Message}"); }
     }
 

@@ -19,9 +19,9 @@ internal static class MenuGate
     {
         try
         {
-            var mm = SandSailorStudio.UI.MenuManager.Instance;
+            var manager = SandSailorStudio.UI.MenuManager.Instance;
             // Any menu at all on the stack counts as blocking.
-            return mm != null && mm.MenuStackCount > 0;
+            return manager != null && manager.MenuStackCount > 0;
         }
         catch (Exception e)
         {

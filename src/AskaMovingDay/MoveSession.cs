@@ -15,10 +15,10 @@ using UnityEngine;
 namespace AskaMovingDay;
 
 /// <summary>
-/// One player-activated move, from the moment the hold was recognised until it ends.
+/// One player-activated move, from the moment the key press was recognised until it ends.
 ///
 /// It owns the target and the colliders the overlap query exempts, and nothing else the game owns.
-/// The colliders are collected once, when the hold starts, rather than inside each frame's
+/// The colliders are collected once, when the move starts, rather than inside each frame's
 /// validation, so the exemption covers every collider under the target.
 /// </summary>
 internal sealed class MoveSession

@@ -457,7 +457,7 @@ internal static class Targeting
         // found makes the first acceptable hit set first unconditionally, before any distance
         // comparison.
         bool found = false;
-        Il2CppArrayBase<RaycastHit> hits = Physics.RaycastAll(ray, BareReachMeters, -5, QueryTriggerInteraction.Ignore);
+        Il2CppArrayBase<RaycastHit> hits = Physics.RaycastAll(ray, BareReachMeters, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
         foreach (RaycastHit hit in hits)
         {
             Transform colliderTransform = hit.collider == null ? null : hit.collider.transform;

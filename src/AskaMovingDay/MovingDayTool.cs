@@ -17,8 +17,8 @@ namespace AskaMovingDay
     // State machine: IDLE -> PROMPTING -> GHOST -> CONFIRMING -> IDLE.
     // IDLE:       move ready, waiting for input; every exit rejoins IDLE.
     // PROMPTING:  waiting on the Moving Day-owned Yes/No dialog.
-    // GHOST:      "a move is in flight" - the target is pulled out of the world; the game's
-    //              own ghost placement is running. No real second preview (impossible).
+    // GHOST:      "a move is in flight" - the target stays in place, its colliders exempt; the
+    //              game's own ghost placement is running (with NaturalPreview for a natural object).
     // CONFIRMING: the player's final click was seen; the move is committed this frame.
     // Every path back to IDLE goes through ForceIdle, which also releases any ghost.
     public class MovingDayTool : MonoBehaviour
@@ -52,7 +52,7 @@ namespace AskaMovingDay
         /// </summary>
         private static Vector3 _confirmedPosition;
         private static Quaternion _confirmedRotation;
-        private static int _confirmedConfigurationIndex = int.MinValue;
+        private static int _confirmedConfigurationIndex = PlacementPatches.UnknownConfigurationIndex;
         /// <summary>
         /// True only while the dialog waits for an answer; both dialog callbacks ignore calls while
         /// it is false, so only the first answer counts.
@@ -222,7 +222,7 @@ namespace AskaMovingDay
             }
         }
 
-        // Phase-2 rules again, now for whatever kind the picked object turned out to be.
+        // The eligibility rules for whatever kind the picked object turned out to be.
         private static bool IsEligible(MoveSession session, out string reason)
         {
             // Each kind is checked against its own object: Target for structures, NaturalObject
@@ -247,8 +247,8 @@ namespace AskaMovingDay
             { Cancel("the ghost placement session could not be started", "Can't move this: the build preview could not be started.", warn: true); return; }
             if (session.Kind == MoveTargetKind.NaturalObject)
             {
-                // The real in-game object moves, prefab by prefab, while the ghost session started
-                // above supplies the click-confirm input - no equivalent second preview exists.
+                // NaturalPreview draws the object at the aimed spot, while the ghost session started
+                // above supplies the click-confirm input; the object itself moves only at commit.
                 if (!NaturalPreview.Begin(session.NaturalObject))
                 { Cancel("the natural object preview could not be started", "Can't move this: the preview could not be started.", warn: true); return; }
                 // Natural objects get no aim-and-click notice, unlike structures below.
@@ -259,7 +259,7 @@ namespace AskaMovingDay
             Hud.Notify("Aim and left-click to place it, or press Esc to cancel.");
         }
 
-        // The confirming mouse click we intercepted inside OnButton1Down/OnButton1Up.
+        // The confirming mouse click, intercepted in PlacementPatches' Build prefix.
         internal static void OnPlacementConfirmed(Vector3 position, Quaternion rotation, int configurationIndex)
         {
             // Clicks outside GHOST are dropped, so a second click while CONFIRMING changes
@@ -279,7 +279,7 @@ namespace AskaMovingDay
             CurrentState = MoveState.CONFIRMING;
         }
 
-        // OnObjectLost fired - a confirmation may still be coming (it races the loss event).
+        // The placement was lost - a confirmation may still be coming (it races the loss event).
         internal static void OnPlacementLost()
         {
             // Example: a confirm and a loss in the same frame set both flags; PollInput sees

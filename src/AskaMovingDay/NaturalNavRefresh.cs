@@ -21,7 +21,7 @@ internal static class NaturalNavRefresh
     {
         try
         {
-            TerrainNavmeshBuilder builder = NavigationRefresh.TryGetBuilder(out string why);
+            TerrainNavmeshBuilder builder = NavigationRefresh.TryGetBuilder(out _);
             if (builder == null) return;
 
             builder.MarkDirtyRegion(Spot(from));

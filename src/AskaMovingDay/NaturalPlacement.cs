@@ -190,16 +190,16 @@ internal static partial class NaturalPlacement
                 continue;
 
             // Maps the collider's local space into the source's local space.
-            var local2World = inverse * collider.transform.localToWorldMatrix;
-            var scale = local2World.lossyScale;
+            var colliderToSource = inverse * collider.transform.localToWorldMatrix;
+            var scale = colliderToSource.lossyScale;
             boxes[count++] = new Box
             {
-                Centre = local2World.MultiplyPoint3x4(localCentre),
+                Centre = colliderToSource.MultiplyPoint3x4(localCentre),
                 HalfExtents = new Vector3(
                     Mathf.Abs(localSize.x * scale.x),
                     Mathf.Abs(localSize.y * scale.y),
                     Mathf.Abs(localSize.z * scale.z)) * 0.5f,
-                Rotation = local2World.rotation,
+                Rotation = colliderToSource.rotation,
             };
         }
 

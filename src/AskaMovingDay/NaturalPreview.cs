@@ -83,7 +83,7 @@ namespace AskaMovingDay
         /// give 0.3; on ground at 12 the pivot goes to 11.7.
         /// </summary>
         private static float _depth;
-        private static Quaternion _origin;
+        private static Quaternion _originRotation;
         private static float _originYaw;
         /// <summary>
         /// Union of all clone meshes in the root's space, unscaled; it is handed to
@@ -142,9 +142,9 @@ namespace AskaMovingDay
                 // Later rays hit only the terrain's layer; for example, layer 8 gives mask 256.
                 _groundMask = 1 << layer;
                 _depth = groundY - pivot.y;
-                _origin = rotation;
+                _originRotation = rotation;
                 _originYaw = rotation.eulerAngles.y;
-                _verdict = (PlacementValidity)0;
+                _verdict = PlacementValidity.Unchecked;
                 _turnDegrees = 0f;
                 // Grid lock settings are reread at every Begin, so a changed setting applies to
                 // the next preview.
@@ -216,7 +216,7 @@ namespace AskaMovingDay
             // 350° and shown 10° give +20°. That turn is applied about world up on top of the
             // original rotation, so the object's own tilt is kept.
             var yaw = ShownYaw();
-            rotation = Quaternion.AngleAxis(Mathf.DeltaAngle(_originYaw, yaw), Vector3.up) * _origin;
+            rotation = Quaternion.AngleAxis(Mathf.DeltaAngle(_originYaw, yaw), Vector3.up) * _originRotation;
             // Only the terrain layer is hit, and trigger colliders are ignored.
             if (!Physics.Raycast(new Vector3(pivot.x, pivot.y + GroundRayStartMeters, pivot.z), Vector3.down, out var hit, GroundRayLengthMeters, _groundMask, QueryTriggerInteraction.Ignore))
             {
@@ -738,13 +738,13 @@ namespace AskaMovingDay
             var found = false;
             foreach (var hit in Physics.RaycastAll(new Vector3(at.x, at.y + GroundRayStartMeters, at.z), Vector3.down, GroundRayLengthMeters))
             {
-                var collider = hit.collider == null ? null : hit.collider.transform;
+                var hitTransform = hit.collider == null ? null : hit.collider.transform;
                 // Both children of the excluded transform and its ancestors are skipped.
-                if (collider == null || (exclude != null && (collider.IsChildOf(exclude) || exclude.IsChildOf(collider))))
+                if (hitTransform == null || (exclude != null && (hitTransform.IsChildOf(exclude) || exclude.IsChildOf(hitTransform))))
                 {
                     continue;
                 }
-                if (collider.GetComponent<Terrain>() == null)
+                if (hitTransform.GetComponent<Terrain>() == null)
                 {
                     continue;
                 }
@@ -752,7 +752,7 @@ namespace AskaMovingDay
                 if (!found || hit.point.y > groundY)
                 {
                     groundY = hit.point.y;
-                    layer = collider.gameObject.layer;
+                    layer = hitTransform.gameObject.layer;
                     found = true;
                 }
             }

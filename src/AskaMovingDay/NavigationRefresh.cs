@@ -59,11 +59,11 @@ internal static class NavigationRefresh
         // Mapped values are captured before any removal or rebuild and written back afterwards, so
         // each link's stored origin ends up as mapPoint's result whatever the calls in between do
         // to it; null slots stay zero and are skipped later.
-        var oldLinkPositions = new Vector3[totalLinks];
+        var mappedLinkPositions = new Vector3[totalLinks];
         for (int i = 0; i < totalLinks; i++)
         {
             if (links[i] != null)
-                oldLinkPositions[i] = mapPoint(links[i].originalPosition);
+                mappedLinkPositions[i] = mapPoint(links[i].originalPosition);
         }
 
         var samplers = root.GetComponentsInChildren<NavMeshSampler>(true);
@@ -173,7 +173,7 @@ internal static class NavigationRefresh
             if (!handledLinks.Contains(link.Pointer) && link.gameObject.activeInHierarchy)
                 link.UpdateTransform();
 
-            link.originalPosition = oldLinkPositions[i];
+            link.originalPosition = mappedLinkPositions[i];
             movedLinks++;
         }
 

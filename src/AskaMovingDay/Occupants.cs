@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using SSSGame;
 using UnityEngine;
@@ -178,7 +177,7 @@ internal static class Occupants
             {
                 continue;
             }
-            Villager villager = ((Il2CppObjectBase)agent).TryCast<Villager>();
+            Villager villager = agent.TryCast<Villager>();
             if (villager == null)
             {
                 continue;
@@ -329,7 +328,7 @@ internal static class Occupants
     private static string SafeVillagerName(Villager villager)
     {
         // A null name is logged as <null> rather than as an empty field.
-        try { return ((Character)villager).GetName() ?? "<null>"; }
+        try { return villager.GetName() ?? "<null>"; }
         catch (Exception ex) { return "<threw: " + ex.Message + ">"; }
     }
 

@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using SSSGame;
 using SSSGame.AI;
@@ -137,8 +136,8 @@ namespace AskaMovingDay
                 {
                     for (int i = 0; i < owned.Count; i++)
                     {
-                        var w = owned[i];
-                        if (w != null) CollectOne(w.pet, "_ownedPets", kennelName, rootTransform, animals, seen);
+                        var entry = owned[i];
+                        if (entry != null) CollectOne(entry.pet, "_ownedPets", kennelName, rootTransform, animals, seen);
                     }
                 }
             }
@@ -171,20 +170,20 @@ namespace AskaMovingDay
             if (pet == null) return;
             // The pointer is added before the transform is read. A pet whose transform read fails
             // is therefore still marked as seen and is not tried again from another list.
-            if (!seen.Add(((Il2CppObjectBase)pet).Pointer)) return; // already recorded via another list
+            if (!seen.Add(pet.Pointer)) return; // already recorded via another list
 
             string petName = SafePetName(pet);
             try
             {
-                Transform pt = pet.transform;
-                if (pt == null)
+                Transform petTransform = pet.transform;
+                if (petTransform == null)
                 {
                     Plugin.Log.LogWarning($"{Prefix} animal '{petName}' in '{kennelName}' ({listName}): no transform to read a pre-move pose from - it will be left behind.");
                     return;
                 }
 
-                Vector3 worldPos = pt.position;
-                Quaternion worldRot = pt.rotation;
+                Vector3 worldPos = petTransform.position;
+                Quaternion worldRot = petTransform.rotation;
 
                 // Relative to the ROOT, and while it is still pristine.
                 Vector3 localPos = rootTransform.InverseTransformPoint(worldPos);
@@ -235,28 +234,28 @@ namespace AskaMovingDay
                 return;
             }
 
-            Transform pt = pet.transform;
-            if (pt == null)
+            Transform petTransform = pet.transform;
+            if (petTransform == null)
             {
                 Plugin.Log.LogWarning($"{Prefix} '{structureName}': skipping '{animal.PetName}' - the animal has no transform.");
                 return;
             }
 
             // If the Root was destroyed between collect and re-seat, skip rather than guess.
-            Transform pr = animal.Root;
-            if (pr == null)
+            Transform movedRoot = animal.Root;
+            if (movedRoot == null)
             {
                 Plugin.Log.LogWarning($"{Prefix} '{structureName}': skipping '{animal.PetName}' - the move root is gone, so its pose cannot be reconstructed.");
                 return;
             }
 
-            _ = pt.position;
+            _ = petTransform.position;
             // Inverse of the step in CollectOne, using the root's current pose. Example with unit
             // scale: root at (10,0,0) with yaw 0 and pet at (12,0,3) gives local (2,0,3). After a
             // move to (50,0,20) with yaw 90°, the local offset rotates to (3,0,-2), so the target
             // is (53,0,18).
-            Vector3 target = pr.TransformPoint(animal.LocalPosition);
-            Quaternion targetRot = pr.rotation * animal.LocalRotation;
+            Vector3 target = movedRoot.TransformPoint(animal.LocalPosition);
+            Quaternion targetRot = movedRoot.rotation * animal.LocalRotation;
 
             // Clear any running match-target first, so it cannot pull the animal back.
             try { pet.AbortMatchTarget(); }
@@ -272,15 +271,15 @@ namespace AskaMovingDay
             if (controller != null)
             {
                 controller.Warp(target);
-                pt.rotation = targetRot;
+                petTransform.rotation = targetRot;
             }
             else
             {
                 // Sets position and rotation in one call.
-                pt.SetPositionAndRotation(target, targetRot);
+                petTransform.SetPositionAndRotation(target, targetRot);
             }
 
-            _ = pt.position;
+            _ = petTransform.position;
         }
 
         /// <summary>

@@ -112,8 +112,8 @@ public static class PlacementPatches
             required: true,
             postfix: new HarmonyMethod(typeof(ShellValidation), nameof(ShellValidation.ValidateFootprintShellPostfix)));
 
-        // First among the postfixes, so the natural verdict is read from the game's own answer
-        // before any other postfix changes it.
+        // First among the postfixes, so the natural verdict is written onto the game's answer
+        // before any other postfix reads or changes it.
         ArmDeclared(harmony, typeof(PlayerBuilder), "get_BuildPlacement", [],
             required: true,
             postfix: new HarmonyMethod(typeof(NaturalPreview), nameof(NaturalPreview.NaturalVerdictPostfix))

@@ -163,7 +163,7 @@ namespace AskaMovingDay
             // Every node under the root goes in this set, graphed or not; links between two such
             // nodes move with the structure and are kept, while links to anything else belong to
             // the old site and are dropped.
-            HashSet<IntPtr> removedIntent = new HashSet<IntPtr>();
+            HashSet<IntPtr> movedNodes = new HashSet<IntPtr>();
             List<DefencePerimeterNode> graphed = new List<DefencePerimeterNode>();
             for (int i = 0; i < nodes.Length; i++)
             {
@@ -173,7 +173,7 @@ namespace AskaMovingDay
                     continue;
                 }
 
-                removedIntent.Add(node.Pointer);
+                movedNodes.Add(node.Pointer);
                 if (registered.Contains(node.Pointer))
                 {
                     graphed.Add(node);
@@ -208,7 +208,7 @@ namespace AskaMovingDay
                     for (int j = 0; held != null && j < held.Count; j++)
                     {
                         IGraphNode other = held[j];
-                        if (other != null && !removedIntent.Contains(other.Pointer))
+                        if (other != null && !movedNodes.Contains(other.Pointer))
                         {
                             away.Add(other);
                         }
@@ -283,16 +283,16 @@ namespace AskaMovingDay
             // A null list counts as empty, so the loop finds nothing and the summary reports none
             // of 0.
             int count = entries?.Count ?? 0;
-            IList selection = null;
+            IList entriesView = null;
             List<StructureScoreManager> walked = new List<StructureScoreManager>();
             List<string> changes = new List<string>();
             for (int i = 0; i < count; i++)
             {
                 PerimeterDefenceManager.StructureReference entry = entries[i];
-                StructureScoreManager structure = entry?.structure;
+                StructureScoreManager scorer = entry?.structure;
                 // IsChildOf is also true for the moved transform itself, so an entry for a scorer
                 // on the root is updated along with its descendants.
-                if (structure == null || !structure.transform.IsChildOf(moved.Transform))
+                if (scorer == null || !scorer.transform.IsChildOf(moved.Transform))
                 {
                     continue;
                 }
@@ -300,20 +300,20 @@ namespace AskaMovingDay
                 Vector3 previous = entry.position;
                 // The new position is the scorer's own transform position rather than a mapped
                 // point, so the entry lands wherever that piece now stands.
-                entry.position = structure.transform.position;
+                entry.position = scorer.transform.position;
 
                 // The entry is written back through the IList view as well, so the list holds the new position
                 // whether the element is shared by reference or copied.
-                if (selection == null)
+                if (entriesView == null)
                 {
                     // The IList view is built once, on the first matching entry, and reused for
                     // the rest.
-                    selection = entries.Cast<IList>();
+                    entriesView = entries.Cast<IList>();
                 }
 
-                selection[i] = entry;
-                walked.Add(structure);
-                changes.Add($"'{SafeName(structure.OwnerStructure)}' {FmtXZ(previous)}->{FmtXZ(entry.position)}");
+                entriesView[i] = entry;
+                walked.Add(scorer);
+                changes.Add($"'{SafeName(scorer.OwnerStructure)}' {FmtXZ(previous)}->{FmtXZ(entry.position)}");
             }
 
             if (walked.Count == 0)
@@ -326,11 +326,11 @@ namespace AskaMovingDay
             manager._CheckPointsInPolygon();
 
             List<string> outcomes = new List<string>();
-            foreach (StructureScoreManager structure in walked)
+            foreach (StructureScoreManager scorer in walked)
             {
                 // Defended and walled are read after the test, so they report its outcome at the
                 // new site.
-                outcomes.Add($"'{SafeName(structure.OwnerStructure)}' defended={manager.IsStructureDefended(structure)} walled={structure.IsWalled}");
+                outcomes.Add($"'{SafeName(scorer.OwnerStructure)}' defended={manager.IsStructureDefended(scorer)} walled={scorer.IsWalled}");
             }
 
             return $"moved {walked.Count} to the new site [{string.Join(" ", changes)}] and re-ran the enclosure test [{string.Join(" ", outcomes)}].";

@@ -11,7 +11,6 @@
  */
 using System;
 using System.Collections.Generic;
-using Il2CppInterop.Runtime.InteropTypes;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using SSSGame;
 using Types;
@@ -45,7 +44,7 @@ namespace AskaMovingDay
         /// <summary>The name of what refused - for the log and the player's warning.</summary>
         internal static string BlockingObstacleName { get; private set; }
 
-        /// <summary>Called immediately after the ghost is created.</summary>
+        /// <summary>Called as a structure's ghost session begins, before the game builds the ghost.</summary>
         internal static void CaptureAtGhostStart(Structure root)
         {
             // Reset runs first so the previous ghost's annexes, mask, cached ghost references and
@@ -226,7 +225,7 @@ namespace AskaMovingDay
 
             // The root is identified by native pointer so it can be skipped among its own
             // descendants.
-            var rootPointer = ((Il2CppObjectBase)root).Pointer;
+            var rootPointer = root.Pointer;
             for (int i = 0; i < descendants.Length; i++)
             {
                 // Each descendant gets its own try, so one unreadable child is logged and skipped
@@ -235,7 +234,7 @@ namespace AskaMovingDay
                 {
                     var child = descendants[i];
                     if (child == null) continue;
-                    if (((Il2CppObjectBase)child).Pointer == rootPointer) continue; // the root is itself on this list
+                    if (child.Pointer == rootPointer) continue; // the root is itself on this list
                     CollectOne(child, rootBuilding, rootTransform);
                 }
                 catch (Exception ex)
@@ -381,15 +380,15 @@ namespace AskaMovingDay
                 // (2,0,3) with no rotation gives a centre of (-3,0,3).
                 var worldCenter = candidatePosition + candidateRotation * annex.OffsetInRoot;
                 var worldRotation = candidateRotation * annex.RotationInRoot;
-                var candidates = Physics.OverlapBox(worldCenter, annex.HalfExtents, worldRotation, maskValue);
-                if (candidates == null) continue;
+                var hits = Physics.OverlapBox(worldCenter, annex.HalfExtents, worldRotation, maskValue);
+                if (hits == null) continue;
 
                 // Candidates is shared scratch space, refilled for each annex; IsRefusedByGame and
                 // FindRefused read it right after it is filled.
                 Candidates.Clear();
-                for (int j = 0; j < candidates.Length; j++)
+                for (int j = 0; j < hits.Length; j++)
                 {
-                    Collider collider = candidates[j];
+                    Collider collider = hits[j];
                     // The object cast tests for a plain null reference, without Unity's overloaded
                     // equality that also reports destroyed objects as null.
                     if ((object)collider == null) continue;
@@ -527,7 +526,7 @@ namespace AskaMovingDay
             // Until the ghost is resolved every call answers false, so the postfix does nothing
             // and the game's verdict stands through the retries.
             if (_ghostLogicPointer == IntPtr.Zero) return false;
-            return ((Il2CppObjectBase)logic).Pointer == _ghostLogicPointer;
+            return logic.Pointer == _ghostLogicPointer;
         }
 
         /// <summary>
@@ -571,7 +570,7 @@ namespace AskaMovingDay
             if (logic == null) return;
 
             _ghostLogic = logic;
-            _ghostLogicPointer = ((Il2CppObjectBase)logic).Pointer;
+            _ghostLogicPointer = logic.Pointer;
             // The preview instance is the hierarchy Evaluate excludes hits under and the object
             // the overlay is built beneath.
             _ghostPreview = nodeData.previewInstance;
@@ -595,10 +594,9 @@ namespace AskaMovingDay
                 var overlayTransform = overlayRoot.transform;
                 if (overlayTransform == null) return;
 
-                bool gameFootprints = GameDrawsOwnFootprints(_ghostLogic, out int fakeCount);
                 // When the game draws its own footprints nothing is added here, and SyncOverlay's
                 // later recolouring calls have no boxes of this tool's to colour.
-                if (gameFootprints) return;
+                if (GameDrawsOwnFootprints(_ghostLogic, out _)) return;
 
                 // Recoloured with the game's own verdict each frame.
                 if (!AnnexOverlay.Begin(overlayRoot)) return;
